@@ -2,7 +2,6 @@ extern alias Unity;
 using System;
 using System.Collections.Generic;
 using Solvalia.Core;
-using Solvalia.Core.RemoteEnvironment;
 using Unity::UnityEngine;
 
 namespace Solvalia.Valheim;
