@@ -681,7 +681,7 @@ namespace Solvalia.Valheim
             {
                 if (!body.isTrigger)
                 {
-                    Physics.IgnoreCollision(body, _iceSolid, swimming);
+                    UnityEngine.Physics.IgnoreCollision(body, _iceSolid, swimming);
                 }
             }
         }
@@ -695,7 +695,7 @@ namespace Solvalia.Valheim
             }
 
             var mask = LayerMask.GetMask("vehicle");
-            foreach (Collider found in Physics.OverlapSphere(transform.position, ShipCheckRadius, mask))
+            foreach (Collider found in UnityEngine.Physics.OverlapSphere(transform.position, ShipCheckRadius, mask))
             {
                 Ship ship = found.GetComponentInParent<Ship>();
                 if (ship == null || !_shipsIgnored.Add(ship.GetInstanceID()))
@@ -705,7 +705,7 @@ namespace Solvalia.Valheim
 
                 foreach (Collider part in ship.GetComponentsInChildren<Collider>(true))
                 {
-                    Physics.IgnoreCollision(part, _iceSolid);
+                    UnityEngine.Physics.IgnoreCollision(part, _iceSolid);
                 }
             }
         }

@@ -11,7 +11,11 @@ namespace Solvalia.Valheim
         {
             Bleed,
 
-            Melt
+            Melt,
+
+            // The names the climate uses: a natural ground bleed, a brown melt.
+            Natural = Bleed,
+            Brown = Melt
         }
 
         private sealed class Patch
@@ -396,5 +400,11 @@ namespace Solvalia.Valheim
 
             return true;
         }
+    }
+
+    [HarmonyPatch(typeof(Heightmap), "Regenerate")]
+    internal static class HeightmapRegeneratePatch
+    {
+        private static void Postfix(Heightmap __instance) => CyronorGround.OnRegenerated(__instance);
     }
 }

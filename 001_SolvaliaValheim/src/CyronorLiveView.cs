@@ -95,4 +95,7 @@ namespace Solvalia.Valheim
             SolvaliaPlugin.LogInfo("Cyronor " + portal + ": live view mode " + mode + ".");
         }
     }
+
+    /// <summary>A gate's own travel mode, stored as an int on its zdo.</summary>
+    internal enum CyronorLiveMode { Default = 0, Classic = 1, Live = 2 }
 }

@@ -282,4 +282,7 @@ namespace Solvalia.Valheim
             SolvaliaPlugin.LogInfo("Cyronor " + gateId + ": relinked to " + (CyronorLink.IsGate(destination) ? "Cyronor" : "vanilla portal") + " " + destinationId + " at the gate.");
         }
     }
+
+    /// <summary>The relink panel's link modes, in the order it cycles them.</summary>
+    internal enum CyronorLinkChoice { Permanent, Timed, Crossing, Multi }
 }

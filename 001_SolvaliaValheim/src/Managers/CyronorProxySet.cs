@@ -32,7 +32,7 @@ internal sealed class CyronorProxySet
         }
         if (usedPhysics)
         {
-            Physics.SyncTransforms();
+            Unity::UnityEngine.Physics.SyncTransforms();
             foreach (var moved in _moved)
                 if (moved.target != null && moved.body != null)
                 {

@@ -804,3 +804,15 @@ public sealed class CyronorView : MonoBehaviour
         }
     }
 }
+
+/// <summary>What a view measured of itself this frame, for selection and scheduling.</summary>
+internal struct PortalViewMetrics
+{
+    public float Distance;
+    public bool NearCamera;
+    public float Coverage;
+    public bool BelowMinimumSize;
+    public Vector2 RectMin;
+    public Vector2 RectMax;
+}
+

@@ -599,4 +599,14 @@ namespace Solvalia.Valheim
             if (!_batching) Changed?.Invoke();
         }
     }
+
+    [Flags]
+    internal enum CyronorTravellerKinds
+    {
+        None = 0, Players = 1, Creatures = 2, Tames = 4, Projectiles = 8, Objects = 16,
+        All = Players | Creatures | Tames | Projectiles | Objects,
+    }
+
+    /// <summary>Where a live view is composited, in the order the panel cycles them.</summary>
+    internal enum CyronorCompositeStage { BeforeTransparent, AfterTransparent, BeforePostProcessing }
 }

@@ -49,7 +49,7 @@ internal static class ValheimPortalUiKit
 
     internal static TMPro.TMP_Text Label(UnityEngine.Transform parent, string value,
         float x, float y, float width, float height, int size, UnityEngine.Color color,
-        TMPro.TextAlignmentOptions alignment = TMPro.TextAlignmentOptions.Left, bool wrap = false)
+        TMPro.TextAlignmentOptions alignment = TMPro.TextAlignmentOptions.Left, bool wrap = false, bool autoHeight = false)
     {
         var go = new UnityEngine.GameObject("Label", typeof(UnityEngine.RectTransform));
         go.SetActive(false);
@@ -71,8 +71,13 @@ internal static class ValheimPortalUiKit
         text.alignment = alignment;
         text.text = value;
         text.raycastTarget = false;
+        wrap |= autoHeight;
         text.textWrappingMode = wrap ? TMPro.TextWrappingModes.Normal : TMPro.TextWrappingModes.NoWrap;
         text.overflowMode = wrap ? TMPro.TextOverflowModes.Truncate : TMPro.TextOverflowModes.Ellipsis;
+        // A text that must fit its height shrinks instead of being cut.
+        text.enableAutoSizing = autoHeight;
+        text.fontSizeMax = size * 1.1f;
+        text.fontSizeMin = 8;
         go.SetActive(true);
         return text;
     }

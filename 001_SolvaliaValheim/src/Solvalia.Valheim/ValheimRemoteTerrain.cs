@@ -120,3 +120,30 @@ internal static class ValheimRemoteTerrain
         return true;
     }
 }
+
+// The remote clone rebuilds around the remote point instead of the camera.
+[HarmonyPatch(typeof(TerrainLod), "NeedsRebuild")]
+internal static class TerrainLodRemoteRebuildPatch
+{
+    private static bool Prefix(TerrainLod __instance, ref bool __result)
+    {
+        if (!ValheimRemoteTerrain.IsRemote(__instance)) return true;
+        __result = ValheimRemoteTerrain.RemoteNeedsRebuild(__instance);
+        return false;
+    }
+}
+
+/// <summary>
+/// Keeps grass around the remote point while portal views show it: each grass
+/// pass also refreshes the patches there, so they don't time out.
+/// </summary>
+[HarmonyPatch(typeof(ClutterSystem), "UpdateGrass")]
+internal static class ValheimRemoteGrass
+{
+    internal static Vector3? Center { get; set; }
+
+    private static void Postfix(ClutterSystem __instance)
+    {
+        if (Center.HasValue) __instance.GeneratePatches(false, Center.Value);
+    }
+}

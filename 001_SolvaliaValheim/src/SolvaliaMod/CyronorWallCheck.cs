@@ -164,7 +164,7 @@ namespace Solvalia.Valheim
         private static bool HitsSolid(
             Cyronor gate, UnityEngine.Vector3 origin, UnityEngine.Vector3 direction)
         {
-            int count = Physics.RaycastNonAlloc(
+            int count = UnityEngine.Physics.RaycastNonAlloc(
                 origin, direction, Hits, 0.55F, _mask,
                 QueryTriggerInteraction.Ignore);
 

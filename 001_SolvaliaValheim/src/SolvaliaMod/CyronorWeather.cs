@@ -149,7 +149,7 @@ namespace Solvalia.Valheim
 
             Vector3 origin = transform.position + Vector3.up * 0.5F;
 
-            RaycastHit[] hits = Physics.RaycastAll(
+            RaycastHit[] hits = UnityEngine.Physics.RaycastAll(
                 origin, Vector3.up, RoofSearch, _roofMask, QueryTriggerInteraction.Ignore);
 
             foreach (RaycastHit hit in hits)

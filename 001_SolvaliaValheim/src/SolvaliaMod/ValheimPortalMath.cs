@@ -15,12 +15,12 @@ namespace Solvalia.Valheim
             return new Quaternion(value.x, value.y, value.z, value.w);
         }
 
-        public static UnityEngine.Vector3 ToUnity(Vector3 value)
+        public static UnityEngine.Vector3 ToUnity(this Vector3 value)
         {
             return new UnityEngine.Vector3(value.X, value.Y, value.Z);
         }
 
-        public static UnityEngine.Quaternion ToUnity(Quaternion value)
+        public static UnityEngine.Quaternion ToUnity(this Quaternion value)
         {
             return new UnityEngine.Quaternion(value.X, value.Y, value.Z, value.W);
         }

@@ -609,3 +609,6 @@ internal sealed class RavenSentinel
     private Vector3 Forward(float yaw)
         => _eye + Quaternion.Euler(0f, _restYaw + yaw, 0f) * Vector3.forward * 4f;
 }
+
+internal enum RavenRole { WatchesTraveller, WatchesGate }
+

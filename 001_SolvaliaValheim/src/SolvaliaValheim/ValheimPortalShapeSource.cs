@@ -21,3 +21,7 @@ internal sealed class ValheimPortalShape
     public Vector2 FrameSize { get; }
     public bool Measured => Source != ValheimPortalShapeSource.Oval;
 }
+
+// Where a shape came from: the fallback oval, or measured from the frame's colliders.
+internal enum ValheimPortalShapeSource { Oval, Collider }
+

@@ -71,4 +71,6 @@ namespace Solvalia.Valheim
             SolvaliaPlugin.LogInfo($"Cyronor {portal}: climate spread mode {mode}.");
         }
     }
+
+    internal enum CyronorClimateMode { Default = 0, Off = 1, On = 2 }
 }

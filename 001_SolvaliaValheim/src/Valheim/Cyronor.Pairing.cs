@@ -329,12 +329,12 @@ namespace Solvalia.Valheim
         /// <summary>
         /// Record an explicit binding; clears the hold and the waiting state.
         /// </summary>
-        internal static void Bind(ZDO gate, ZDOID target, bool feeds = false) =>
+        internal static void Bind(ZDO gate, ZDOID target, bool feeds = false, bool bound = true) =>
             WriteAsServer(gate, value =>
             {
                 CyronorLink.Set(value, target);
                 value.Set("SeamlessPortal_Feeds", feeds ? 1 : 0);
-                value.Set("SeamlessPortal_Bound", 1);
+                value.Set("SeamlessPortal_Bound", bound ? 1 : 0);
                 value.Set("SeamlessPortal_Hold", 0);
                 value.Set("SeamlessPortal_WaitingTag", "");
                 value.Set("SeamlessPortal_WaitingSince", 0L);

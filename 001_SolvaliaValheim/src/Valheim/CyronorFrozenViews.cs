@@ -355,7 +355,7 @@ namespace Solvalia.Valheim
                     bool buried = ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(origin) > origin.y + 0.05f;
                     if (!buried)
                     {
-                        int hits = Physics.RaycastNonAlloc(origin, ray, buffer, SkyDepth, mask, QueryTriggerInteraction.Ignore);
+                        int hits = UnityEngine.Physics.RaycastNonAlloc(origin, ray, buffer, SkyDepth, mask, QueryTriggerInteraction.Ignore);
                         for (int k = 0; k < hits; k++)
                         {
                             bool own = self != null && buffer[k].collider.transform.IsChildOf(self);

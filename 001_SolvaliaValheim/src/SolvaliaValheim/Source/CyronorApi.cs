@@ -136,4 +136,14 @@ namespace Solvalia.Valheim
             }
         }
     }
+
+    /// <summary>
+    /// A component on a traveller that may veto a crossing, move its own body, or hear of it afterwards.
+    /// </summary>
+    public interface ICyronorTravellerHandler
+    {
+        bool CanTraverse(CyronorTraversal traversal);
+        bool HandlesOwnTransform { get; }
+        void OnTraversed(CyronorTraversal traversal);
+    }
 }

@@ -630,4 +630,10 @@ namespace Solvalia.Valheim
 
         private static bool Near(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < SamePlace * SamePlace;
     }
+
+    /// <summary>The kind of temporary link on a gate, stored on its zdo.</summary>
+    internal enum CyronorTempMode { None = 0, Timed = 1, Crossing = 2 }
+
+    /// <summary>What a temporarily linked gate goes back to, stored on its zdo.</summary>
+    internal enum CyronorTempPrevious { None = 0, Held = 1, Gate = 2, Feeder = 3, Vanilla = 4 }
 }

@@ -963,7 +963,7 @@ public sealed class CyronorRenderManager : MonoBehaviour
         int stencilRef,
         StencilOp stencilOp,
         int colorMask,
-        CompareFunction depthTest)
+        CompareFunction zTest)
     {
         Material material = new Material(shader)
         {
@@ -977,7 +977,7 @@ public sealed class CyronorRenderManager : MonoBehaviour
         material.SetFloat("_StencilReadMask", StencilBit);
         material.SetFloat("_StencilWriteMask", StencilBit);
         material.SetFloat("_ColorMask", colorMask);
-        material.SetInt("unity_GUIZTestMode", (int)depthTest);
+        material.SetInt("unity_GUIZTestMode", (int)zTest);
         return material;
     }
 

@@ -18,4 +18,31 @@ namespace Solvalia.Valheim
 
         public Vector3 MapPoint(Vector3 point) => PointMap.MultiplyPoint3x4(point);
     }
+
+    // The player crosses after its own fixed step has moved the body.
+    [HarmonyLib.HarmonyPatch(typeof(Player), "FixedUpdate")]
+    internal static class PlayerFixedUpdateCrossingPatch
+    {
+        private static void Postfix(Player __instance) =>
+            SolvaliaPlugin.Manager?.ProcessLocalPlayerFixedStep(__instance);
+    }
+
+    // The camera is handed through a gate once the game has placed it.
+    [HarmonyLib.HarmonyPatch(typeof(GameCamera), "LateUpdate")]
+    internal static class GameCameraHandoffPatch
+    {
+        private static void Postfix(GameCamera __instance) =>
+            SolvaliaPlugin.Manager?.ApplyCameraHandoff(__instance);
+    }
+
+    // A projectile's step is checked for a crossing from where it started to where it ends.
+    [HarmonyLib.HarmonyPatch(typeof(Projectile), "FixedUpdate")]
+    internal static class ProjectileCrossingPatch
+    {
+        private static void Prefix(Projectile __instance) =>
+            SolvaliaPlugin.Manager?.ProjectilePreStep(__instance);
+
+        private static void Postfix(Projectile __instance) =>
+            SolvaliaPlugin.Manager?.ProjectilePostStep(__instance);
+    }
 }
