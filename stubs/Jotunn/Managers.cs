@@ -41,6 +41,7 @@ namespace Jotunn.Managers
                 {
                     container = new GameObject("PrefabContainer");
                     container.SetActive(false);
+                    UnityEngine.Object.DontDestroyOnLoad(container);
                 }
                 return container;
             }

@@ -51,9 +51,10 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (GameObject g in s_GameObjects.ToArray())
-                if (!g.m_Destroyed && g.transform.m_Parent is null) DestroyNow(g);
+                if (!g.m_Destroyed && g.transform.m_Parent is null && !g.m_DontDestroyOnLoad) DestroyNow(g);
             s_PendingDestroy.Clear();
-            s_GameObjects.Clear(); s_Behaviours.Clear(); s_Colliders.Clear(); s_Bodies.Clear();
+            s_GameObjects.RemoveAll(o => o.m_Destroyed); s_Behaviours.RemoveAll(o => o.m_Destroyed);
+            s_Colliders.RemoveAll(o => o.m_Destroyed); s_Bodies.RemoveAll(o => o.m_Destroyed);
             Time.Reset(); Input.Reset(); Random.InitState(0); Physics.Reset(); Debug.Reset();
             ResetRenderState();
             ResetUIState();

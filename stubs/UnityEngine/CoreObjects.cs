@@ -62,7 +62,12 @@ namespace UnityEngine
         }
         public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => EngineLoop.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object target) { }
+        // Marks the root to outlive EngineLoop.Reset, which stands in for a scene unload.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject g = target as GameObject ?? (target as Component)?.gameObject;
+            if (g != null) g.transform.root.gameObject.m_DontDestroyOnLoad = true;
+        }
 
         public static T FindObjectOfType<T>() where T : Object { foreach (Object o in EngineLoop.FindAll(typeof(T), false)) return (T)o; return null; }
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object { foreach (Object o in EngineLoop.FindAll(typeof(T), includeInactive)) return (T)o; return null; }
@@ -203,6 +208,7 @@ namespace UnityEngine
 
     public sealed partial class GameObject : Object
     {
+        [EngineState] internal bool m_DontDestroyOnLoad;
         [EngineState] internal readonly List<Component> m_Components = new List<Component>();
         [EngineState] internal Transform m_Transform;
         internal bool m_ActiveSelf = true;
