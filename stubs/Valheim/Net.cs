@@ -315,12 +315,13 @@ public partial class ZNet : MonoBehaviour
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public ZNetPeer m_localPeer;
     public SimulationDistance m_simulationDistance = new SimulationDistance { NearSimulationDistance = 1, FarSimulationDistance = 2 };
+    public bool m_isServer = true; // false: this process plays a client of a server elsewhere
 
     public void Awake() => instance = this;
     public void OnDestroy() { if (instance == this) instance = null; }
     public void Update() => m_netTime += Time.deltaTime;
 
-    public bool IsServer() => true;
+    public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
     public bool IsConnected(long uid) => GetPeer(uid) != null;
     public static long GetUID() => s_uid;
