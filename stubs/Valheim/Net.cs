@@ -1,5 +1,6 @@
 // Stand-in for Valheim's networking (the game is not available here): ZDOs as a typed key/value store held by ZDOMan,
-// ZNet with one hosting peer, ZRoutedRpc delivering at once in this process, ZNetView joining an instance to its ZDO.
+// ZNet with one hosting peer, ZRoutedRpc delivering at once in this process (calls for other peers are kept, calls from them
+// arrive through Receive), ZNetView joining an instance to its ZDO.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -320,7 +321,8 @@ public partial class ZNet : MonoBehaviour
     public void OnDestroy() { if (instance == this) instance = null; }
     public void Update() => m_netTime += Time.deltaTime;
 
-    public bool IsServer() => true;
+    public bool m_isServer = true;
+    public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
     public bool IsConnected(long uid) => GetPeer(uid) != null;
     public static long GetUID() => s_uid;
@@ -355,8 +357,15 @@ public partial class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
-        if (targetPeerID != Everybody && targetPeerID != ZNet.GetUID()) return;
-        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) f(ZNet.GetUID(), parameters ?? Array.Empty<object>());
+        if (targetPeerID != Everybody && targetPeerID != ZNet.GetUID()) { m_sentToPeers.Add((targetPeerID, methodName, parameters)); return; }
+        Receive(ZNet.GetUID(), methodName, parameters);
+    }
+
+    // Stand-in only: the calls sent to other peers, and a call arriving from another peer.
+    public readonly List<(long target, string method, object[] parameters)> m_sentToPeers = new List<(long, string, object[])>();
+    public void Receive(long sender, string methodName, params object[] parameters)
+    {
+        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var f)) f(sender, parameters ?? Array.Empty<object>());
     }
 }
 
