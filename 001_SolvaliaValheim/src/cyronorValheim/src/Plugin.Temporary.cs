@@ -470,7 +470,7 @@ namespace Solvalia.Valheim
         private static void Mark(ZDO gate, ZDO with, Previous previous, CyronorTempMode mode,
             long until, bool origin)
         {
-            CyronorPairing.Bind(gate, with.m_uid, bound: false);
+            CyronorPairing.Bind(gate, with.m_uid);
             CyronorPairing.WriteAsServer(gate, zdo =>
             {
                 zdo.Set("SeamlessPortal_TempMode", (int)mode);
