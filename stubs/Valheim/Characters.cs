@@ -705,7 +705,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
         m_vel += Vector3.down * (m_gravity * dt);
         var step = m_vel * dt;
         float length = step.magnitude;
-        if (length > 0f && Physics.Raycast(position, step / length, out RaycastHit hit, length, s_rayMaskSolids)
+        if (length > 0f && Physics.Raycast(position, step / length, out RaycastHit hit, length, s_rayMaskSolids, QueryTriggerInteraction.Ignore)
             && (m_owner == null || !hit.collider.transform.IsChildOf(m_owner.transform)))
         {
             transform.position = hit.point;
@@ -726,7 +726,7 @@ public partial class Inventory
     public void AddItem(ItemDrop.ItemData item) => m_inventory.Add(item);
     public void RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public bool IsTeleportable(bool allowAllItems) => allowAllItems || m_inventory.TrueForAll(item => item.m_shared.m_teleportable);
+    public bool IsTeleportable(bool allowAllItems) => allowAllItems || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll)) || m_inventory.TrueForAll(item => item.m_shared.m_teleportable);
 }
 
 public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
