@@ -493,7 +493,7 @@ public partial class ZNetScene : MonoBehaviour
 
     public void Update() => CreateDestroyObjects();
 
-    // The objects of every loaded zone (the active area around the player and the poked zones) are kept instantiated.
+    // The objects of the active area around the player are kept instantiated; poked zones stay loaded without them.
     public void CreateDestroyObjects()
     {
         var zones = ZoneSystem.instance;
@@ -502,7 +502,7 @@ public partial class ZNetScene : MonoBehaviour
         zones.UpdateLoadedZones();
         m_tempCurrentObjects.Clear();
         m_tempCurrentDistantObjects.Clear();
-        foreach (var zone in zones.m_zones.Keys) man.FindSectorObjects(zone, 0, 0, m_tempCurrentObjects, m_tempCurrentDistantObjects);
+        man.FindSectorObjects(ZoneSystem.GetZone(zones.GetReferencePosition()), zones.m_activeArea, 0, m_tempCurrentObjects, m_tempCurrentDistantObjects);
         CreateObjects(m_tempCurrentObjects, m_tempCurrentDistantObjects);
         RemoveObjects(m_tempCurrentObjects, m_tempCurrentDistantObjects);
     }
