@@ -77,6 +77,9 @@ public static partial class StandInWorld
         var cameraObject = new GameObject("Main Camera");
         cameraObject.tag = "MainCamera";
         cameraObject.AddComponent<Camera>();
+        var profile = ScriptableObject.CreateInstance<UnityEngine.PostProcessing.PostProcessingProfile>();
+        profile.eyeAdaptation.enabled = true;
+        cameraObject.AddComponent<UnityEngine.PostProcessing.PostProcessingBehaviour>().profile = profile;
         var gameCamera = cameraObject.AddComponent<GameCamera>();
         var sky = new GameObject("SkyCamera");
         sky.transform.SetParent(cameraObject.transform, false);
