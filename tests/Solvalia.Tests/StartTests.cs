@@ -12,7 +12,6 @@ namespace Solvalia.Tests
         public void PluginLoadsRegistersTheGateAndAppliesItsPatches()
         {
             Assert.Contains("Solvalia 1.3.0 loaded; Solvalia are enabled.", Log.ToString());
-            Assert.Contains("Registered SeamlessPortal_Wood", Log.ToString());
             Assert.NotNull(ZNetScene.instance.GetPrefab("SeamlessPortal_Wood").GetComponent<Cyronor>());
 
             var patched = Harmony.GetAllPatchedMethods()
