@@ -164,8 +164,7 @@ namespace Solvalia.Core
                 return false;
             }
 
-            var sourceSide = Math.Sign(startDistance);
-            if (sourceSide == 0) sourceSide = Math.Sign(endDistance);
+            var sourceSide = crossesSourcePlane ? Math.Sign(startDistance) : -Math.Sign(endDistance);
             hit = new PortalHit(fraction, portalPose.ToWorldPoint(localPoint), localPoint, sourceSide);
             return true;
         }
