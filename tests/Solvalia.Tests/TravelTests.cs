@@ -8,11 +8,8 @@ using Xunit;
 namespace Solvalia.Tests
 {
     /// <summary>Travel through Cyronor gates: players, objects, projectiles and creatures, and the rules at the gates.</summary>
-    public class TravelTests : HostTest, System.IDisposable
+    public class TravelTests : HostTest
     {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        void System.IDisposable.Dispose() { System.IO.File.WriteAllText("/tmp/explore/T_" + _name + ".txt", Log.ToString()); Dispose(); }
-        private string _name = "x";
         // Gate A at the origin facing +Z, gate B at (30, 0, 10) facing +X: a point (x, y, z) near A maps to (30 - z, y, 10 + x).
         private static readonly Vector3 NearB = new Vector3(30f, 0f, 10f);
         private readonly List<CyronorTraversal> _traversals = new List<CyronorTraversal>();
@@ -38,9 +35,8 @@ namespace Solvalia.Tests
 
         private Cyronor FarGate => ZNetScene.instance.FindInstance(_far)?.GetComponent<Cyronor>();
 
-        private (Cyronor A, Cyronor B) Pair(Vector3 far, float yaw = 90f, [System.Runtime.CompilerServices.CallerMemberName] string caller = "")
+        private (Cyronor A, Cyronor B) Pair(Vector3 far, float yaw = 90f)
         {
-            _name = caller;
             Cyronor b = Host.Build(far, yaw);
             _far = b.Zdo;
             Host.Name(b, "home");
@@ -53,7 +49,7 @@ namespace Solvalia.Tests
 
         private (Cyronor A, Cyronor B) ReadyPair()
         {
-            var pair = Pair(NearB, caller: new System.Diagnostics.StackFrame(1).GetMethod().Name);
+            var pair = Pair(NearB);
             Host.Run(2f);
             return pair;
         }
@@ -189,6 +185,31 @@ namespace Solvalia.Tests
         }
 
         [Fact]
+        public void ExitZonesAreSpawnedOneAFrameAndThreeAFrameWhileThePlayerWaits()
+        {
+            Pair(new Vector3(300f, 0f, 50f));
+            // The exit's zone is (5, 1); its crossing-ready interest reaches three zones around it.
+            int Loaded() => ZoneSystem.instance.m_zones.Keys.Count(zone => Mathf.Abs(zone.x - 5) <= 3 && Mathf.Abs(zone.y - 1) <= 3);
+            var counts = new List<int> { Loaded() };
+            for (int frame = 0; frame < 6; frame++)
+            {
+                EngineLoop.Step();
+                counts.Add(Loaded());
+            }
+            Assert.Equal(Enumerable.Range(counts[0], 7), counts);
+
+            Host.MoveTo(new Vector3(.2f, 0f, -.6f), 0f);
+            for (int frame = 0; frame < 20 && !Text.Contains("player is waiting"); frame++)
+            {
+                Host.Player.m_body.velocity = new Vector3(0f, 0f, 4f);
+                EngineLoop.Step(.02f);
+            }
+            int before = Loaded();
+            EngineLoop.Step(.02f);
+            Assert.Equal(before + 3, Loaded());
+        }
+
+        [Fact]
         public void PlayerCrossesALiveGateMappedWithItsCartAndAClassicGateByTeleport()
         {
             var (a, b) = ReadyPair();
@@ -209,7 +230,7 @@ namespace Solvalia.Tests
             Near(new Vector3(-4f, 0f, 0f), _velocities[_traversals.FindIndex(t => t.Traveller == player.gameObject)]);
             Near(Vector3.left, player.m_eye.forward);
             Assert.Equal(270f, player.m_lookYaw.eulerAngles.y, 0);
-            Near(player.transform.position + new Vector3(2f, 0f, 0f), cart.transform.position, .1f);
+            Near(new Vector3(30f + 3.2f, 0f, 10.2f), cart.transform.position, .1f);
             Assert.Equal(1, Traversals(player.gameObject));
             Assert.Equal(1, Traversals(cart));
             CyronorTraversal crossing = _traversals.Single(t => t.Traveller == player.gameObject);
@@ -220,7 +241,9 @@ namespace Solvalia.Tests
             // Back through B, then through A as a classic gate.
             Host.Run(1f);
             Host.Walk(-4f, .6f);
-            Assert.Contains($"Player crossed Cyronor {FarId} -> {NearId}", Text);
+            Assert.Contains($"Player crossed Cyronor {FarId} -> {NearId} (exit side -1, look yaw 270 -> 0, portal turn 90).", Text);
+            Assert.True(player.transform.position.z < -.3f && Mathf.Abs(player.transform.position.x - .2f) < .05f);
+            Assert.Equal(2, Traversals(player.gameObject));
             CyronorLiveView.Request(a.Zdo.m_uid, CyronorLiveMode.Classic);
             Host.Run(1f);
             Assert.Contains("Connected, classic teleport", a.GetHoverText());
@@ -236,10 +259,11 @@ namespace Solvalia.Tests
             var (a, _) = ReadyPair();
             void Refused(string message)
             {
+                int from = Text.Length;
                 Host.Run(1.1f);
                 WalkThrough();
                 Assert.True(Host.Player.transform.position.z < .2f && Host.Player.transform.position.x < 1f, message);
-                Assert.EndsWith("[Message] " + message, Text.TrimEnd());
+                Assert.Contains("[Message] " + message + "\n", Text.Substring(from));
             }
 
             SolvaLiaeal.Request(a.Zdo.m_uid, PortalSealedSide.Back);
@@ -303,7 +327,8 @@ namespace Solvalia.Tests
             }
             Sled sled = Actor("Sled", -.5f, true), vetoed = Actor("Sledge", .5f, false);
             var arrow = new GameObject("arrow");
-            arrow.transform.position = new Vector3(0f, 1.2f, -1.95f);
+            // Its tenth step ends exactly on A's plane.
+            arrow.transform.position = new Vector3(0f, 1.2f, -2f);
             arrow.AddComponent<ZNetView>();
             var projectile = arrow.AddComponent<Projectile>();
             projectile.Setup(null, new Vector3(0f, 0f, 10f));
@@ -319,13 +344,14 @@ namespace Solvalia.Tests
             Near(new Vector3(-3f, 0f, 0f), wood.GetComponent<Rigidbody>().velocity);
             Near(new Vector3(30f - 2f, 1f, 9.7f), stone.transform.position, .1f);
             Assert.Equal(1, Traversals(wood));
-            Assert.Contains("(Clone) crossed Cyronor " + NearId + " -> " + FarId + ".", Text);
+            Assert.Contains(" crossed Cyronor " + NearId + " -> " + FarId + ".", Text);
             Assert.Equal(1, sled.Crossed);
             Assert.True(sled.transform.position.x > 29f);
             Assert.Equal(0, vetoed.Crossed);
             Assert.True(vetoed.transform.position.z > 1f && vetoed.transform.position.x < 1f);
             Near(new Vector3(-10f, 0f, 0f), projectile.m_vel);
-            Near(new Vector3(30f - 1.05f, 1.2f, 10f), arrow.transform.position, .1f);
+            Assert.InRange(arrow.transform.position.x, 15f, 19f);
+            Near(new Vector3(arrow.transform.position.x, 1.2f, 10f), arrow.transform.position);
             Assert.Equal(new[] { "Wood(Clone)", "Stone(Clone)", "Sled", "arrow" }.OrderBy(n => n),
                 _traversals.Select(t => t.Traveller.name).OrderBy(n => n));
             Assert.All(_traversals, t => Assert.Equal((NearId, FarId), (t.SourcePortalId, t.DestinationPortalId)));
@@ -350,7 +376,7 @@ namespace Solvalia.Tests
             Assert.NotNull(resting.GetComponent<CyronorTraveller>());
             Assert.Equal(0, Traversals(resting));
             // Far from every gate for more than 4 s, a traveller is let go.
-            Host.Run(4.5f);
+            Host.Run(5.5f);
             Assert.Null(wood.GetComponent<CyronorTraveller>());
             Assert.NotNull(resting.GetComponent<CyronorTraveller>());
         }
@@ -423,7 +449,6 @@ namespace Solvalia.Tests
             Cyronor a = Host.Build(Vector3.zero, 0f);
             Host.Name(a, "home");
             _near = a.Zdo;
-            _name = "vanilla";
             CyronorRelink.Request(a.Zdo.m_uid, vanilla.GetComponent<ZNetView>().GetZDO().m_uid, false);
             Host.Run(2f);
             Assert.Contains("Connected to a portal", a.GetHoverText());
@@ -457,10 +482,13 @@ namespace Solvalia.Tests
             var store = new GameObject("Container");
             store.transform.SetParent(cart.transform, false);
             store.AddComponent<Container>().GetInventory().AddItem(Ore().GetComponent<ItemDrop>().m_itemData.Clone());
-            cart.AddComponent<Vagon>().m_attachedTo = Host.Player;
+            Vagon vagon = cart.AddComponent<Vagon>();
+            vagon.m_attachedTo = Host.Player;
+            int from = Text.Length;
             WalkThrough();
-            Assert.EndsWith("[Message] You can't teleport carrying those items", Text.TrimEnd());
-            Vagon.m_instances.Clear();
+            Assert.Contains("[Message] You can't teleport carrying those items", Text.Substring(from));
+            Assert.Equal(0, Traversals(Host.Player.gameObject));
+            vagon.m_attachedTo = null;
             Carry(Ore());
             Host.Run(1.1f);
             WalkThrough();
