@@ -62,7 +62,6 @@ namespace Solvalia.Example
             Player.m_body.velocity = Vector3.zero;
             Player.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
             Player.m_body.position = position;
-            Player.SetLookDir(Quaternion.Euler(0f, yaw, 0f) * Vector3.forward);
             EngineLoop.Step();
         }
 
