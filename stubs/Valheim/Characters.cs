@@ -273,7 +273,7 @@ public partial class Player : Humanoid
     {
         int cold = "Cold".GetStableHashCode(), wet = "Wet".GetStableHashCode();
         if (EnvMan.IsCold()) m_seman.AddStatusEffect(cold); else m_seman.RemoveStatusEffect(cold, true);
-        if (EnvMan.IsWet()) m_seman.AddStatusEffect(wet, true); else m_seman.RemoveStatusEffect(wet, true);
+        if (EnvMan.IsWet()) m_seman.AddStatusEffect(wet, true); // Wet is never taken away here: it runs out by its own time
     }
 
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)

@@ -59,6 +59,9 @@ public static partial class StandInWorld
         s_root.AddComponent<Hud>();
         inventoryGui.m_splitDialog = new GameObject("SplitDialog").AddComponent<SplitDialog>();
         inventoryGui.m_splitDialog.transform.SetParent(s_root.transform, false);
+        env.m_dirLight = new GameObject("Directional Light").AddComponent<Light>();
+        env.m_dirLight.type = LightType.Directional;
+        env.m_dirLight.transform.SetParent(s_root.transform, false);
         SetupEnvironments(env);
 
         BuildPrefabs(scene, objectDB);
