@@ -26,6 +26,25 @@ namespace Solvalia.Tests
             return gate;
         }
 
+        // The game's clock never goes back, but each test's world starts it anew: timers the mod keeps across worlds start over too.
+        public ThroughGateTests()
+        {
+            foreach (var (type, name) in new[] { (typeof(CyronorHugin), "_nextAt"), (typeof(CyronorLightLeak), "_nextRank"), (typeof(CyronorLightLeak), "_rankedFrame") })
+                type.GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, name == "_rankedFrame" ? -1 : (object)0f);
+        }
+
+        // Builds and names the far gates first, then their partners near the origin, so no near gate unloads meanwhile.
+        private Cyronor[] Pairs(params (Vector3 Far, string Tag, Vector3 Near)[] pairs)
+        {
+            foreach (var pair in pairs) Host.Name(Host.Build(pair.Far, 90f), pair.Tag);
+            return pairs.Select(pair =>
+            {
+                Cyronor gate = Host.Build(pair.Near, 0f);
+                Host.Name(gate, pair.Tag);
+                return gate;
+            }).ToArray();
+        }
+
         // Goes to a spot by way of a point off to the side, so the jump never runs through a gate's opening.
         private void Go(Vector3 position, float yaw)
         {
@@ -63,6 +82,13 @@ namespace Solvalia.Tests
 
         private static bool FillShows(Cyronor gate) =>
             View(gate).GetComponentsInChildren<MeshRenderer>(true).First(r => r.name == "CyronorFill").enabled;
+
+        // The mod writes its cache files in the background.
+        private static bool Saved(string path)
+        {
+            for (int i = 0; i < 100 && !File.Exists(path); i++) System.Threading.Thread.Sleep(20);
+            return File.Exists(path);
+        }
 
         private int Count(string text) => Log.ToString().Split('\n').Count(line => line.Contains(text));
 
@@ -174,6 +200,226 @@ namespace Solvalia.Tests
             here.m_alerted = false;
             BaseAI.DoProjectileHitNoise(new Vector3(100f, 1f, 52f), 8f, Host.Player);
             Assert.True(there.m_alerted && here.m_alerted);
+        }
+
+        [Fact]
+        public void LiveViewRendersThroughThePairWithTheFarSidesLightAndItsHooks()
+        {
+            Cyronor near = Pair(new Vector3(7600f, 0f, 0f), 90f);
+            Cyronor unlinked = Host.Build(new Vector3(20f, 0f, 0f), 180f);
+            Host.Name(unlinked, "alone");
+            Host.Run(3f);
+            Host.MoveTo(new Vector3(0f, 0f, -4f), 0f);
+            PortalManagerConfig.IsolationDisabledKeywords.Value = "RT_SHADOWS";
+            PortalManagerConfig.IsolationWhiteTextures.Value = "_RTShadowMask";
+            int mask = Shader.PropertyToID("_RTShadowMask");
+            var localMask = new Texture2D(2, 2);
+            Shader.SetGlobalTexture(mask, localMask);
+            Shader.EnableKeyword("RT_SHADOWS");
+
+            var seen = new List<(Vector3 Position, float Yaw, Matrix4x4 Projection, string Ids, float Sun, bool Keyword, Texture Mask, bool Current)>();
+            void Before(Camera camera)
+            {
+                var marker = camera.GetComponent<CyronorRenderCamera>();
+                seen.Add((camera.transform.position, camera.transform.eulerAngles.y, camera.projectionMatrix,
+                    marker.SourcePortalId + ">" + marker.DestinationPortalId, EnvMan.instance.m_dirLight.intensity,
+                    Shader.IsKeywordEnabled("RT_SHADOWS"), Shader.GetGlobalTexture(mask),
+                    CyronorRendering.IsRenderingPortal && CyronorRendering.CurrentPortalCamera == camera));
+            }
+            int after = 0;
+            void After(Camera camera) => after++;
+            CyronorRendering.BeforePortalCameraRender += Before;
+            CyronorRendering.AfterPortalCameraRender += After;
+            try
+            {
+                Host.Run(.5f);
+            }
+            finally
+            {
+                CyronorRendering.BeforePortalCameraRender -= Before;
+                CyronorRendering.AfterPortalCameraRender -= After;
+            }
+
+            Assert.NotEmpty(seen);
+            Assert.Equal(seen.Count, after);
+            var render = seen.Last();
+            string far = SolvaliaPlugin.Manager.Views.First(view => view.SourceId != near.Id && view.SourceId != unlinked.Id).SourceId;
+            Assert.Equal(near.Id + ">" + far, render.Ids);
+            Near(new Vector3(7604f, 1.6f, 0f), render.Position);
+            Assert.Equal(270f, render.Yaw, 0);
+            // the oblique clip puts the near plane on the far gate, 4 m ahead of the eye
+            Matrix4x4 p = render.Projection;
+            Assert.Equal(4f, p.m23 / (p.m22 - 1f), 1);
+            Assert.True(render.Current);
+
+            // the far side's night light during the render, this side's light after it; isolation undone likewise
+            Assert.Equal(0f, render.Sun);
+            Assert.Equal(1f, EnvMan.instance.m_dirLight.intensity);
+            Assert.False(render.Keyword);
+            Assert.Same(Texture2D.whiteTexture, render.Mask);
+            Assert.True(Shader.IsKeywordEnabled("RT_SHADOWS"));
+            Assert.Same(localMask, Shader.GetGlobalTexture(mask));
+            Assert.False(CyronorRendering.IsRenderingPortal);
+
+            Assert.NotNull(View(near).Texture);
+            Assert.Null(View(unlinked).Texture);
+            Assert.Contains("Portal render active: " + near.Id + " -> " + far, Log.ToString());
+        }
+
+        [Fact]
+        public void GateWithoutALiveViewShowsItsImpressionThenAFrozenViewCachedOnDisk()
+        {
+            PortalManagerConfig.EnableFrozenViews.Value = true;
+            Cyronor snowy = Pair(new Vector3(0f, 0f, 4600f), 90f, "snow");
+            Cyronor green = Pair(new Vector3(60f, 0f, 60f), 0f, "green", new Vector3(10f, 0f, 0f));
+            Host.Run(2f);
+            string snowyId = snowy.Id, greenId = green.Id;
+            CyronorLiveView.RequestLive(Uid(snowy), false);
+            CyronorLiveView.RequestLive(Uid(green), false);
+            Host.MoveTo(new Vector3(5f, 0f, -6f), 0f);
+            Host.Run(.5f);
+
+            // the impression is painted from each exit's biome: snow at the mountain, grass in the meadows
+            Color snow = Impression(snowy).GetPixel(8, 0), grass = Impression(green).GetPixel(8, 0);
+            Assert.Equal(CyronorImpression.Width, Impression(snowy).width);
+            Assert.True(snow.b > grass.b + .05f && snow.r > grass.r, $"{snow} / {grass}");
+            Assert.True(FillShows(snowy) && FillShows(green));
+
+            // a stay at the snowy exit freezes both its faces to the cache
+            Go(new Vector3(-4f, 0f, 4600f), 90f);
+            Host.Run(6f);
+            string folder = Path.Combine(Folder, "cache", "Solvalia", "FrozenViews", ZNet.instance.GetWorldUID().ToString());
+            string farId = SolvaliaPlugin.Manager.Views.Select(view => view.SourceId).First(id => id != snowyId && id != greenId && Vector3.Distance(Cyronor.Instances.First(g => g.Id == id).transform.position, new Vector3(0f, 0f, 4600f)) < 1f);
+
+            // back home the frozen view covers the snowy gate; the green one keeps its impression
+            Go(new Vector3(5f, 0f, -6f), 0f);
+            Host.Run(.5f);
+            Assert.True(Saved(Path.Combine(folder, farId.Replace(':', '_') + "_front.bin")));
+            Assert.True(Saved(Path.Combine(folder, farId.Replace(':', '_') + "_back.bin")));
+            snowy = Cyronor.Instances.First(g => g.Id == snowyId);
+            green = Cyronor.Instances.First(g => g.Id == greenId);
+            Assert.True(View(snowy).FillShown);
+            Assert.False(FillShows(snowy));
+            Assert.True(FillShows(green));
+        }
+
+        [Fact]
+        public void ArchTakesOnTheFarSidesAtmosphereAndClimate()
+        {
+            Cyronor[] gates = Pairs((new Vector3(0f, 0f, 4600f), "snow", Vector3.zero), (new Vector3(0f, 0f, 3500f), "swamp", new Vector3(10f, 0f, 0f)),
+                (new Vector3(0f, 0f, -8600f), "ash", new Vector3(-10f, 0f, 0f)), (new Vector3(30f, 0f, -8600f), "cinder", new Vector3(-20f, 0f, 0f)));
+            CyronorClimateSpread.Request(Uid(gates[3]), CyronorClimateMode.Off);
+            Host.MoveTo(new Vector3(0f, 0f, -8f), 0f);
+            Host.Run(4.5f);
+
+            // each arch shows its exit's aspects: snow and blizzard, rain and damp, embers
+            IEnumerable<string> Parts(Cyronor gate) => gate.GetComponentsInChildren<Transform>(true).Select(t => t.name).ToList();
+            Assert.Contains("Cyronor_Snowfall", Parts(gates[0]));
+            Assert.Contains("Cyronor_SnowDrive", Parts(gates[0]));
+            Assert.Contains("Cyronor_Rain", Parts(gates[1]));
+            Assert.Contains("Cyronor_Damp", Parts(gates[1]));
+            Assert.DoesNotContain("Cyronor_Snowfall", Parts(gates[1]));
+            Assert.Contains("Cyronor_Embers", Parts(gates[2]));
+            Assert.Contains("Cyronor_Embers", Parts(gates[3]));
+
+            // the climate spreads: a shelter from this side's rain at the cold and the hot arch, warmth at the hot one only;
+            // none at the ash gate whose climate was switched off
+            Assert.Contains("SolvaLiahelter", Parts(gates[0]));
+            Assert.DoesNotContain("CyronorWarmth", Parts(gates[0]));
+            Assert.Contains("SolvaLiahelter", Parts(gates[2]));
+            Assert.Contains("CyronorWarmth", Parts(gates[2]));
+            Assert.DoesNotContain("CyronorWarmth", Parts(gates[3]));
+            Assert.DoesNotContain("SolvaLiahelter", Parts(gates[3]));
+        }
+
+        [Fact]
+        public void ArchCarriesTheFarSidesWeatherStatusSoundAndLight()
+        {
+            var clip = new AudioClip { name = "rain" };
+            var loop = new AudioClip { name = "swamp loop" };
+            var rain = new GameObject("RainSound");
+            rain.AddComponent<ParticleSystem>();
+            rain.AddComponent<AudioSource>().clip = clip;
+            var thunder = new GameObject("Thunder").AddComponent<Thunder>();
+            thunder.m_strikeIntervalMin = thunder.m_strikeIntervalMax = 1f;
+            thunder.m_thunderDelayMin = thunder.m_thunderDelayMax = .2f;
+            EnvSetup swamp = EnvMan.instance.m_environments.First(e => e.m_name == "SwampRain");
+            swamp.m_psystems = new[] { rain, new GameObject("FogClouds"), thunder.gameObject };
+            swamp.m_ambientLoop = loop;
+
+            Cyronor[] gates = Pairs((new Vector3(0f, 0f, 4600f), "snow", Vector3.zero), (new Vector3(0f, 0f, 3500f), "swamp", new Vector3(10f, 0f, 0f)),
+                (new Vector3(-8f, 0f, 8f), "west", new Vector3(-6f, 0f, 0f)), (new Vector3(20f, 0f, 20f), "east", new Vector3(25f, 0f, 0f)));
+            Cyronor wet = gates[1];
+            Cyronor lone = Host.Build(new Vector3(-12f, 0f, -4f), 0f);
+            Host.Name(lone, "lone");
+            Host.MoveTo(new Vector3(0f, 0f, -1.5f), 0f);
+            Host.Run(3f);
+
+            // cold within 3 m of the snowy arch, gone a few steps away
+            Assert.True(Host.Player.GetSEMan().HaveStatusEffect(Cold));
+            Host.MoveTo(new Vector3(0f, 0f, -6f), 0f);
+            Host.Run(.2f);
+            Assert.False(Host.Player.GetSEMan().HaveStatusEffect(Cold));
+
+            // at the swamp arch: wet, its rain heard through a clone, its loop and its thunder with a flash
+            Host.MoveTo(new Vector3(10f, 0f, -1.5f), 0f);
+            bool flashed = false;
+            for (int frame = 0; frame < 150; frame++)
+            {
+                EngineLoop.Step();
+                flashed |= wet.GetComponentsInChildren<Light>().Any(light => light.transform.parent == wet.transform && light.name == "SolvaLiaoundscape" && light.enabled);
+            }
+            Assert.True(Host.Player.GetSEMan().HaveStatusEffect(Wet));
+            AudioSource spilled = Assert.Single(wet.GetComponentsInChildren<AudioSource>(), source => source.clip == clip);
+            Assert.True(spilled.isPlaying && spilled.loop);
+            Assert.DoesNotContain(wet.GetComponentsInChildren<Transform>(true), t => t.name == "CyronorWeather_FogClouds");
+            Assert.Contains(wet.GetComponentsInChildren<AudioSource>(), source => source.clip == loop && source.isPlaying && source.volume > 0f);
+            Assert.True(flashed, "lightning flashes at the arch");
+
+            // light leaks from the four nearest linked gates; the two farther ones and the lone gate stay dark
+            Host.Run(2f);
+            var lit = Object.FindObjectsOfType<Light>().Where(light => light.name == "CyronorLightLeak" && light.enabled)
+                .Select(light => light.transform.parent.position.x).OrderBy(x => x);
+            Assert.Equal(new[] { -6f, 0f, 10f, 25f }, lit);
+        }
+
+        [Fact]
+        public void HuginAnnouncesLinksLossesRenamesManyGatesAndDanger()
+        {
+            Host.Name(Host.Build(new Vector3(0f, 0f, 4600f), 90f), "peak");
+            Cyronor near = Host.Build(Vector3.zero, 0f);
+            Host.Name(near, "peak");
+            Host.MoveTo(new Vector3(0f, 0f, -3f), 0f);
+            Host.Run(4f);
+            Assert.Contains("[Hugin] Cyronor: Two gates, one name, and now one way.", Log.ToString());
+            Assert.Contains("[Hugin] Cyronor: Careful! Something waits on the far side of this gate.", Log.ToString());
+
+            // renaming to the same name is no rename; a new name is
+            Host.Name(near, "peak");
+            Host.Run(2f);
+            Assert.DoesNotContain("A new name, a new way", Log.ToString());
+            Cyronor a = Host.Build(new Vector3(20f, 0f, 0f), 0f);
+            Host.Name(a, "pair");
+            Cyronor b = Host.Build(new Vector3(25f, 0f, 0f), 0f);
+            Host.Name(b, "pair");
+            Host.Run(2f);
+            Host.Name(near, "summit");
+            Host.Run(2f);
+            Assert.Contains("[Hugin] Cyronor: A new name, a new way.", Log.ToString());
+
+            // a linked gate broken nearby
+            b.GetComponent<WearNTear>().Remove();
+            Host.Run(2f);
+            Assert.Contains("[Hugin] Cyronor: The bond is broken.", Log.ToString());
+
+            // the eighth gate
+            for (int i = 0; i < 5; i++) Host.Build(new Vector3(-10f * (i + 1), 0f, 10f), 0f);
+            Assert.DoesNotContain("So many gates!", Log.ToString());
+            Host.Run(1.5f);
+            Host.Build(new Vector3(-60f, 0f, 10f), 0f);
+            Host.Run(2f);
+            Assert.Contains("[Hugin] Cyronor: So many gates!", Log.ToString());
+            Assert.Equal(1, Count("So many gates!"));
         }
     }
 }

@@ -28,6 +28,7 @@ namespace Solvalia.Valheim
 
         private ZNetView m_nview;
         private bool m_registered;
+        private bool m_upgrading;
         private int m_visualState = -1;
         private float m_nextVisualUpdate;
         internal static IReadOnlyList<Cyronor> Instances => InstancesList;
@@ -49,6 +50,16 @@ namespace Solvalia.Valheim
         {
             // Retries registration in case the ZDO was not there during Awake.
             TryRegister();
+
+            // A newly built gate is reported to its builder, who is known once the placing is done.
+            if (m_upgrading)
+            {
+                Piece piece = GetComponent<Piece>();
+                if (piece != null && piece.IsCreator())
+                {
+                    CyronorHugin.OnBuilt((CyronorDirectory.Instance?.KnownGateCount ?? 0) + 1);
+                }
+            }
         }
 
         private void TryRegister()
@@ -105,15 +116,7 @@ namespace Solvalia.Valheim
                 gameObject.AddComponent<CyronorFrost>();
             }
 
-            // A newly built gate is reported to its builder.
-            if (upgrading)
-            {
-                Piece piece = GetComponent<Piece>();
-                if (piece != null && piece.IsCreator())
-                {
-                    CyronorHugin.OnBuilt((CyronorDirectory.Instance?.KnownGateCount ?? 0) + 1);
-                }
-            }
+            m_upgrading = upgrading;
 
             // Losing a linked gate is reported.
             WearNTear wear = GetComponent<WearNTear>();

@@ -42,6 +42,7 @@ namespace Solvalia.Valheim
             PrefabManager.OnVanillaPrefabsAvailable -= Create;
             PieceManager.OnPiecesRegistered -= ApplyRecipe;
             PortalManagerConfig.UseVanillaRecipe.SettingChanged -= OnRecipeSettingChanged;
+            _added = false;
         }
 
         internal static RequirementConfig[] Requirements =>
