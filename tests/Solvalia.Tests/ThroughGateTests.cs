@@ -26,11 +26,15 @@ namespace Solvalia.Tests
             return gate;
         }
 
-        // The game's clock never goes back, but each test's world starts it anew: timers the mod keeps across worlds start over too.
+        // The game's clock never goes back and its environments stay the same objects, but each test's world starts anew:
+        // timers the mod keeps across worlds start over too,
         public ThroughGateTests()
         {
             foreach (var (type, name) in new[] { (typeof(CyronorHugin), "_nextAt"), (typeof(CyronorLightLeak), "_nextRank"), (typeof(CyronorLightLeak), "_rankedFrame") })
                 type.GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, name == "_rankedFrame" ? -1 : (object)0f);
+            // and so do the caches of far environments and their storms, which would hand out the previous world's weather
+            foreach (var (type, name) in new[] { (typeof(ValheimRemoteEnvironment), "Cache"), (typeof(SolvaLiaoundscape), "Storms") })
+                ((System.Collections.IDictionary)type.GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         }
 
         // Builds and names the far gates first, then their partners near the origin, so no near gate unloads meanwhile.
@@ -81,7 +85,7 @@ namespace Solvalia.Tests
             (Texture2D)View(gate).GetComponentsInChildren<MeshRenderer>(true).First(r => r.name == "CyronorFill").sharedMaterial.mainTexture;
 
         private static bool FillShows(Cyronor gate) =>
-            View(gate).GetComponentsInChildren<MeshRenderer>(true).First(r => r.name == "CyronorFill").enabled;
+            View(gate).GetComponentsInChildren<MeshRenderer>(true).FirstOrDefault(r => r.name == "CyronorFill")?.enabled == true;
 
         // The mod writes its cache files in the background.
         private static bool Saved(string path)
@@ -420,6 +424,76 @@ namespace Solvalia.Tests
             Host.Run(2f);
             Assert.Contains("[Hugin] Cyronor: So many gates!", Log.ToString());
             Assert.Equal(1, Count("So many gates!"));
+        }
+
+        [Fact]
+        public void ReachStopsWhenSwitchedOffAndAtTheUsualReach()
+        {
+            Pair(new Vector3(100f, 0f, 50f), 90f);
+            Host.Run(3f);
+            GameObject bench = StandInWorld.Build("piece_workbench", new Vector3(97f, .8f, 50f), Quaternion.Euler(0f, 90f, 0f));
+            Host.MoveTo(new Vector3(0f, 0f, -1.5f), 0f);
+            Host.Run(.2f);
+            Assert.Same(bench, Host.Player.m_hovering.transform.parent.gameObject);
+
+            // 5 m is the reach on either side: a step back puts the bench out of it, as it would be here
+            Host.MoveTo(new Vector3(0f, 0f, -2.6f), 0f);
+            Host.Run(.1f);
+            Assert.NotSame(bench, Host.Player.m_hovering?.transform.parent?.gameObject);
+
+            PortalManagerConfig.ReachThroughPortals.Value = false;
+            Host.MoveTo(new Vector3(0f, 0f, -.5f), 0f);
+            Host.Run(.1f);
+            Assert.NotSame(bench, Host.Player.m_hovering?.transform.parent?.gameObject);
+            var swing = new Attack { m_attackRange = 5f };
+            swing.Setup(Host.Player);
+            swing.DoMeleeAttack();
+            Assert.Empty(swing.m_hits);
+            Assert.False(bench.GetComponent<CraftingStation>().InUseDistance(Host.Player));
+        }
+
+        [Fact]
+        public void CreaturesSenseThroughGatesOnlyWhenAllowedAndForgetAfterASecond()
+        {
+            Pair(new Vector3(100f, 0f, 50f), 90f);
+            Host.MoveTo(new Vector3(0f, 0f, -1.5f), 0f);
+            Host.Run(3f);
+            PortalManagerConfig.CreaturesSenseThroughPortals.Value = false;
+            MonsterAI blind = Creature(new Vector3(95f, 0f, 50f), 90f);
+            Host.Run(.3f);
+            Assert.Null(blind.m_targetCreature);
+
+            PortalManagerConfig.CreaturesSenseThroughPortals.Value = true;
+            Host.Run(.3f);
+            Assert.Same(Host.Player, blind.m_targetCreature);
+            Assert.True(PortalSense.TryGetView(blind.transform, Host.Player, out Portal seenThrough));
+            Go(new Vector3(0f, 0f, -40f), 0f);
+            Host.Run(1.5f);
+            Assert.False(PortalSense.TryGetView(blind.transform, Host.Player, out _));
+            Assert.NotNull(seenThrough);
+        }
+
+        [Fact]
+        public void OnlyAGateShowingItsViewToThisSideWithinRangeIsRendered()
+        {
+            Cyronor[] gates = Pairs((new Vector3(0f, 0f, 4600f), "classic", Vector3.zero), (new Vector3(0f, 0f, 3500f), "sealed", new Vector3(10f, 0f, 0f)),
+                (new Vector3(0f, 0f, 3000f), "open", new Vector3(-10f, 0f, 0f)));
+            CyronorLiveView.RequestLive(Uid(gates[0]), false);
+            SolvaLiaeal.Request(Uid(gates[1]), PortalSealedSide.Back);
+            Host.MoveTo(new Vector3(0f, 0f, -12f), 0f);
+            Host.Run(3f);
+            Assert.Null(View(gates[0]).Texture);
+            Assert.Null(View(gates[1]).Texture);
+            Assert.NotNull(View(gates[2]).Texture);
+            Assert.True(FillShows(gates[0]) && FillShows(gates[1]));
+            Assert.False(FillShows(gates[2]));
+
+            // beyond the view distance the open gate too falls back on its impression
+            PortalManagerConfig.MaxPortalViewDistance.Value = 50f;
+            Go(new Vector3(-10f, 0f, -80f), 0f);
+            Host.Run(1.5f);
+            Assert.True(FillShows(gates[2]));
+            Assert.Null(View(gates[2]).Texture);
         }
     }
 }
