@@ -77,6 +77,14 @@ namespace Solvalia.Tests
             return ai;
         }
 
+        // Runs frames until both gates of the pair see their far side streamed in and settled.
+        private static void WaitReady()
+        {
+            CyronorManager manager = SolvaliaPlugin.Manager;
+            for (int frame = 0; frame < 900 && manager.Core.Portals.Count(p => p.IsLinked && manager.IsDestinationReady(p)) < 2; frame++)
+                EngineLoop.Step();
+        }
+
         private static ZDOID Uid(Cyronor gate) => gate.GetComponent<ZNetView>().GetZDO().m_uid;
 
         private static CyronorView View(Cyronor gate) => SolvaliaPlugin.Manager.Views.First(view => view.SourceId == gate.Id);
@@ -155,7 +163,7 @@ namespace Solvalia.Tests
         {
             Pair(new Vector3(100f, 0f, 50f), 90f);
             Host.MoveTo(new Vector3(0f, 0f, -1.5f), 0f);
-            Host.Run(3f);
+            WaitReady();
             MonsterAI facing = Creature(new Vector3(95f, 0f, 50f), 90f);
             MonsterAI turned = Creature(new Vector3(93f, 0f, 52f), 270f);
             Host.Run(.3f);
@@ -178,7 +186,7 @@ namespace Solvalia.Tests
         {
             Cyronor near = Pair(new Vector3(100f, 0f, 50f), 90f);
             Host.MoveTo(new Vector3(0f, 0f, -1.5f), 0f);
-            Host.Run(3f);
+            WaitReady();
             MonsterAI there = Creature(new Vector3(99f, 0f, 51f), 0f);
             MonsterAI here = Creature(new Vector3(-1f, 0f, -2f), 180f);
             MonsterAI far = Creature(new Vector3(99f, 0f, 40f), 0f);

@@ -42,7 +42,6 @@ namespace Solvalia.Valheim
             PrefabManager.OnVanillaPrefabsAvailable -= Create;
             PieceManager.OnPiecesRegistered -= ApplyRecipe;
             PortalManagerConfig.UseVanillaRecipe.SettingChanged -= OnRecipeSettingChanged;
-            _added = false;
         }
 
         internal static RequirementConfig[] Requirements =>
