@@ -75,6 +75,9 @@ namespace Solvalia.Tests
             Assert.Equal(.5f, hit.Fraction, 3);
             Assert.False(aperture.SegmentIntersects(PortalPose.Identity, new Vector3(1.5f, 0f, -1f), new Vector3(1.5f, 0f, 1f), out _));
             Assert.False(aperture.SegmentIntersects(PortalPose.Identity, new Vector3(0f, 0f, .5f), new Vector3(0f, 0f, 1f), out _));
+            // A step that starts on the plane comes from the side opposite its end.
+            Assert.True(aperture.SegmentIntersects(PortalPose.Identity, Vector3.Zero, new Vector3(0f, 0f, 1f), out var fromPlane));
+            Assert.Equal(-1, fromPlane.SourceSide);
 
             var radial = new PortalAperture(Enumerable.Repeat(1f, 16).ToArray());
             Assert.Equal(PortalApertureShape.RadialProfile, radial.Shape);
