@@ -22,8 +22,6 @@ namespace BepInEx.Configuration
 
         bool ModifiersHeld() => Modifiers.All(Input.GetKey);
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
 
         // "F6", "LeftAlt + T"; the main key comes last.
         public string Serialize() => MainKey == KeyCode.None ? string.Empty : string.Join(" + ", Modifiers.Append(MainKey));

@@ -216,19 +216,13 @@ namespace UnityEngine
         internal static bool s_InFixedStep;
         static int s_FrameCount;
         public static float time => s_InFixedStep ? s_FixedTime : s_Time;
-        public static double timeAsDouble => s_InFixedStep ? s_FixedTime : s_TimeAsDouble;
         public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
-        public static float fixedTime => s_FixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledTime => s_UnscaledTime;
         public static double unscaledTimeAsDouble => s_UnscaledTimeAsDouble;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float realtimeSinceStartup => s_UnscaledTime;
-        public static float timeSinceLevelLoad => s_Time;
-        public static float smoothDeltaTime => s_DeltaTime;
         public static int frameCount => s_FrameCount;
         public static float timeScale { get; set; } = 1f;
-        public static bool inFixedTimeStep => s_InFixedStep;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
 
         internal static void BeginFrame(float dt)
@@ -268,11 +262,7 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_Frame.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_Frame.Count > 0;
-        public static bool anyKeyDown => s_Down.Count > 0;
 
         internal static void BeginFrame()
         {
@@ -304,9 +294,6 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         internal static void Reset() => ErrorCount = 0;
     }
 
@@ -341,8 +328,6 @@ namespace UnityEngine
         {
             get { float z = Range(-1f, 1f), a = Range(0f, Mathf.PI * 2f), r = Mathf.Sqrt(1f - z * z); return new Vector3(r * Mathf.Cos(a), r * Mathf.Sin(a), z); }
         }
-        public static Vector3 insideUnitSphere => onUnitSphere * Mathf.Pow(value, 1f / 3f);
-        public static Vector2 insideUnitCircle { get { float a = Range(0f, Mathf.PI * 2f), r = Mathf.Sqrt(value); return new Vector2(r * Mathf.Cos(a), r * Mathf.Sin(a)); } }
         public static Quaternion rotation => Quaternion.Normalize(new Quaternion(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)));
     }
 }

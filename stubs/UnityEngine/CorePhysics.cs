@@ -31,7 +31,6 @@ namespace UnityEngine
         public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => Array.IndexOf(s_Names, layerName);
         public static int GetMask(params string[] layerNames)
         {
@@ -313,7 +312,6 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
-        public float mass { get; set; } = 1f;
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
@@ -324,12 +322,10 @@ namespace UnityEngine
 
     public partial class Joint : Component
     {
-        public Rigidbody connectedBody { get; set; }
     }
 
     public partial class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
@@ -358,7 +354,6 @@ namespace UnityEngine
             var key = PairKey(collider1, collider2);
             if (ignore) s_Ignored.Add(key); else s_Ignored.Remove(key);
         }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_Ignored.Contains(PairKey(collider1, collider2));
         static (int, int) PairKey(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
 
         static bool Accept(Collider c, int layerMask, QueryTriggerInteraction q)

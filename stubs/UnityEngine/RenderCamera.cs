@@ -62,7 +62,6 @@ namespace UnityEngine
             set => _worldToCamera = value;
         }
         public void ResetWorldToCameraMatrix() => _worldToCamera = null;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
         public Matrix4x4 cullingMatrix
         {

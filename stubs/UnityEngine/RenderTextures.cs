@@ -60,7 +60,6 @@ namespace UnityEngine
         }
 
         public Color GetPixel(int x, int y) => pixels.Length == 0 ? default : pixels[Wrap(y, height) * width + Wrap(x, width)];
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         int Wrap(int v, int size) => wrapMode == TextureWrapMode.Clamp ? Math.Clamp(v, 0, size - 1) : ((v % size) + size) % size;
 
         public Color[] GetPixels() => (Color[])pixels.Clone();

@@ -10,7 +10,6 @@ namespace UnityEngine.Events
     public abstract partial class UnityEventBase
     {
         public readonly List<Delegate> listeners = new List<Delegate>();
-        public void RemoveAllListeners() => listeners.Clear();
         public void Add(Delegate call) { if (call != null) listeners.Add(call); }
         public void Remove(Delegate call) => listeners.Remove(call);
         public Delegate[] Snapshot() => listeners.ToArray();

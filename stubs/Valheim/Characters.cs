@@ -58,7 +58,6 @@ public partial class SEMan
     public bool HaveStatusEffect(int nameHash) => m_active.Contains(nameHash);
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) { m_statusEffects.RemoveAll(s => s.NameHash() == nameHash); return m_active.Remove(nameHash); }
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(s => s != null && s.NameHash() == nameHash);
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 }
 
 public partial class Character : MonoBehaviour, IDestructible, Hoverable, IWaterInteractable
@@ -165,7 +164,6 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable, IWater
 public partial class Humanoid : Character
 {
     public Inventory m_inventory = new Inventory();
-    public Attack m_currentAttack;
     public Inventory GetInventory() => m_inventory;
 }
 
@@ -552,8 +550,6 @@ public partial class HitData
     public Vector3 m_point;
     public Vector3 m_dir;
     public float m_damage;
-    public float m_pushForce;
-    public ZDOID m_attacker = ZDOID.None;
 }
 
 [Serializable]
@@ -575,9 +571,7 @@ public partial class Attack
     public BaseAI m_baseAI;
     public bool m_useCharacterFacing;
     public float m_attackRange = 1.5f;
-    public float m_attackHeight = 1f;
     public float m_attackRayWidth;
-    public float m_attackAngle = 90f;
     public float m_damage = 10f;
     public bool m_harvest;
     public float m_harvestRadius = 1.5f;
@@ -724,8 +718,6 @@ public partial class Inventory
 {
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public void AddItem(ItemDrop.ItemData item) => m_inventory.Add(item);
-    public void RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool IsTeleportable(bool allowAllItems) => allowAllItems || (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll)) || m_inventory.TrueForAll(item => item.m_shared.m_teleportable);
 }
 
@@ -746,7 +738,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
 
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
         public GameObject m_dropPrefab;
         public ItemData Clone() => (ItemData)MemberwiseClone();
     }

@@ -11,7 +11,6 @@ public partial class Game : MonoBehaviour
     public static Game instance;
     public static bool s_paused;
     public HashSet<int> PortalPrefabHash = new HashSet<int>();
-    public bool m_firstSpawn = true;
     public float m_portalConnectInterval = 1f;
     public float m_nextPortalConnect;
     public Dictionary<PlayerStatType, float> m_playerStats = new Dictionary<PlayerStatType, float>();
@@ -26,7 +25,6 @@ public partial class Game : MonoBehaviour
         ConnectPortals();
     }
 
-    public static bool IsPaused() => s_paused;
 
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) =>
         m_playerStats[stat] = (m_playerStats.TryGetValue(stat, out var value) ? value : 0f) + amount;
@@ -64,7 +62,6 @@ public partial class GameCamera : MonoBehaviour
     public Camera m_camera;
     public Camera m_skyCamera;
     public float m_nearClipPlaneMin = 0.1f;
-    public float m_nearClipPlaneMax = 0.5f;
     public float m_raycastWidth = 0.35f;
     public int m_blockCameraMask;
     public Vector3 m_playerPos;
@@ -180,7 +177,6 @@ public partial class Hud : MonoBehaviour
     public static bool s_userHidden;
     public void Awake() => instance = this;
     public void OnDestroy() { if (instance == this) instance = null; }
-    public static bool IsUserHidden() => s_userHidden;
 }
 
 public partial class MessageHud : MonoBehaviour
@@ -329,7 +325,6 @@ public partial class Localization
     public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) => m_language = language;
     public void AddWord(string key, string value) => m_words[key.TrimStart('$')] = value;
-    public bool TryTranslate(string word, out string translated) => m_words.TryGetValue(word.TrimStart('$'), out translated);
 
     public string Localize(string text)
     {
@@ -352,7 +347,6 @@ public static partial class ZInput
 {
     public static readonly Dictionary<string, KeyCode> m_buttons = new Dictionary<string, KeyCode>();
     public static bool GetButtonDown(string name) => m_buttons.TryGetValue(name, out var key) && Input.GetKeyDown(key);
-    public static bool GetButton(string name) => m_buttons.TryGetValue(name, out var key) && Input.GetKey(key);
 }
 
 public partial class UIGamePad : MonoBehaviour { }

@@ -48,7 +48,6 @@ public static partial class ZDOVars
     public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
-    public static readonly int s_permitted = "permitted".GetStableHashCode();
 }
 
 public static partial class ZDOExtraData
@@ -94,7 +93,6 @@ public partial class ZDO : IEquatable<ZDO>
     public override string ToString() => "ZDO " + m_uid;
 
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) { m_prefab = prefab; Changed(); }
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos)
     {
@@ -107,12 +105,9 @@ public partial class ZDO : IEquatable<ZDO>
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) { m_rotation = rot; Changed(); }
     public Vector2s GetSector() => m_sector;
-    public long GetOwner() => m_owner;
     public bool IsOwner() => true;
     public bool HasOwner() => m_owner != 0L;
     public void SetOwner(long uid) { if (m_owner != uid) { m_owner = uid; OwnerRevision++; } }
-    public void SetType(ObjectType type) => Type = type;
-    public void SetDistant(bool distant) => Distant = distant;
     void Changed() => DataRevision++;
 
     static int H(string name) => name.GetStableHashCode();
@@ -153,7 +148,6 @@ public partial class ZDO : IEquatable<ZDO>
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(m_quats, hash, defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(m_byteArrays, H(name), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(m_byteArrays, hash, defaultValue);
-    public ZDOID GetZDOID(string name) => new ZDOID(GetLong(name + "_u"), (uint)GetLong(name + "_i"));
 
     public void SetConnection(ZDOExtraData.ConnectionType connectionType, ZDOID zid) { ZDOExtraData.SetConnection(m_uid, connectionType, zid); Changed(); }
     public void UpdateConnection(ZDOExtraData.ConnectionType connectionType, ZDOID zid) { if (GetConnectionZDOID(connectionType) != zid) SetConnection(connectionType, zid); }
@@ -311,7 +305,6 @@ public partial class ZNet : MonoBehaviour
     public static DateTime s_epoch = new DateTime(2025, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     public double m_netTime = 2040.0;
     public long m_worldUID;
-    public string m_worldName = "StandInWorld";
     public SyncedList m_adminList = new SyncedList();
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public ZNetPeer m_localPeer;
@@ -323,20 +316,14 @@ public partial class ZNet : MonoBehaviour
     public void Update() => m_netTime += Time.deltaTime;
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
-    public bool IsConnected(long uid) => GetPeer(uid) != null;
     public static long GetUID() => s_uid;
     public long GetWorldUID() => m_worldUID;
     public DateTime GetTime() => s_epoch.AddSeconds(m_netTime);
     public double GetTimeSeconds() => m_netTime;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
-    public List<ZNetPeer> GetPeers() => m_peers;
-    public ZNetPeer GetServerPeer() => m_localPeer;
     public List<string> GetAdminList() => m_adminList.GetList();
     public bool ListContainsId(SyncedList list, string id) => list != null && list.Contains(id);
-    public bool LocalPlayerIsAdminOrHost() => true;
     public SimulationDistance GetSyncedSimulationDistance() => m_simulationDistance;
-    public ZDOID LocalPlayerCharacterID => m_localPeer != null ? m_localPeer.m_characterID : ZDOID.None;
 }
 
 public partial class ZRoutedRpc
@@ -375,7 +362,6 @@ public partial class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     public ZDO m_zdo;
     public readonly Dictionary<int, Action<long, object[]>> m_functions = new Dictionary<int, Action<long, object[]>>();
 
@@ -412,7 +398,6 @@ public partial class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() => m_zdo = null;
     public string GetPrefabName() => Utils.GetPrefabName(gameObject);
     public void Destroy() => ZNetScene.instance?.Destroy(gameObject);
@@ -436,7 +421,6 @@ public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     readonly List<ZDO> m_stale = new List<ZDO>();
@@ -456,8 +440,6 @@ public partial class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var prefab) ? prefab : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-    public bool IsPrefabZDOValid(ZDO zdo) => GetPrefab(zdo.GetPrefab()) != null;
 
     public void AddInstance(ZDO zdo, ZNetView view) { if (zdo != null) m_instances[zdo] = view; }
 
@@ -484,7 +466,6 @@ public partial class ZNetScene : MonoBehaviour
         if (go != null) Object.Destroy(go);
     }
 
-    public bool IsAreaReady(Vector3 point) => ZoneSystem.instance != null && ZoneSystem.instance.IsZoneLoaded(point);
 
     public GameObject CreateObject(ZDO zdo)
     {

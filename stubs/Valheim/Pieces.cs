@@ -7,8 +7,6 @@ using Object = UnityEngine.Object;
 
 public partial class StaticTarget : MonoBehaviour
 {
-    public bool m_primaryTarget;
-    public bool m_randomTarget = true;
 }
 
 public partial class Piece : StaticTarget
@@ -20,7 +18,6 @@ public partial class Piece : StaticTarget
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
     }
@@ -36,7 +33,6 @@ public partial class Piece : StaticTarget
     public bool m_groundPiece, m_groundOnly, m_waterPiece, m_inCeilingOnly, m_notOnFloor, m_notOnTiltingSurface, m_noInWater, m_allowedInDungeons;
     public bool m_canBeRemoved = true;
     public float m_extraPlacementDistance;
-    public int m_comfort;
     public ZNetView m_nview;
     public long m_creator;
 
@@ -57,7 +53,6 @@ public partial class Piece : StaticTarget
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
     }
 
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
     public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
 }
 
@@ -65,7 +60,6 @@ public partial class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
     public GameObject m_selectedPiece;
-    public bool m_canRemovePieces = true;
 
     public bool SetSelected(string prefabName)
     {
@@ -75,7 +69,6 @@ public partial class PieceTable : MonoBehaviour
         return true;
     }
 
-    public Piece GetSelectedPiece() => m_selectedPiece != null ? m_selectedPiece.GetComponent<Piece>() : null;
 }
 
 public partial class WearNTear : MonoBehaviour, IDestructible
@@ -85,14 +78,12 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     public bool m_supports = true;
     public float m_support = 100f;
     public float m_health = 100f;
-    public bool m_noSupportWear = true;
     public ZNetView m_nview;
     public Piece m_piece;
 
     public void Awake() { s_allInstances.Add(this); m_nview = GetComponent<ZNetView>(); m_piece = GetComponent<Piece>(); }
     public void OnDestroy() => s_allInstances.Remove(this);
     public bool HaveSupport() => m_supports || m_support > 0f;
-    public float GetSupport() => m_support;
 
     public void Remove()
     {
@@ -161,7 +152,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
     public string m_name = "";
     public float m_useDistance = 2f;
-    public float m_rangeBuild = 20f;
 
     public void Awake() => s_allStations.Add(this);
     public void OnDestroy() => s_allStations.Remove(this);
@@ -175,12 +165,10 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
 public partial class Door : MonoBehaviour
 {
     public EffectList m_lockedEffects = new EffectList();
-    public EffectList m_openEffects = new EffectList();
 }
 
 public partial class EffectFade : MonoBehaviour
 {
-    public float m_fadeDuration = 1f;
     public void SetActive(bool active) => gameObject.SetActive(active);
 }
 
@@ -190,7 +178,6 @@ public partial class TeleportWorld : MonoBehaviour, Hoverable, Interactable, Tex
     public Color m_colorUnconnected = Color.black;
     public Color m_colorTargetfound = new Color(1f, 0.4f, 0.1f);
     public float m_hoverOffset = 2.1f;
-    public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
     public bool m_allowAllItems;
     public EffectFade m_target_found;

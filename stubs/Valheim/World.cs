@@ -41,7 +41,6 @@ public partial class ZoneSystem : MonoBehaviour
 
     public const float c_ZoneSize = 64f;
     public static ZoneSystem instance;
-    public float m_zoneSize = c_ZoneSize;
     public int m_activeArea = 1;
     public float m_pokeSeconds = 3f;
     public float m_waterLevel = -10f;
@@ -57,7 +56,6 @@ public partial class ZoneSystem : MonoBehaviour
     public static Vector2s GetZone(Vector3 point) =>
         new Vector2s(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
 
-    public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
 
     public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
 
@@ -95,7 +93,6 @@ public partial class ZoneSystem : MonoBehaviour
 
     public bool IsZoneLoaded(Vector2s zone) => m_zones.ContainsKey(zone);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
-    public bool IsActiveAreaLoaded() => IsZoneLoaded(GetReferencePosition());
 
     public float GetGroundHeight(Vector3 p) => m_groundHeight;
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
@@ -244,7 +241,6 @@ public partial class EnvSetup
     public float m_rainCloudAlpha;
     public AudioClip m_ambientLoop;
     public float m_ambientVol = 0.3f;
-    public string m_ambientList = "";
     public float m_cloudOpacityDay = 1f, m_cloudOpacityNight = 1f, m_cloudOpacityMorning = 1f, m_cloudOpacityEvening = 1f;
     public float m_snowBuildup;
     public Gradient m_auroraColors;
@@ -267,7 +263,6 @@ public partial class BiomeEnvSetup
     public string m_name = "";
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     public List<EnvEntry> m_environments = new List<EnvEntry>();
-    public string m_musicMorning = "", m_musicEvening = "", m_musicDay = "", m_musicNight = "";
 }
 
 public partial class EnvMan : MonoBehaviour
@@ -284,7 +279,6 @@ public partial class EnvMan : MonoBehaviour
     public float m_smoothDayFraction;
     public string m_forceEnv = "";
     public EnvSetup m_currentEnv;
-    public EnvSetup m_nextEnv;
     public long m_environmentPeriod = -1L;
     public Heightmap.Biome m_currentBiome;
     public Vector3 m_windDir = new Vector3(0f, 0f, 1f);
@@ -355,18 +349,13 @@ public partial class EnvMan : MonoBehaviour
     public List<EnvEntry> GetAvailableEnvironments(Heightmap.Biome biome) => m_biomes.Find(b => b.m_biome == biome)?.m_environments;
     public EnvSetup GetEnv(string name) => string.IsNullOrEmpty(name) ? null : m_environments.Find(e => e.m_name == name);
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;
-    public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
     public Vector3 GetWindDir() => m_windDir;
     public float GetWindIntensity() => m_windIntensity;
     public float GetDayFraction() => (float)(m_totalSeconds % m_dayLengthSec / m_dayLengthSec);
     public void ForceInstantEnvironmentSwitch() => m_environmentPeriod = -1L;
-    public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";
     public static bool IsCold() => s_isCold;
-    public static bool IsFreezing() => s_isFreezing;
     public static bool IsWet() => s_isWet;
     public static bool IsDay() => s_isDay;
-    public static bool IsNight() => s_isNight;
-    public bool IsEnvironment(string name) => m_currentEnv != null && m_currentEnv.m_name == name;
 }
 
 public partial class TerrainLod : MonoBehaviour
@@ -486,14 +475,11 @@ public partial class ClutterSystem : MonoBehaviour
         foreach (var key in old) m_patches.Remove(key);
     }
 
-    public bool HavePatchAt(Vector3 point) => m_patches.ContainsKey(new Vector2s(Mathf.FloorToInt(point.x / m_grassPatchSize), Mathf.FloorToInt(point.z / m_grassPatchSize)));
-    public void ResetGrass(Vector3 center, float radius) => m_forceRebuild = true;
 }
 
 public partial class TerrainModifier : MonoBehaviour
 {
     public static readonly List<TerrainModifier> s_instances = new List<TerrainModifier>();
-    public float m_levelRadius = 2f;
 
     public void Awake() => s_instances.Add(this);
     public void OnDestroy() => s_instances.Remove(this);
