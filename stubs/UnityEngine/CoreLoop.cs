@@ -261,7 +261,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => s_Frame.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         internal static void BeginFrame()

@@ -165,7 +165,6 @@ namespace UnityEngine
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public void Scale(Vector3 s) { x *= s.x; y *= s.y; z *= s.z; }
-        public static Vector3 Project(Vector3 v, Vector3 onNormal) { float s = Dot(onNormal, onNormal); return s < Mathf.Epsilon ? zero : onNormal * (Dot(v, onNormal) / s); }
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector3 SlerpUnclamped(Vector3 a, Vector3 b, float t)
         {
@@ -270,13 +269,6 @@ namespace UnityEngine
             Vector3 n = axis.normalized; if (n.sqrMagnitude < 1E-10f) return identity;
             float h = angle * Mathf.Deg2Rad * 0.5f, s = Mathf.Sin(h);
             return new Quaternion(n.x * s, n.y * s, n.z * s, Mathf.Cos(h));
-        }
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = Normalize(this); float w = Mathf.Clamp(q.w, -1f, 1f);
-            angle = 2f * Mathf.Acos(w) * Mathf.Rad2Deg;
-            float s = Mathf.Sqrt(1f - w * w);
-            axis = s < 1E-06f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
         }
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
@@ -400,13 +392,6 @@ namespace UnityEngine
         public Matrix4x4 transpose { get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
         public Vector3 lossyScale => new Vector3(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
         public Quaternion rotation => Quaternion.FromMatrixColumns(new Vector3(m00, m10, m20).normalized, new Vector3(m01, m11, m21).normalized, new Vector3(m02, m12, m22).normalized);
-        public static float Determinant(Matrix4x4 m)
-        {
-            float a = m.m00, b = m.m01, c = m.m02, d = m.m03, e = m.m10, f = m.m11, g = m.m12, h = m.m13;
-            float i = m.m20, j = m.m21, k = m.m22, l = m.m23, n = m.m30, o = m.m31, p = m.m32, q = m.m33;
-            float kq = k * q - l * p, jq = j * q - l * o, jp = j * p - k * o, iq = i * q - l * n, ip = i * p - k * n, io = i * o - j * n;
-            return a * (f * kq - g * jq + h * jp) - b * (e * kq - g * iq + h * ip) + c * (e * jq - f * iq + h * io) - d * (e * jp - f * ip + g * io);
-        }
         public Matrix4x4 inverse => Inverse(this);
         public static Matrix4x4 Inverse(Matrix4x4 m)
         {
@@ -454,13 +439,6 @@ namespace UnityEngine
         }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
         public Vector3 MultiplyVector(Vector3 v) => new Vector3(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
-        public Plane TransformPlane(Plane plane)
-        {
-            Matrix4x4 it = inverse.transpose;
-            Vector4 v = it * new Vector4(plane.normal.x, plane.normal.y, plane.normal.z, plane.distance);
-            float m = ((Vector3)v).magnitude;
-            return new Plane((Vector3)v / m, v.w / m);
-        }
         public static Matrix4x4 Translate(Vector3 v) { var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
         public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
         public static Matrix4x4 Rotate(Quaternion q)
@@ -482,16 +460,6 @@ namespace UnityEngine
             float f = 1f / Mathf.Tan(fov * Mathf.Deg2Rad * 0.5f);
             return new Matrix4x4 { m00 = f / aspect, m11 = f, m22 = -(zFar + zNear) / (zFar - zNear), m23 = -2f * zFar * zNear / (zFar - zNear), m32 = -1f };
         }
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar) => new Matrix4x4
-        {
-            m00 = 2f / (right - left), m11 = 2f / (top - bottom), m22 = -2f / (zFar - zNear),
-            m03 = -(right + left) / (right - left), m13 = -(top + bottom) / (top - bottom), m23 = -(zFar + zNear) / (zFar - zNear), m33 = 1f,
-        };
-        public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar) => new Matrix4x4
-        {
-            m00 = 2f * zNear / (right - left), m02 = (right + left) / (right - left), m11 = 2f * zNear / (top - bottom), m12 = (top + bottom) / (top - bottom),
-            m22 = -(zFar + zNear) / (zFar - zNear), m23 = -2f * zFar * zNear / (zFar - zNear), m32 = -1f,
-        };
         public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) => TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
         public bool Equals(Matrix4x4 other) => this == other;
         public override bool Equals(object other) => other is Matrix4x4 m && this == m;

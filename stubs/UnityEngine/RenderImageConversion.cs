@@ -25,18 +25,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static byte[] EncodeToPNG(this Texture2D tex)
-        {
-            if (tex == null) throw new ArgumentNullException(nameof(tex));
-            var bottomUp = new byte[tex.width * tex.height * 4];
-            Color32[] colors = tex.GetPixels32();
-            for (int i = 0; i < colors.Length; i++)
-            {
-                bottomUp[i * 4] = colors[i].r; bottomUp[i * 4 + 1] = colors[i].g;
-                bottomUp[i * 4 + 2] = colors[i].b; bottomUp[i * 4 + 3] = colors[i].a;
-            }
-            return EncodeRgba(bottomUp, tex.width, tex.height, tex.width * 4);
-        }
 
         public static byte[] EncodeArrayToPNG(byte[] array, GraphicsFormat format, uint width, uint height, uint rowBytes = 0)
         {

@@ -42,12 +42,6 @@ namespace UnityEngine.EventSystems
         public List<Entry> triggers { get; set; } = new List<Entry>();
 
         // Stand-in only: what the pointer or a test does to this object; runs the matching entries.
-        public void Raise(EventTriggerType id, BaseEventData eventData = null)
-        {
-            eventData ??= new BaseEventData(EventSystem.current);
-            foreach (var entry in triggers.ToArray())
-                if (entry != null && entry.eventID == id) entry.callback.Invoke(eventData);
-        }
     }
 
 }

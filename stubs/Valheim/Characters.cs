@@ -186,7 +186,7 @@ public partial class Player : Humanoid
     public GameObject m_hovering;
     public Character m_hoveringCreature;
     public WearNTear m_wearNTearHover;
-    public bool m_ghostMode, m_debugFly, m_noPlacementCost;
+    public bool m_ghostMode, m_debugFly;
     public RaycastHit[] m_raycastHoverHits = new RaycastHit[64];
 
     public override void Awake()

@@ -30,7 +30,7 @@ public partial class Piece : StaticTarget
     public PieceCategory m_category = PieceCategory.Misc;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-    public bool m_groundPiece, m_groundOnly, m_waterPiece, m_inCeilingOnly, m_notOnFloor, m_notOnTiltingSurface, m_noInWater, m_allowedInDungeons;
+    public bool m_groundPiece, m_groundOnly, m_waterPiece, m_inCeilingOnly, m_notOnFloor, m_notOnTiltingSurface, m_noInWater;
     public bool m_canBeRemoved = true;
     public float m_extraPlacementDistance;
     public ZNetView m_nview;
