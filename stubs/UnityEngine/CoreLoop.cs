@@ -254,7 +254,7 @@ namespace UnityEngine
 
     public static partial class Input
     {
-        static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Frame = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Frame = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>();
 
         // Stand-in only: the host (or a test) holds a key down or lets it go; frames see it from the next EngineLoop.Step on.
         public static void SetKey(KeyCode key, bool held) { if (held) s_Held.Add(key); else s_Held.Remove(key); }
@@ -265,12 +265,11 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            s_Down.Clear(); s_Up.Clear();
+            s_Down.Clear();
             foreach (KeyCode k in s_Held) if (!s_Frame.Contains(k)) s_Down.Add(k);
-            foreach (KeyCode k in s_Frame) if (!s_Held.Contains(k)) s_Up.Add(k);
             s_Frame.Clear(); s_Frame.UnionWith(s_Held);
         }
-        internal static void Reset() { s_Held.Clear(); s_Frame.Clear(); s_Down.Clear(); s_Up.Clear(); }
+        internal static void Reset() { s_Held.Clear(); s_Frame.Clear(); s_Down.Clear(); }
     }
 
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }

@@ -9,7 +9,6 @@ using UnityEngine.UI;
 public partial class Game : MonoBehaviour
 {
     public static Game instance;
-    public static bool s_paused;
     public HashSet<int> PortalPrefabHash = new HashSet<int>();
     public float m_portalConnectInterval = 1f;
     public float m_nextPortalConnect;
@@ -174,7 +173,6 @@ public partial class TextViewer : MonoBehaviour
 public partial class Hud : MonoBehaviour
 {
     public static Hud instance;
-    public static bool s_userHidden;
     public void Awake() => instance = this;
     public void OnDestroy() { if (instance == this) instance = null; }
 }

@@ -135,10 +135,10 @@ public static partial class StandInWorld
         Heightmap.s_heightmaps.Clear();
         Raven.m_tempTexts.Clear();
         SoftReferenceableAssets.Runtime.Reset();
-        EnvMan.s_isCold = EnvMan.s_isFreezing = EnvMan.s_isWet = EnvMan.s_isNight = false;
+        EnvMan.s_isCold = EnvMan.s_isWet = EnvMan.s_isNight = false;
         EnvMan.s_isDay = true;
         Menu.s_visible = InventoryGui.s_visible = Console.s_visible = StoreGui.s_visible = TextViewer.s_visible = false;
-        TextInput.s_visible = Minimap.s_open = GameCamera.s_freeFly = Hud.s_userHidden = Game.s_paused = false;
+        TextInput.s_visible = Minimap.s_open = GameCamera.s_freeFly = false;
         PlayerController.m_takeInputDelay = 0f;
         ZNet.instance = null;
         ZNetScene.instance = null;

@@ -268,7 +268,7 @@ public partial class BiomeEnvSetup
 public partial class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
-    public static bool s_isCold, s_isFreezing, s_isWet, s_isDay = true, s_isNight;
+    public static bool s_isCold, s_isWet, s_isDay = true, s_isNight;
     public List<EnvSetup> m_environments = new List<EnvSetup>();
     public List<BiomeEnvSetup> m_biomes = new List<BiomeEnvSetup>();
     public MeshRenderer m_clouds;
@@ -325,7 +325,6 @@ public partial class EnvMan : MonoBehaviour
         s_isNight = !s_isDay;
         s_isWet = env.m_isWet;
         s_isCold = env.m_isCold || (env.m_isColdAtNight && s_isNight);
-        s_isFreezing = env.m_isFreezing || (env.m_isFreezingAtNight && s_isNight);
         m_windIntensity = Mathf.Lerp(env.m_windMin, env.m_windMax, 0.5f);
     }
 
