@@ -541,6 +541,16 @@ namespace Solvalia.Tests
 
             CyronorLock.Request(Id(b), true);
             Assert.Contains("Locked: it does not pair while locked.", b.GetHoverText());
+
+            // A locked gate is not waiting to pair, so a gate of its tag waits for another; unlocked, the two pair.
+            Cyronor x = Gate(40f, 0f, "ford");
+            CyronorLock.Request(Id(x), true);
+            Cyronor y = Gate(50f, 0f, "ford");
+            Host.Run(8f);
+            Assert.Contains("Waiting for another gate tagged ford.", y.GetHoverText());
+            CyronorLock.Request(Id(x), false);
+            Host.Run(3f);
+            Assert.Equal(Id(x), Link(y));
         }
 
         [Fact]

@@ -663,6 +663,24 @@ namespace Solvalia.Tests
         }
 
         [Fact]
+        public void PageResetsReturnEveryToggleThePageDraws()
+        {
+            Press(KeyCode.F6);
+            foreach (string page in new[] { "General", "Appearance" })
+            {
+                Click(Panel, page);
+                string fresh = Page();
+                foreach (Button toggle in Buttons(Panel, "On").Concat(Buttons(Panel, "Off")))
+                    toggle.Click();
+                Host.Run(.3f);
+                Assert.NotEqual(fresh, Page());
+                Click(Panel, "Reset page");
+                Click(Panel, "Confirm reset");
+                Assert.Equal(fresh, Page());
+            }
+        }
+
+        [Fact]
         public void ManagerGuardsItsConfirmationsAndLockedGates()
         {
             List<Cyronor> gates = Gates("k", "k");

@@ -393,6 +393,15 @@ namespace Solvalia.Tests
             var lit = Object.FindObjectsOfType<Light>().Where(light => light.name == "CyronorLightLeak" && light.enabled)
                 .Select(light => light.transform.parent.position.x).OrderBy(x => x);
             Assert.Equal(new[] { -6f, 0f, 10f, 25f }, lit);
+
+            // weather sounds off: no clone plays at the arch, which still wets; on again, the rain comes back
+            PortalManagerConfig.EnableWeatherSounds.Value = false;
+            Host.Run(2.5f);
+            Assert.DoesNotContain(wet.GetComponentsInChildren<AudioSource>(), source => source.clip == clip);
+            Assert.True(Host.Player.GetSEMan().HaveStatusEffect(Wet));
+            PortalManagerConfig.EnableWeatherSounds.Value = true;
+            Host.Run(2.5f);
+            Assert.Single(wet.GetComponentsInChildren<AudioSource>(), source => source.clip == clip && source.isPlaying);
         }
 
         [Fact]

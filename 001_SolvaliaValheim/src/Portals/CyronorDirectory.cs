@@ -302,7 +302,7 @@ namespace Solvalia.Valheim
                 {
                     if (entry.Linked)
                         paired++;
-                    else if (!entry.Held)
+                    else if (!entry.Held && !entry.Locked)
                         waiting++;
                 }
                 else if (nearTag == null

@@ -90,7 +90,8 @@ namespace Solvalia.Valheim
             string key = wanted == null ? string.Empty :
                 wanted.m_name + "/" +
                 PortalManagerConfig.AtmosphereDensity.Value.ToString("0.00") +
-                (covered ? "/roof" : "");
+                (covered ? "/roof" : "") +
+                (PortalManagerConfig.EnableWeatherSounds.Value ? "" : "/quiet");
 
             if (key == _environment)
                 return;
@@ -190,7 +191,8 @@ namespace Solvalia.Valheim
         // Clones only the effects that carry a sound of their own.
         private void Spill(GameObject system)
         {
-            if (system.GetComponentInChildren<AudioSource>(true) == null)
+            if (!PortalManagerConfig.EnableWeatherSounds.Value ||
+                system.GetComponentInChildren<AudioSource>(true) == null)
                 return;
 
             GameObject clone = Instantiate(

@@ -1866,6 +1866,7 @@ namespace Solvalia.Valheim
                         PortalManagerConfig.EnablePlayerTraversal,
                         PortalManagerConfig.EnableObjectTraversal,
                         PortalManagerConfig.AllowCreatureTraversal,
+                        PortalManagerConfig.AllowTiltedPlacement,
                         PortalManagerConfig.UseVanillaRecipe,
                         PortalManagerConfig.EnablePortalRendering
                     };
@@ -1892,6 +1893,7 @@ namespace Solvalia.Valheim
                         PortalManagerConfig.EnableAtmosphere,
                         PortalManagerConfig.EnableClimateSpread,
                         PortalManagerConfig.EnableTransitionEffects,
+                        PortalManagerConfig.EnableWeatherSounds,
                         PortalManagerConfig.ImpressionGlowDay,
                         PortalManagerConfig.ImpressionGlowNight,
                         PortalManagerConfig.AtmosphereDensity
