@@ -66,7 +66,7 @@ namespace Jotunn.Entities
             ApplyTo(Localization.instance);
         }
 
-        // The selected language's words, with English for tokens it lacks (stand-in-only entry point too: call again after the language changes).
+        // The selected language's words, with English for tokens it lacks; applied again whenever the game's language changes.
         public void ApplyTo(Localization localization)
         {
             if (localization == null) return;

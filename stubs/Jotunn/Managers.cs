@@ -157,6 +157,7 @@ namespace Jotunn.Managers
     {
         public static LocalizationManager Instance { get; } = new LocalizationManager();
         readonly CustomLocalization localization = new();
+        LocalizationManager() => Localization.LanguageChanged += localization.ApplyTo;
         public CustomLocalization GetLocalization() => localization;
     }
 

@@ -321,7 +321,9 @@ public partial class Localization
 
     public static void Reset() => m_instance = null;
     public string GetSelectedLanguage() => m_language;
-    public void SetLanguage(string language) => m_language = language;
+    // The game's language setting; Jotunn's localization hears of it, as it hooks the game's language setup.
+    public static event Action<Localization> LanguageChanged;
+    public void SetLanguage(string language) { m_language = language; LanguageChanged?.Invoke(this); }
     public void AddWord(string key, string value) => m_words[key.TrimStart('$')] = value;
 
     public string Localize(string text)

@@ -161,7 +161,7 @@ namespace Solvalia.Tests
         }
 
         [Fact]
-        public void EveryTextShownResolvesFromEnglish()
+        public void EveryTextShownResolvesInEachLanguage()
         {
             List<Cyronor> gates = Gates("l", "l", "");
             VanillaPortal(new Vector3(30f, 0f, 10f), "l");
@@ -194,11 +194,23 @@ namespace Solvalia.Tests
             Assert.Contains("This gate is locked", Log.ToString());
             Assert.DoesNotContain(shown, text => text.Contains('$'));
 
-            // A language change rebuilds the manager in it; a language without its own file falls back to English.
-            Localization.instance.SetLanguage("German");
-            Press(KeyCode.F6);
-            Assert.NotSame(built, Panel);
-            Assert.Contains("Solvalia Portal Manager", Texts(Panel));
+            // A language change, as in the game's settings, rebuilds the manager and the relink panel in it: each listed
+            // language has its own texts, placeholders filled; a language without its own file falls back to English.
+            foreach (string language in CyronorLocalization.Languages.Skip(1).Append("Swedish"))
+            {
+                Localization.instance.SetLanguage(language);
+                Press(KeyCode.F6);
+                Assert.NotSame(built, Panel);
+                string seen = gates[0].GetHoverText() + Texts(Panel);
+                Press(KeyCode.F6);
+                gates[1].Interact(Host.Player, false, true);
+                Host.Run(.5f);
+                seen += Texts(Relink);
+                Press(KeyCode.Escape);
+                Assert.DoesNotContain("$", seen);
+                Assert.DoesNotContain("{", seen);
+                Assert.Equal(language == "Swedish", seen.Contains("Linked to l"));
+            }
         }
 
         [Fact]
