@@ -140,14 +140,20 @@ namespace Solvalia.Tests
         [Fact]
         public void RaycastContinuesThroughAPortalChain()
         {
-            var (_, a, b) = LinkedPair();
+            var (manager, a, b) = LinkedPair();
             var world = new Wall { Portals = new[] { a, b } };
             var result = PortalRaycast.Cast(world, new PortalRay(new Vector3(0f, 0f, -5f), Vector3.UnitZ), 50f);
             Assert.Equal(PortalRaycastTermination.Hit, result.Termination);
             Assert.Equal(1, result.Path.Count);
+            // the hit's point and normal are both where the wall stands beyond the pair
             Near(new Vector3(90f, 0f, 50f), result.SurfaceHit.Point);
+            Near(new Vector3(1f, 0f, 0f), result.SurfaceHit.Normal);
             Assert.Equal(15f, result.SurfaceHit.Distance, 1);
             Assert.Equal("A>B:2:2", result.Path.Signature);
+            // a path taken before a portal on it is re-linked is no longer current
+            Assert.True(result.Path.HasCurrentRevisions(manager));
+            a.SetTag("other");
+            Assert.False(result.Path.HasCurrentRevisions(manager));
 
             var none = PortalRaycast.Cast(world, new PortalRay(new Vector3(0f, 0f, -5f), Vector3.UnitZ), 50f, maxPortalTraversals: 0);
             Assert.Equal(PortalRaycastTermination.MaximumPortalTraversals, none.Termination);
@@ -206,9 +212,12 @@ namespace Solvalia.Tests
             Assert.True(interest.TryGet(new ZoneCoordinate(0, 0), out var centre));
             Assert.Equal(RemoteInterestTier.CrossingReady, centre.Tier);
             Assert.Equal(2, centre.ReferenceCount);
+            // zones another owner already holds are not counted again against the budget
+            Assert.True(interest.TryAcquire(new RemoteInterestRequest("d", "G", "H", new Vector3(0f, 0f, 0f), 1, RemoteInterestTier.Render, PortalRemoteSimulation.None), 0d));
 
             interest.Release("a", 5d);
             interest.Release("c", 5d);
+            interest.Release("d", 5d);
             Assert.Equal(0, interest.Tick(14d));
             Assert.True(interest.TryAcquire(far, 14d));
             Assert.Equal(9, interest.Tick(15d));

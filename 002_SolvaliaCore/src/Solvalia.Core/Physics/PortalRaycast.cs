@@ -54,7 +54,7 @@ namespace Solvalia.Physics
                 if (surfaceHit && (nearestPortal == null || surface.Distance <= portalDistance))
                 {
                     result.Hit = true;
-                    result.SurfaceHit = new PortalRayHit(surface.Point, result.Path.TransformDirection(surface.Normal),
+                    result.SurfaceHit = new PortalRayHit(surface.Point, surface.Normal,
                         accumulated + surface.Distance, surface.ColliderId);
                     result.Termination = PortalRaycastTermination.Hit;
                     result.Path.AddLogicalDistance(surface.Distance);
@@ -92,7 +92,7 @@ namespace Solvalia.Physics
                 currentRay = new PortalRay(exitPoint + exitDirection * planeEpsilon, exitDirection);
                 remaining -= traversed;
                 remaining -= planeEpsilon;
-                accumulated += traversed;
+                accumulated += traversed + planeEpsilon;
 
                 if (remaining <= 0f)
                 {

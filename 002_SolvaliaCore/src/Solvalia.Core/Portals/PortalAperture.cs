@@ -209,8 +209,7 @@ namespace Solvalia.Core
 
             if (Shape == PortalApertureShape.RoundedRectangle)
             {
-                return Math.Abs(localCenter.X) + localExtents.X <= Width * .5f &&
-                       Math.Abs(localCenter.Y) + localExtents.Y <= Height * .5f;
+                return ContainsLocalPoint(new Vector3(Math.Abs(localCenter.X) + localExtents.X, Math.Abs(localCenter.Y) + localExtents.Y, 0f));
             }
 
             var halfWidth = Math.Max(.0001f, Width * .5f);

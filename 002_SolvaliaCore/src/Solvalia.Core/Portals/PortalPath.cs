@@ -73,11 +73,13 @@ namespace Solvalia.Core
             return ray;
         }
 
-        public bool HasCurrentRevisions()
+        public bool HasCurrentRevisions(PortalManager portals)
         {
             foreach (var step in _steps)
             {
                 if (step.Transform.SourcePortalId == null) return false;
+                if (!portals.TryGet(step.Transform.SourcePortalId, out var source) || source.ConnectionRevision != step.SourceConnectionRevision ||
+                    !portals.TryGet(step.Transform.DestinationPortalId, out var destination) || destination.ConnectionRevision != step.DestinationConnectionRevision) return false;
             }
             return true;
         }

@@ -46,7 +46,7 @@ namespace Solvalia.Streaming
         {
             HashSet<ZoneCoordinate> requested = CalculateZones(request, _requested);
             int delta = requested.Count;
-            if (_owners.TryGetValue(request.OwnerKey, out HashSet<ZoneCoordinate> existing)) foreach (ZoneCoordinate zone in existing) if (requested.Contains(zone)) delta--;
+            foreach (ZoneCoordinate zone in requested) if (_zones.TryGetValue(zone, out RemoteZoneInterest active) && active.ReferenceCount > 0) delta--;
             if (CountNonGraceZones() + Math.Max(0, delta) > MaxRemoteZones) return false;
             Release(request.OwnerKey, now);
             HashSet<ZoneCoordinate> owned = _freeSets.Count > 0 ? _freeSets.Pop() : new HashSet<ZoneCoordinate>();
