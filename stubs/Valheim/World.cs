@@ -417,6 +417,7 @@ public partial class TerrainLod : MonoBehaviour
                 var child = new GameObject("Terrain");
                 child.transform.SetParent(transform, false);
                 var heightmap = child.AddComponent<Heightmap>();
+                child.AddComponent<MeshRenderer>();
                 heightmap.m_isDistantLod = true;
                 heightmap.m_width = (int)(region / m_vertexDistance);
                 heightmap.m_scale = m_vertexDistance;

@@ -40,6 +40,11 @@ namespace Solvalia.Tests
             Near(new Vector3(98.5f, 0f, 50.2f), Host.Player.transform.position, .1f);
             Assert.Equal(270f, Host.Player.transform.eulerAngles.y, 0);
             Assert.Contains("Player crossed Cyronor", Log.ToString());
+
+            // with live views switched off there, the game's own distant terrain shows again
+            PortalManagerConfig.EnablePortalRendering.Value = false;
+            Host.Run(.1f);
+            Assert.DoesNotContain(GameObject.Find("_TerrainLod").GetComponentsInChildren<MeshRenderer>(true), renderer => renderer.forceRenderingOff);
         }
     }
 }

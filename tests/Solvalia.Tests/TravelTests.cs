@@ -207,6 +207,22 @@ namespace Solvalia.Tests
             int before = Loaded();
             EngineLoop.Step(.02f);
             Assert.Equal(before + 3, Loaded());
+
+            // Once the gate stops showing its far side, the exit's objects go at most sixteen a tick.
+            Host.MoveTo(new Vector3(.2f, 0f, -3f), 0f);
+            var logs = Enumerable.Range(0, 40).Select(i => StandInWorld.Build("Wood", new Vector3(290f + i % 8, 0f, 45f + i / 8), Quaternion.identity)
+                .GetComponent<ZNetView>().GetZDO()).ToList();
+            Host.Run(1f);
+            int Kept() => logs.Count(zdo => ZNetScene.instance.FindInstance(zdo) != null);
+            Assert.Equal(40, Kept());
+            CyronorLiveView.RequestLive(_near.m_uid, false);
+            for (int frame = 0, kept = 40; frame < 300 && kept > 0; frame++)
+            {
+                EngineLoop.Step();
+                Assert.True(kept - Kept() <= 16, $"{kept - Kept()} objects went in one tick");
+                kept = Kept();
+            }
+            Assert.Equal(0, Kept());
         }
 
         [Fact]

@@ -35,6 +35,7 @@ internal static class RemoteSceneObjectsPatch
     private static readonly List<ZDO> Found = new();
     private static readonly HashSet<ZDO> Kept = new();
     private static readonly HashSet<ZDO> Current = new();
+    private static readonly List<ZDO> Deferred = new();
     private static readonly Dictionary<string, int> Pending = new(StringComparer.Ordinal);
     private static bool _failed;
     private static float _nextStatus;
@@ -90,6 +91,7 @@ internal static class RemoteSceneObjectsPatch
 
             // Objects that left the exit zones are let go a few at a time.
             int destroyed = 0;
+            Deferred.Clear();
             foreach (ZDO zdo in Kept)
             {
                 if (Current.Contains(zdo) || __instance.FindInstance(zdo) == null) continue;
@@ -101,11 +103,13 @@ internal static class RemoteSceneObjectsPatch
                 PortalStreamingStats.DestroysDeferred++;
                 currentNearObjects.Add(zdo);
                 Current.Add(zdo);
+                Deferred.Add(zdo);
             }
             PortalStreamingStats.ObjectsDestroyed += destroyed;
             PortalStreamingStats.MaxDestroysPerTick = Math.Max(PortalStreamingStats.MaxDestroysPerTick, destroyed);
             Kept.Clear();
             foreach (ZDO zdo in Found) Kept.Add(zdo);
+            Kept.UnionWith(Deferred);
 
             if (PortalStreamingStats.Enabled && Time.unscaledTime >= _nextStatus && Found.Count > 0)
             {

@@ -40,6 +40,7 @@ internal static class ValheimRemoteTerrain
         _remoteCenter = null;
         if (_remote == null) return;
         SetVisible(_remote, false);
+        if (_vanilla != null) SetVisible(_vanilla, true);
         UnityEngine.Object.Destroy(_remote.gameObject);
         _remote = null;
     }

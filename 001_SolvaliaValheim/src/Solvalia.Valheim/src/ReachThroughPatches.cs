@@ -257,6 +257,8 @@ namespace Solvalia.Valheim
             QueryTriggerInteraction triggers, Vector3 reference)
         {
             int count = UnityEngine.Physics.OverlapSphereNonAlloc(center, radius, results, layerMask, triggers);
+            // found where it is, so no map from an earlier query applies to it
+            for (int i = 0; i < count; i++) if (results[i] != null) ForgetBeyond(results[i]);
             CyronorManager manager = SolvaliaPlugin.Manager;
             if (!Enabled || manager == null || !manager.HasReachablePortalNear(center, radius))
             {

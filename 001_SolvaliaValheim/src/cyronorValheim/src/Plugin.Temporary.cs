@@ -226,7 +226,7 @@ namespace Solvalia.Valheim
             if (GetMode(gate) != CyronorTempMode.Crossing)
                 return;
             // A client can only report a crossing of a link that really exists.
-            if (Partner(gate) != destination)
+            if (destination == null || Partner(gate) != destination)
                 return;
 
             if (!Witnessed(sender, gate.GetPosition(), destination.GetPosition()))

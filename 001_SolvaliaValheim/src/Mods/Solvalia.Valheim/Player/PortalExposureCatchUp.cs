@@ -13,6 +13,7 @@ namespace Solvalia.Valheim
         private const float CatchUpSpeed = 8f;
         private const float CatchUpSeconds = 1.5f;
         private static readonly Dictionary<UnityEngine.PostProcessing.PostProcessingProfile, (float Up, float Down)> Original = new Dictionary<UnityEngine.PostProcessing.PostProcessingProfile, (float Up, float Down)>();
+        private static readonly HashSet<UnityEngine.PostProcessing.PostProcessingProfile> Untouched = new HashSet<UnityEngine.PostProcessing.PostProcessingProfile>();
         private static float _until;
 
         internal static void Begin()
@@ -25,7 +26,7 @@ namespace Solvalia.Valheim
                 UnityEngine.PostProcessing.EyeAdaptationModel.Settings settings = profile.eyeAdaptation.settings;
                 if (!Original.ContainsKey(profile))
                 {
-                    if (settings.speedUp == CatchUpSpeed && settings.speedDown == CatchUpSpeed) continue;
+                    if (settings.speedUp == CatchUpSpeed && settings.speedDown == CatchUpSpeed) { Untouched.Add(profile); continue; }
                     Original[profile] = (settings.speedUp, settings.speedDown);
                 }
                 settings.speedUp = Mathf.Max(settings.speedUp, CatchUpSpeed);
@@ -58,7 +59,7 @@ namespace Solvalia.Valheim
             foreach (UnityEngine.PostProcessing.PostProcessingBehaviour behaviour in Object.FindObjectsOfType<UnityEngine.PostProcessing.PostProcessingBehaviour>())
             {
                 UnityEngine.PostProcessing.PostProcessingProfile profile = behaviour.profile;
-                if (profile == null || Original.ContainsKey(profile)) continue;
+                if (profile == null || Original.ContainsKey(profile) || Untouched.Contains(profile)) continue;
                 UnityEngine.PostProcessing.EyeAdaptationModel.Settings settings = profile.eyeAdaptation.settings;
                 if (settings.speedUp == CatchUpSpeed && settings.speedDown == CatchUpSpeed)
                 {
@@ -68,6 +69,7 @@ namespace Solvalia.Valheim
                 }
             }
             Original.Clear();
+            Untouched.Clear();
         }
     }
 }

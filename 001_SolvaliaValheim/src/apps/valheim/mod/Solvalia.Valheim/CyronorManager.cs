@@ -2406,7 +2406,7 @@ namespace Solvalia.Valheim
             _candidates.Clear();
             foreach (KeyValuePair<string, Cyronor> item in _worldPortals)
             {
-                if (!_corePortals.TryGetValue(item.Key, out Solvalia.Core.Portal portal) ||
+                if (item.Value == null || !_corePortals.TryGetValue(item.Key, out Solvalia.Core.Portal portal) ||
                     !portal.IsTraversable || !IsLiveView(item.Key))
                 {
                     continue;
