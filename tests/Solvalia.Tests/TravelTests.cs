@@ -219,8 +219,9 @@ namespace Solvalia.Tests
             for (int frame = 0, kept = 40; frame < 300 && kept > 0; frame++)
             {
                 EngineLoop.Step();
-                Assert.True(kept - Kept() <= 16, $"{kept - Kept()} objects went in one tick");
-                kept = Kept();
+                int now = Kept();
+                Assert.True(kept - now <= 16, $"{kept - now} objects went in one tick");
+                kept = now;
             }
             Assert.Equal(0, Kept());
         }

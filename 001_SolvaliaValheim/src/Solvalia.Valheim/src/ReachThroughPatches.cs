@@ -283,9 +283,6 @@ namespace Solvalia.Valheim
                     }
 
                     results[kept++] = collider;
-
-                    // found on this side, so no map from an earlier query applies to it
-                    ForgetBeyond(collider);
                 }
 
                 return kept + OverlapBeyond(manager, portal, center, radius, layerMask, triggers,
