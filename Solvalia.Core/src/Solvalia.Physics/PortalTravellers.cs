@@ -17,17 +17,3 @@ namespace Solvalia.Physics
 
     public enum PortalRaycastTermination { NoHit, Hit, InvalidPortal, MaximumPortalTraversals }
 }
-
-namespace Solvalia.Rendering
-{
-    public enum PortalViewTier { High, Medium, Low, Minimal }
-}
-
-namespace Solvalia.Streaming
-{
-    /// <summary>How much of a remote zone is wanted; a higher value asks for more.</summary>
-    public enum RemoteInterestTier { Render, Interactive, CrossingReady }
-
-    [System.Flags]
-    public enum PortalRemoteSimulation { None = 0, RecordOnly = 1 }
-}

@@ -1,0 +1,4 @@
+namespace Solvalia.Rendering
+{
+    public enum PortalViewTier { High, Medium, Low, Minimal }
+}
