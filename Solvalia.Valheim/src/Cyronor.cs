@@ -103,9 +103,9 @@ namespace Solvalia.Valheim
             {
                 gameObject.AddComponent<CyronorClimate>();
             }
-            if (GetComponent<SolvaLiaoundscape>() == null)
+            if (GetComponent<SolvaliaSoundscape>() == null)
             {
-                gameObject.AddComponent<SolvaLiaoundscape>();
+                gameObject.AddComponent<SolvaliaSoundscape>();
             }
             if (GetComponent<CyronorLightLeak>() == null)
             {
@@ -269,7 +269,7 @@ namespace Solvalia.Valheim
                 return null;
             }
 
-            switch (SolvaLiaeal.Get(Zdo))
+            switch (SolvaliaSeal.Get(Zdo))
             {
                 case PortalSealedSide.Back:
                     return "$cyronor_seal_hover_back";
@@ -340,7 +340,7 @@ namespace Solvalia.Valheim
             }
 
             // Plain Use re-tags; Alt+Use opens the re-link panel.
-            if (!SolvaLiaerverCheck.ServerHasMod)
+            if (!SolvaliaServerCheck.ServerHasMod)
             {
                 user.Message(MessageHud.MessageType.Center, "$cyronor_hint_no_server_mod");
                 return true;

@@ -714,7 +714,7 @@ namespace Solvalia.Valheim
         // surface when over water.
         private ParticleSystem MakeSteam(float radius)
         {
-            GameObject child = new GameObject("SolvaLiateam");
+            GameObject child = new GameObject("SolvaliaSteam");
             child.transform.SetParent(transform, false);
             Vector3 center = transform.position;
             child.transform.position = new Vector3(
@@ -789,7 +789,7 @@ namespace Solvalia.Valheim
         {
             if (_shelter == null)
             {
-                GameObject child = new GameObject("SolvaLiahelter");
+                GameObject child = new GameObject("SolvaliaShelter");
                 child.transform.SetParent(transform, false);
 
                 child.transform.localPosition = Vector3.up * 1.5f;

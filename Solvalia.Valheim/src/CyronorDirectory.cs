@@ -123,7 +123,7 @@ namespace Solvalia.Valheim
                     Held = CyronorLink.IsHeld(zdo),
                     PairIsOtherKind = hasExit && CyronorLink.IsVanilla(pair),
                     Direction = CyronorDirection.Get(zdo),
-                    SealedSide = SolvaLiaeal.Get(zdo),
+                    SealedSide = SolvaliaSeal.Get(zdo),
                     Locked = CyronorLock.IsLocked(zdo)
                 });
             }
@@ -268,7 +268,7 @@ namespace Solvalia.Valheim
             if (zdo == null)
                 return null;
             // Without the server's half the gate cannot link; nothing else matters.
-            if (!SolvaLiaerverCheck.ServerHasMod)
+            if (!SolvaliaServerCheck.ServerHasMod)
                 return CyronorLocalization.L("$cyronor_hint_no_server_mod");
             ZDOID heldFor = CyronorLink.Get(zdo);
             ZDO partner = heldFor == ZDOID.None ? null : ZDOMan.instance?.GetZDO(heldFor);

@@ -52,14 +52,14 @@ namespace Solvalia.Valheim
         private const float MaxLightRatio = 1.5f;
         private const int FileMagic = 0x56464752;
         private const int FileVersion = 1;
-        private readonly Dictionary<string, SolvaLianapshot> _snapshots = new Dictionary<string, SolvaLianapshot>(System.StringComparer.Ordinal);
+        private readonly Dictionary<string, SolvaliaSnapshot> _snapshots = new Dictionary<string, SolvaliaSnapshot>(System.StringComparer.Ordinal);
         private readonly Dictionary<string, Task<byte[]>> _loading = new Dictionary<string, Task<byte[]>>(System.StringComparer.Ordinal);
         private readonly HashSet<string> _checkedDisk = new HashSet<string>(System.StringComparer.Ordinal);
         // When each approach became valid, so a window is captured only once
         // the world around its gate has finished streaming.
         private readonly Dictionary<string, float> _nearSince = new Dictionary<string, float>(System.StringComparer.Ordinal);
         private readonly HashSet<string> _takenThisVisit = new HashSet<string>(System.StringComparer.Ordinal);
-        private readonly List<(CyronorView view, SolvaLianapshot picture, int side)> _composites = new List<(CyronorView, SolvaLianapshot, int)>();
+        private readonly List<(CyronorView view, SolvaliaSnapshot picture, int side)> _composites = new List<(CyronorView, SolvaliaSnapshot, int)>();
         private readonly List<CyronorView> _suppressed = new List<CyronorView>();
         private readonly List<MaterialPropertyBlock> _blocks = new List<MaterialPropertyBlock>();
         private readonly List<MaterialPropertyBlock> _fogBlocks = new List<MaterialPropertyBlock>();
@@ -147,7 +147,7 @@ namespace Solvalia.Valheim
                     string key = Key(id, side);
                     if (!_takenThisVisit.Add(key))
                         continue;
-                    _snapshots.TryGetValue(key, out SolvaLianapshot? existing);
+                    _snapshots.TryGetValue(key, out SolvaliaSnapshot? existing);
                     if (existing != null && Time.time - existing.CapturedAt < RefreshSeconds)
                     {
                         continue;
@@ -241,7 +241,7 @@ namespace Solvalia.Valheim
             // surface cannot drift out of sync with the colour it belongs with.
             float[] depths = MeasureDepths(gate.Id, eye, look, point);
             ValheimRemoteEnvironment.GetLighting(point, out _, out Color fillLight, out Color directLight);
-            SolvaLianapshot snapshot = Create(pixels, depths, Luminance(fillLight + directLight * 0.6f));
+            SolvaliaSnapshot snapshot = Create(pixels, depths, Luminance(fillLight + directLight * 0.6f));
             snapshot.CapturedAt = Time.time;
             Store(Key(gate.Id, side), snapshot);
             Save(Key(gate.Id, side), pixels, depths, snapshot.CaptureLight);
@@ -344,7 +344,7 @@ namespace Solvalia.Valheim
             {
                 for (int i = 0; i < 48; i++)
                 {
-                    Vector3 rayLocal = SolvaLianapshot.LocalRay(i / 47f, j / 35f);
+                    Vector3 rayLocal = SolvaliaSnapshot.LocalRay(i / 47f, j / 35f);
                     Vector3 ray = look * rayLocal;
                     // Each ray starts where it leaves the projector's sphere,
                     // 2.5 m out from the camera.
@@ -379,15 +379,15 @@ namespace Solvalia.Valheim
             return depths;
         }
 
-        private static SolvaLianapshot Create(byte[] pixels, float[] depths, float light)
+        private static SolvaliaSnapshot Create(byte[] pixels, float[] depths, float light)
         {
             Texture2D texture = NewTexture();
             texture.SetPixelData(pixels, 0);
             texture.Apply(updateMipmaps: true, makeNoLongerReadable: true);
-            return new SolvaLianapshot
+            return new SolvaliaSnapshot
             {
                 Texture = texture,
-                Mesh = SolvaLianapshot.BuildMesh(depths),
+                Mesh = SolvaliaSnapshot.BuildMesh(depths),
                 CaptureLight = light
             };
         }
@@ -405,9 +405,9 @@ namespace Solvalia.Valheim
             return texture;
         }
 
-        private void Store(string key, SolvaLianapshot snapshot)
+        private void Store(string key, SolvaliaSnapshot snapshot)
         {
-            if (_snapshots.TryGetValue(key, out SolvaLianapshot? previous)) previous.Destroy();
+            if (_snapshots.TryGetValue(key, out SolvaliaSnapshot? previous)) previous.Destroy();
             _snapshots[key] = snapshot;
             _checkedDisk.Add(key);
         }
@@ -430,7 +430,7 @@ namespace Solvalia.Valheim
             if (key == _worldKey) return key.Length > 0;
             // A leftover snapshot from the previous world would show the wrong
             // scenery.
-            foreach (SolvaLianapshot snapshot in _snapshots.Values) snapshot.Destroy();
+            foreach (SolvaliaSnapshot snapshot in _snapshots.Values) snapshot.Destroy();
             _snapshots.Clear();
             _loading.Clear();
             _checkedDisk.Clear();
@@ -481,9 +481,9 @@ namespace Solvalia.Valheim
             });
         }
 
-        private SolvaLianapshot? Get(string key)
+        private SolvaliaSnapshot? Get(string key)
         {
-            if (_snapshots.TryGetValue(key, out SolvaLianapshot? snapshot)) return snapshot;
+            if (_snapshots.TryGetValue(key, out SolvaliaSnapshot? snapshot)) return snapshot;
             if (_checkedDisk.Add(key))
             {
                 string path = PathFor(key);
@@ -514,7 +514,7 @@ namespace Solvalia.Valheim
             if (task.Status != TaskStatus.RanToCompletion || task.Result == null || _snapshots.ContainsKey(ready)) return;
             try
             {
-                SolvaLianapshot? snapshot = Decode(task.Result);
+                SolvaliaSnapshot? snapshot = Decode(task.Result);
                 if (snapshot != null) _snapshots[ready] = snapshot;
             }
             catch (System.Exception exception)
@@ -523,7 +523,7 @@ namespace Solvalia.Valheim
             }
         }
 
-        private static SolvaLianapshot? Decode(byte[] data)
+        private static SolvaliaSnapshot? Decode(byte[] data)
         {
             using (BinaryReader reader = new BinaryReader(new MemoryStream(data)))
             {
@@ -549,10 +549,10 @@ namespace Solvalia.Valheim
                     Object.Destroy(texture);
                     return null;
                 }
-                return new SolvaLianapshot
+                return new SolvaliaSnapshot
                 {
                     Texture = texture,
-                    Mesh = SolvaLianapshot.BuildMesh(depths),
+                    Mesh = SolvaliaSnapshot.BuildMesh(depths),
                     CaptureLight = light
                 };
             }
@@ -582,7 +582,7 @@ namespace Solvalia.Valheim
             foreach (CyronorView view in _manager.Views)
             {
                 if (view == null) continue;
-                SolvaLianapshot? picture = null;
+                SolvaliaSnapshot? picture = null;
                 // A side with no frozen picture keeps its fallback, so a view
                 // waiting on a capture never shows a hole in the world.
                 if (view.isActiveAndEnabled && view.FillShown
@@ -630,7 +630,7 @@ namespace Solvalia.Valheim
             while (_fogBlocks.Count < _composites.Count) _fogBlocks.Add(new MaterialPropertyBlock());
             for (int i = 0; i < _composites.Count; i++)
             {
-                (CyronorView view, SolvaLianapshot picture, int side) = _composites[i];
+                (CyronorView view, SolvaliaSnapshot picture, int side) = _composites[i];
                 if (view == null || view.MaskMesh == null || view.SurfaceMesh == null) continue;
                 MaterialPropertyBlock block = _blocks[i];
                 block.Clear();
@@ -653,7 +653,7 @@ namespace Solvalia.Valheim
 
         // A snapshot keeps the light it was captured in, so it is scaled by how
         // much the light at the exit has changed since.
-        private static void UpdateLight(SolvaLianapshot snapshot, Vector3 exit)
+        private static void UpdateLight(SolvaliaSnapshot snapshot, Vector3 exit)
         {
             if (Time.time < snapshot.NextLightCheck) return;
             snapshot.NextLightCheck = Time.time + 2f;
@@ -761,7 +761,7 @@ namespace Solvalia.Valheim
         {
             Detach();
             _buffer?.Release();
-            foreach (SolvaLianapshot snapshot in _snapshots.Values) snapshot.Destroy();
+            foreach (SolvaliaSnapshot snapshot in _snapshots.Values) snapshot.Destroy();
             _snapshots.Clear();
             foreach (Material? material in new[] { _clearMaterial, _maskMaterial, _unmaskMaterial, _frozenMaterial, _depthMaterial, _fogMaterial })
             {

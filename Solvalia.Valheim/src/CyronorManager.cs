@@ -415,10 +415,10 @@ namespace Solvalia.Valheim
             CyronorRelink.EnsureRegistered();
             CyronorTemporary.EnsureRegistered();
             CyronorDirection.EnsureRegistered();
-            SolvaLiaeal.EnsureRegistered();
+            SolvaliaSeal.EnsureRegistered();
             CyronorLock.EnsureRegistered();
             CyronorAccess.EnsureRegistered();
-            SolvaLiaerverCheck.Tick();
+            SolvaliaServerCheck.Tick();
             CyronorAccess.Tick();
             _pairing?.Tick();
             CyronorInterpolation.RestoreDue();
@@ -1425,7 +1425,7 @@ namespace Solvalia.Valheim
                 }
 
                 portal.SetDirection(CyronorDirection.Get(zdo));
-                portal.SetSealedSide(SolvaLiaeal.Get(zdo));
+                portal.SetSealedSide(SolvaliaSeal.Get(zdo));
                 portal.SetBlockedFaces(CyronorWallCheck.Update(worldPortal, zdo, liveShape.LocalCenter, lipRadii));
 
                 EnsurePortalView(id, worldPortal, liveShape.LocalCenter, lipRadii);
@@ -1522,7 +1522,7 @@ namespace Solvalia.Valheim
                         if (_virtualPortalIds.Contains(targetId))
                         {
                             virtualPortal.SetDirection(CyronorDirection.Get(remote));
-                            virtualPortal.SetSealedSide(SolvaLiaeal.Get(remote));
+                            virtualPortal.SetSealedSide(SolvaliaSeal.Get(remote));
                             virtualPortal.SetBlockedFaces(CyronorWallCheck.Get(remote));
                         }
                     }

@@ -897,12 +897,12 @@ public sealed class CyronorRenderManager : MonoBehaviour
             return false;
         }
 
-        _clearMaterial = CreateStencilMaterial(shader, "SolvaLiatencilClear", CompareFunction.Always, 0, StencilOp.Zero, 0, CompareFunction.Always);
-        _maskMaterial = CreateStencilMaterial(shader, "SolvaLiatencilMask", CompareFunction.Always, StencilBit, StencilOp.Replace, 0, CompareFunction.LessEqual);
+        _clearMaterial = CreateStencilMaterial(shader, "SolvaliaStencilClear", CompareFunction.Always, 0, StencilOp.Zero, 0, CompareFunction.Always);
+        _maskMaterial = CreateStencilMaterial(shader, "SolvaliaStencilMask", CompareFunction.Always, StencilBit, StencilOp.Replace, 0, CompareFunction.LessEqual);
         _compositeMaterial = CreateStencilMaterial(shader, "CyronorComposite", CompareFunction.Equal, StencilBit, StencilOp.Zero, 15, CompareFunction.Always);
         // The surface path has no opening stencil: the texture already contains
         // the exact opening, and depth selects its silhouette.
-        _surfaceMaterial = CreateStencilMaterial(shader, "SolvaLiaurfaceComposite", CompareFunction.Always, 0, StencilOp.Keep, 15, CompareFunction.LessEqual);
+        _surfaceMaterial = CreateStencilMaterial(shader, "SolvaliaSurfaceComposite", CompareFunction.Always, 0, StencilOp.Keep, 15, CompareFunction.LessEqual);
         _fogMaterial = CyronorFogVeil.CreateMaterial(shader, "CyronorFogVeil");
         _glassLensMaterial = CreateStencilMaterial(shader, "CyronorGlassLens", CompareFunction.Always, 0, StencilOp.Keep, 15, CompareFunction.LessEqual);
         _glassLensMaterial.SetColor(ColorId, CyronorGlassEdge.Tint);

@@ -745,7 +745,7 @@ public sealed class CyronorView : MonoBehaviour
             }
         }
 
-        var mesh = BuildMesh("SolvaLiaurface", vertices, triangles);
+        var mesh = BuildMesh("SolvaliaSurface", vertices, triangles);
         mesh.MarkDynamic();
         return mesh;
     }

@@ -1277,7 +1277,7 @@ namespace Solvalia.Valheim
             {
                 return;
             }
-            if (SolvaLiaeal.Get(gate) == side)
+            if (SolvaliaSeal.Get(gate) == side)
             {
                 return;
             }
@@ -1291,7 +1291,7 @@ namespace Solvalia.Valheim
                 player.Message(MessageHud.MessageType.Center, "$piece_noaccess");
                 return;
             }
-            SolvaLiaeal.Request(_detailGate, side);
+            SolvaliaSeal.Request(_detailGate, side);
         }
 
         private static string WallToken(PortalFaces faces, string prefix)
@@ -1304,9 +1304,9 @@ namespace Solvalia.Valheim
         // and wall checks.
         private static string SealSummary(ZDO gate, ZDO partner, string partnerName)
         {
-            PortalSealedSide side = SolvaLiaeal.Get(gate);
+            PortalSealedSide side = SolvaliaSeal.Get(gate);
             PortalSealedSide partnerSide = partner != null && CyronorLink.IsGate(partner)
-                ? SolvaLiaeal.Get(partner) : PortalSealedSide.None;
+                ? SolvaliaSeal.Get(partner) : PortalSealedSide.None;
             PortalFaces walls = CyronorWallCheck.Get(gate);
             PortalFaces partnerWalls = partner != null && CyronorLink.IsGate(partner)
                 ? CyronorWallCheck.Get(partner) : PortalFaces.None;
@@ -1455,7 +1455,7 @@ namespace Solvalia.Valheim
                 _directionSummary.text = DirectionSummary(gate, partner, name, partnerName);
             }
 
-            PortalSealedSide mine = SolvaLiaeal.Get(gate);
+            PortalSealedSide mine = SolvaliaSeal.Get(gate);
             foreach (var item in _sealButtons)
             {
                 item.Button.Button.interactable = !locked;
@@ -1552,7 +1552,7 @@ namespace Solvalia.Valheim
                 parts.Add(CyronorLocalization.L(entry.Direction == PortalTraversalDirection.OutOnly
                     ? "$cyronor_ui_row_one_way_out" : "$cyronor_ui_row_one_way_in"));
             }
-            string sealed_ = SolvaLiaeal.RowToken(entry.SealedSide);
+            string sealed_ = SolvaliaSeal.RowToken(entry.SealedSide);
             if (sealed_ != null)
             {
                 parts.Add(CyronorLocalization.L(sealed_));
@@ -1706,7 +1706,7 @@ namespace Solvalia.Valheim
                     return entry.Locked || CyronorLiveView.GetMode(self) != CyronorLiveMode.Default
                            || CyronorClimateSpread.GetMode(self) != CyronorClimateMode.Default
                            || CyronorDirection.Get(self) != PortalTraversalDirection.Both
-                           || SolvaLiaeal.Get(self) != PortalSealedSide.None;
+                           || SolvaliaSeal.Get(self) != PortalSealedSide.None;
                 default:
                     return true;
             }

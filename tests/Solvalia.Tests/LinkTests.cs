@@ -88,7 +88,7 @@ namespace Solvalia.Tests
             Assert.NotNull(a.GetComponent<CyronorWeather>());
             Assert.NotNull(a.GetComponent<CyronorAtmosphere>());
             Assert.NotNull(a.GetComponent<CyronorClimate>());
-            Assert.NotNull(a.GetComponent<SolvaLiaoundscape>());
+            Assert.NotNull(a.GetComponent<SolvaliaSoundscape>());
             Assert.NotNull(a.GetComponent<CyronorLightLeak>());
             Assert.Null(a.GetComponent<CyronorFrost>());
             Host.Run(1f);
@@ -294,7 +294,7 @@ namespace Solvalia.Tests
             CyronorRelink.Request(Id(a), Id(b), false);
             CyronorHold.Request(Id(a), true);
             CyronorDirection.Request(Id(a), PortalTraversalDirection.InboundOnly);
-            SolvaLiaeal.Request(Id(a), PortalSealedSide.Front);
+            SolvaliaSeal.Request(Id(a), PortalSealedSide.Front);
             a.Zdo.Set(CyronorKeys.Tag, "changed");
             Host.Run(3f);
             Assert.Equal(3, Text.Split('\n').Count(line => line.Contains($"Cyronor {Id(a)}: change from peer {ZNet.GetUID()} refused (locked).")));
@@ -587,7 +587,7 @@ namespace Solvalia.Tests
             Cyronor b = Gate(30f, 0f, "home");
             Host.Run(3f);
 
-            SolvaLiaeal.Request(Id(b), PortalSealedSide.Back);
+            SolvaliaSeal.Request(Id(b), PortalSealedSide.Back);
             Host.MoveTo(new Vector3(10f, 0f, -3f), 0f);
             Host.Run(1f);
             Assert.Contains($"Cyronor {Id(b)}: sealed side Back.", Text);
@@ -596,7 +596,7 @@ namespace Solvalia.Tests
             Cross(a);
             Assert.Contains("[Message] This side is sealed", Text);
             Assert.True(Host.Player.transform.position.x < 15f);
-            SolvaLiaeal.Request(Id(b), PortalSealedSide.None);
+            SolvaliaSeal.Request(Id(b), PortalSealedSide.None);
 
             var wall = new GameObject("wall");
             wall.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, .2f);

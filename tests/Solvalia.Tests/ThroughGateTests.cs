@@ -33,7 +33,7 @@ namespace Solvalia.Tests
             foreach (var (type, name) in new[] { (typeof(CyronorHugin), "_nextAt"), (typeof(CyronorLightLeak), "_nextRank"), (typeof(CyronorLightLeak), "_rankedFrame") })
                 type.GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, name == "_rankedFrame" ? -1 : (object)0f);
             // and so do the caches of far environments and their storms, which would hand out the previous world's weather
-            foreach (var (type, name) in new[] { (typeof(ValheimRemoteEnvironment), "Cache"), (typeof(SolvaLiaoundscape), "Storms") })
+            foreach (var (type, name) in new[] { (typeof(ValheimRemoteEnvironment), "Cache"), (typeof(SolvaliaSoundscape), "Storms") })
                 ((System.Collections.IDictionary)type.GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         }
 
@@ -336,12 +336,12 @@ namespace Solvalia.Tests
 
             // the climate spreads: a shelter from this side's rain at the cold and the hot arch, warmth at the hot one only;
             // none at the ash gate whose climate was switched off
-            Assert.Contains("SolvaLiahelter", Parts(gates[0]));
+            Assert.Contains("SolvaliaShelter", Parts(gates[0]));
             Assert.DoesNotContain("CyronorWarmth", Parts(gates[0]));
-            Assert.Contains("SolvaLiahelter", Parts(gates[2]));
+            Assert.Contains("SolvaliaShelter", Parts(gates[2]));
             Assert.Contains("CyronorWarmth", Parts(gates[2]));
             Assert.DoesNotContain("CyronorWarmth", Parts(gates[3]));
-            Assert.DoesNotContain("SolvaLiahelter", Parts(gates[3]));
+            Assert.DoesNotContain("SolvaliaShelter", Parts(gates[3]));
         }
 
         [Fact]
@@ -379,7 +379,7 @@ namespace Solvalia.Tests
             for (int frame = 0; frame < 150; frame++)
             {
                 EngineLoop.Step();
-                flashed |= wet.GetComponentsInChildren<Light>().Any(light => light.transform.parent == wet.transform && light.name == "SolvaLiaoundscape" && light.enabled);
+                flashed |= wet.GetComponentsInChildren<Light>().Any(light => light.transform.parent == wet.transform && light.name == "SolvaliaSoundscape" && light.enabled);
             }
             Assert.True(Host.Player.GetSEMan().HaveStatusEffect(Wet));
             AudioSource spilled = Assert.Single(wet.GetComponentsInChildren<AudioSource>(), source => source.clip == clip);
@@ -496,7 +496,7 @@ namespace Solvalia.Tests
             Cyronor[] gates = Pairs((new Vector3(0f, 0f, 4600f), "classic", Vector3.zero), (new Vector3(0f, 0f, 3500f), "sealed", new Vector3(10f, 0f, 0f)),
                 (new Vector3(0f, 0f, 3000f), "open", new Vector3(-10f, 0f, 0f)));
             CyronorLiveView.RequestLive(Uid(gates[0]), false);
-            SolvaLiaeal.Request(Uid(gates[1]), PortalSealedSide.Back);
+            SolvaliaSeal.Request(Uid(gates[1]), PortalSealedSide.Back);
             Host.MoveTo(new Vector3(0f, 0f, -12f), 0f);
             Host.Run(3f);
             Assert.Null(View(gates[0]).Texture);

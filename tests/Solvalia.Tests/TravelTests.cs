@@ -283,9 +283,9 @@ namespace Solvalia.Tests
                 Assert.Contains("[Message] " + message + "\n", Text.Substring(from));
             }
 
-            SolvaLiaeal.Request(a.Zdo.m_uid, PortalSealedSide.Back);
+            SolvaliaSeal.Request(a.Zdo.m_uid, PortalSealedSide.Back);
             Refused("This side is sealed");
-            SolvaLiaeal.Request(a.Zdo.m_uid, PortalSealedSide.None);
+            SolvaliaSeal.Request(a.Zdo.m_uid, PortalSealedSide.None);
             CyronorDirection.Request(a.Zdo.m_uid, PortalTraversalDirection.TowardSource);
             Refused("This gate is one-way: you cannot cross from here");
             CyronorDirection.Request(a.Zdo.m_uid, PortalTraversalDirection.Both);

@@ -6,7 +6,7 @@ using Unity::UnityEngine;
 
 namespace Solvalia.Valheim;
 
-internal sealed class SolvaLiaoundscape : MonoBehaviour
+internal sealed class SolvaliaSoundscape : MonoBehaviour
 {
     private const float CheckSeconds = 2f;
     // Past this distance from the camera nothing is heard.
@@ -307,7 +307,7 @@ internal sealed class SolvaLiaoundscape : MonoBehaviour
     private Transform Anchor()
     {
         if (_anchor != null) { return _anchor; }
-        var gameObject = new GameObject("SolvaLiaoundscape");
+        var gameObject = new GameObject("SolvaliaSoundscape");
         gameObject.transform.SetParent(transform, false);
         var visual = _portal?.m_odinVisual;
         gameObject.transform.position = visual != null

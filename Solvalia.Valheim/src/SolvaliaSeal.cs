@@ -5,7 +5,7 @@ using Unity::UnityEngine;
 
 namespace Solvalia.Valheim;
 
-internal static class SolvaLiaeal
+internal static class SolvaliaSeal
 {
     // Which side of a gate is sealed, as stored in its ZDO.
     internal static PortalSealedSide Get(ZDO zdo)

@@ -6,7 +6,7 @@ namespace Solvalia.Valheim
     /// <summary>
     /// The raw layout this item implements, and pure math for it.
     /// </summary>
-    internal sealed class SolvaLianapshot
+    internal sealed class SolvaliaSnapshot
     {
         internal const int Width = 640;
         internal const int Height = 480;

@@ -8,7 +8,7 @@ namespace Solvalia.Valheim
     /// once per connection, and logs a warning on either side when the
     /// versions differ.
     /// </summary>
-    internal static class SolvaLiaerverCheck
+    internal static class SolvaliaServerCheck
     {
         private const string RpcHello = "SeamlessPortal_Hello";
         private const string RpcHelloAck = "SeamlessPortal_HelloAck";
