@@ -76,9 +76,9 @@ namespace Solvalia.Core
         {
             if (_radii != null)
             {
-                var fractionalIndex = (angle / (2d * Math.PI));
-                fractionalIndex -= Math.Floor(fractionalIndex);
-                var scaled = fractionalIndex * _radii.Length;
+                var turnFraction = (angle / (2d * Math.PI));
+                turnFraction -= Math.Floor(turnFraction);
+                var scaled = turnFraction * _radii.Length;
                 var index = (int)Math.Floor(scaled);
                 var t = (float)(scaled - index);
                 var a = _radii[index % _radii.Length];
@@ -177,15 +177,15 @@ namespace Solvalia.Core
             radius = Math.Max(0f, radius);
             height = Math.Max(height, radius * 2f);
             var halfHeight = RadiusAtAngle((float)(3d * Math.PI / 2d));
-            var centerY = -halfHeight;
-            var bottom = centerY + radius;
-            var top = centerY + height - radius;
+            var floorY = -halfHeight;
+            var bottom = floorY + radius;
+            var top = floorY + height - radius;
             return
                 ContainsLocalPoint(new Vector3(-radius, bottom, 0f), -margin) &&
                 ContainsLocalPoint(new Vector3(radius, bottom, 0f), -margin) &&
                 ContainsLocalPoint(new Vector3(-radius, top, 0f), -margin) &&
                 ContainsLocalPoint(new Vector3(radius, top, 0f), -margin) &&
-                ContainsLocalPoint(new Vector3(0f, centerY + height, 0f), -margin);
+                ContainsLocalPoint(new Vector3(0f, floorY + height, 0f), -margin);
         }
 
         public bool ShapeFits(PortalPose portalPose, PortalBounds bounds)
