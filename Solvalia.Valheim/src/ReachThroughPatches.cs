@@ -148,23 +148,23 @@ namespace Solvalia.Valheim
                     }
 
                     // a cast that starts inside a collider reports it at distance 0 with a zero point
-                    var commensal = raw.distance <= 0f && raw.point == default;
+                    var startOverlap = raw.distance <= 0f && raw.point == default;
 
                     // the opening the ray is about to cross is nothing to it
-                    if (further && IsOpeningCollider(collider, cross.Portal, raw.point, commensal))
+                    if (further && IsOpeningCollider(collider, cross.Portal, raw.point, startOverlap))
                     {
                         continue;
                     }
 
                     // nor is the opening it has just come out of
-                    if (last != null && IsOpeningCollider(collider, last, raw.point, commensal))
+                    if (last != null && IsOpeningCollider(collider, last, raw.point, startOverlap))
                     {
                         continue;
                     }
 
                     if (turning)
                     {
-                        raw.point = map.MultiplyPoint3x4(commensal ? origin : raw.point);
+                        raw.point = map.MultiplyPoint3x4(startOverlap ? origin : raw.point);
                         raw.normal = turn * raw.normal;
                         Remember(collider, mapping);
                     }
@@ -270,14 +270,14 @@ namespace Solvalia.Valheim
                 // The reference reaches the centre through a portal: keep only what lies on the
                 // reference's side of it, then add what the sphere meets beyond it.
                 var portal = cross.Portal;
-                int tested = Math.Sign(portal.Pose.ToLocalPoint(
+                int referenceSide = Math.Sign(portal.Pose.ToLocalPoint(
                     ValheimPortalMath.ToCore(reference)).Z);
 
                 int kept = 0;
                 for (int i = 0; i < count; i++)
                 {
                     Collider collider = results[i];
-                    if (collider == null || IsGateCollider(collider, portal) || SideOf(portal, ClosestPoint(collider, center)) * tested < -OverlapSlack)
+                    if (collider == null || IsGateCollider(collider, portal) || SideOf(portal, ClosestPoint(collider, center)) * referenceSide < -OverlapSlack)
                     {
                         continue;
                     }
@@ -286,7 +286,7 @@ namespace Solvalia.Valheim
                 }
 
                 return kept + OverlapBeyond(manager, portal, center, radius, layerMask, triggers,
-                    tested, results, kept, false);
+                    referenceSide, results, kept, false);
             }
 
             foreach (var portal in manager.LivePortals)
@@ -761,13 +761,13 @@ namespace Solvalia.Valheim
 
         internal static float GetGroundHeight(ZoneSystem zoneSystem, Vector3 position)
         {
-            var vanillaZ = zoneSystem.GetGroundHeight(position);
+            var groundHeight = zoneSystem.GetGroundHeight(position);
             if (!IsBeyond)
             {
-                return vanillaZ;
+                return groundHeight;
             }
 
-            position.y = vanillaZ;
+            position.y = groundHeight;
             return map.WorldPoint(position).y;
         }
     }
