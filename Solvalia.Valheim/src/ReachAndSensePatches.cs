@@ -49,7 +49,7 @@ namespace Solvalia.Valheim
                 ? ___m_placeWaterRayMask
                 : ___m_placeRayMask;
             var transform = camera.transform;
-            var ray = PortalPhysicsQuery.Cast(
+            var found = PortalPhysicsQuery.Cast(
                 transform.position,
                 transform.forward,
                 0f,
@@ -57,7 +57,7 @@ namespace Solvalia.Valheim
                 RayLength, mask, QueryTriggerInteraction.UseGlobal,
                 true, out var map, true);
 
-            if (!ray)
+            if (!found)
             {
                 return false;
             }
