@@ -74,7 +74,7 @@ namespace Solvalia.Valheim
                 [AccessTools.Method(typeof(Character), nameof(Character.GetVelocity))] = AccessTools.Method(typeof(PortalAim), nameof(PortalAim.ApparentVelocity)),
             };
             var position = AccessTools.Method(typeof(PortalAim), nameof(PortalAim.ApparentPosition));
-            var lostByDistance = AccessTools.Method(typeof(EffectArea), nameof(EffectArea.IsPointInsideNoMonsterArea));
+            var noMonsterArea = AccessTools.Method(typeof(EffectArea), nameof(EffectArea.IsPointInsideNoMonsterArea));
             var code = new System.Collections.Generic.List<HarmonyLib.CodeInstruction>(instructions);
             int changed = 0;
             for (int i = 0; field != null && i + 1 < code.Count; i++)
@@ -84,7 +84,7 @@ namespace Solvalia.Valheim
                 if (method == transformGetter && i + 2 < code.Count
                     && code[i + 2].operand is System.Reflection.MethodInfo getter && getter == positionGetter
                     // The no-monster-area check keeps reading the target's real position.
-                    && !(i + 3 < code.Count && code[i + 3].operand is System.Reflection.MethodInfo exempt && exempt == lostByDistance))
+                    && !(i + 3 < code.Count && code[i + 3].operand is System.Reflection.MethodInfo exempt && exempt == noMonsterArea))
                 {
                     code[i + 1].opcode = System.Reflection.Emit.OpCodes.Call;
                     code[i + 1].operand = position;
@@ -113,7 +113,7 @@ namespace Solvalia.Valheim
     internal static class AttackProjectileAimPatch
     {
         // The aim turns at most 90 degrees away from the creature's facing.
-        private const float TurnRate = 1.5707964f;
+        private const float MaxTurn = 1.5707964f;
 
         private static void Postfix(ref Vector3 spawnPoint, ref Vector3 aimDir, BaseAI ___m_baseAI, Humanoid ___m_character, bool ___m_useCharacterFacing)
         {
@@ -124,7 +124,7 @@ namespace Solvalia.Valheim
             Vector3 apparent = PortalAim.Apparent(___m_baseAI, target, truth);
             if (apparent == truth) return;
             Vector3 seen = (apparent - spawnPoint).normalized;
-            aimDir = Vector3.RotateTowards(___m_character.transform.forward, seen, TurnRate, 1f);
+            aimDir = Vector3.RotateTowards(___m_character.transform.forward, seen, MaxTurn, 1f);
         }
     }
 }
