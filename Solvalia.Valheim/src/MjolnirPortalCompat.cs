@@ -75,11 +75,11 @@ static class MjolnirPortalCompat
         if (!manager.TryGetPortal(traveller.LastSourcePortalId, out var source) ||
             !source.IsTraversable || source.Pair?.Id != traveller.LastDestinationPortalId) return false;
 
-        Vector3 owner = actor.transform.position;
+        Vector3 actorPosition = actor.transform.position;
         Vector3 sourcePosition = ValheimPortalMath.ToUnity(source.Pose.Position);
         Vector3 pairPosition = ValheimPortalMath.ToUnity(source.Pair.Pose.Position);
-        routeDistance = Vector3.Distance(owner, pairPosition) + Vector3.Distance(sourcePosition, point);
-        if (routeDistance >= Vector3.Distance(owner, point)) return false;
+        routeDistance = Vector3.Distance(actorPosition, pairPosition) + Vector3.Distance(sourcePosition, point);
+        if (routeDistance >= Vector3.Distance(actorPosition, point)) return false;
         mapped = ValheimPortalMath.TransformPoint(source.GetTransformToPair(), point);
         return true;
     }
