@@ -188,12 +188,12 @@ internal sealed class RavenSentinel
         // serves as the head; failing that, the neck itself does.
         if (_head == null && _neck != null)
         {
-            foreach (Transform waist in _neck)
+            foreach (Transform candidate in _neck)
             {
-                var name = waist.name.ToLowerInvariant();
-                if (waist.childCount == 0 || name.Contains("light") || name.Contains("end")
+                var name = candidate.name.ToLowerInvariant();
+                if (candidate.childCount == 0 || name.Contains("light") || name.Contains("end")
                     || name.Contains("jaw") || name.Contains("beak")) continue;
-                _head = waist;
+                _head = candidate;
                 break;
             }
 
