@@ -66,8 +66,7 @@ namespace Solvalia.Valheim
             _suppressed = 0;
 
             CyronorManager manager = SolvaliaPlugin.Manager;
-            bool enabled = PortalManagerConfig.IsCreatureTraversalEnabled;
-            if (!enabled || manager == null)
+            if (!PortalManagerConfig.IsCreatureTraversalEnabled || manager == null)
             {
                 if (Routes.Count > 0)
                     CancelAll("creature traversal disabled");
