@@ -63,15 +63,15 @@ internal static class OdinPortalAsset
             OdinPortalVisual controller = visual.AddComponent<OdinPortalVisual>();
             Transform huginAnchor = AddGroup(visual.transform, "Raven_Huginn", HuginPerch);
             Transform muninAnchor = AddGroup(visual.transform, "Raven_Muninn", MuninPerch);
-            Material carvedEye = GetMaterial(
+            Material carvedRavenWood = GetMaterial(
                 "MAT_Raven_CarvedWood", frame, wood, stone, materials);
-            if (carvedEye.HasProperty("_Cull")) carvedEye.SetInt("_Cull", 0);
-            if (carvedEye.HasProperty("_CullMode")) carvedEye.SetInt("_CullMode", 0);
+            if (carvedRavenWood.HasProperty("_Cull")) carvedRavenWood.SetInt("_Cull", 0);
+            if (carvedRavenWood.HasProperty("_CullMode")) carvedRavenWood.SetInt("_CullMode", 0);
             Texture nativeCarvingGrain = wood != null && wood.HasProperty("_MainTex")
                 ? wood.GetTexture("_MainTex") ?? _wood : _wood;
-            bool nativeHuginn = TryAddNativeRaven(huginAnchor, "Hugin", HuginYaw, carvedEye,
+            bool nativeHuginn = TryAddNativeRaven(huginAnchor, "Hugin", HuginYaw, carvedRavenWood,
                 nativeCarvingGrain, logger);
-            bool nativeMuninn = TryAddNativeRaven(muninAnchor, "Munin", MuninYaw, carvedEye,
+            bool nativeMuninn = TryAddNativeRaven(muninAnchor, "Munin", MuninYaw, carvedRavenWood,
                 nativeCarvingGrain, logger);
 
             foreach (var part in _parts)
@@ -84,20 +84,20 @@ internal static class OdinPortalAsset
                 if (nativeMuninn && part.Name.StartsWith("Muninn_", StringComparison.Ordinal))
                     continue;
 
-                var part2 = new GameObject(part.Name);
+                var partObject = new GameObject(part.Name);
                 Transform parent = part.Name.StartsWith("Huginn_", StringComparison.Ordinal)
                     ? huginAnchor
                     : part.Name.StartsWith("Muninn_", StringComparison.Ordinal) ? muninAnchor
                     : visual.transform;
-                part2.transform.SetParent(parent, false);
+                partObject.transform.SetParent(parent, false);
                 if (parent != visual.transform)
                 {
                     // The source crows are modeled in place on the frame, so
                     // offset the mesh back by its anchor's position.
-                    part2.transform.localPosition = -parent.localPosition;
+                    partObject.transform.localPosition = -parent.localPosition;
                 }
-                part2.AddComponent<MeshFilter>().sharedMesh = part.Mesh;
-                MeshRenderer renderer = part2.AddComponent<MeshRenderer>();
+                partObject.AddComponent<MeshFilter>().sharedMesh = part.Mesh;
+                MeshRenderer renderer = partObject.AddComponent<MeshRenderer>();
                 Material[] mats = new Material[part.Materials.Length];
                 for (int i = 0; i < mats.Length; i++)
                     mats[i] = GetMaterial(part.Materials[i], frame, wood, stone, materials);
@@ -115,11 +115,11 @@ internal static class OdinPortalAsset
             }
             // The cloned vanilla stone frame remains only as a disabled
             // rollback.
-            foreach (MeshRenderer renderer2 in prefab.GetComponentsInChildren<MeshRenderer>(true))
-                if (!renderer2.transform.IsChildOf(visual.transform))
+            foreach (MeshRenderer nativeRenderer in prefab.GetComponentsInChildren<MeshRenderer>(true))
+                if (!nativeRenderer.transform.IsChildOf(visual.transform))
                 {
-                    renderers.Add((renderer2, renderer2.enabled));
-                    renderer2.enabled = false;
+                    renderers.Add((nativeRenderer, nativeRenderer.enabled));
+                    nativeRenderer.enabled = false;
                 }
 
             // Box colliders stand in for the posts and the lintel; a convex
@@ -404,9 +404,9 @@ internal static class OdinPortalAsset
                 {
                     // Tile the wood grain three times across the texture and
                     // modulate the tone by its relative brightness.
-                    int faceX = (int)((x * 3L * woodWidth / width) % woodWidth);
-                    int faceY = (int)((y * 3L * woodHeight / height) % woodHeight);
-                    Color32 q = wood[faceY * woodWidth + faceX];
+                    int grainX = (int)((x * 3L * woodWidth / width) % woodWidth);
+                    int grainY = (int)((y * 3L * woodHeight / height) % woodHeight);
+                    Color32 q = wood[grainY * woodWidth + grainX];
                     value *= Mathf.Clamp((.2126f * q.r + .7152f * q.g + .0722f * q.b) / woodLuma, .7f, 1.3f);
                 }
                 pixels[index] = new Color32(
