@@ -63,8 +63,8 @@ namespace Solvalia.Valheim
                 CyronorRayTracingInterop.MarkNoLightProxy(renderer);
             }
 
-            _hugin = AddRaven("Raven_Huginn", "Hugin", RavenRole.WatchesTraveller, HuginEye, 0f, 5f, OdinPortalAsset.HuginReach);
-            _munin = AddRaven("Raven_Muninn", "Munin", RavenRole.WatchesGate, MuninEye, OdinPortalAsset.MuninYaw, 3f, OdinPortalAsset.MuninReach);
+            _hugin = AddRaven("Raven_Huginn", "Hugin", RavenRole.WatchesTraveller, HuginEye, OdinPortalAsset.HuginYaw, OdinPortalAsset.HuginLean, OdinPortalAsset.HuginReach);
+            _munin = AddRaven("Raven_Muninn", "Munin", RavenRole.WatchesGate, MuninEye, OdinPortalAsset.MuninYaw, OdinPortalAsset.MuninLean, OdinPortalAsset.MuninReach);
         }
 
         /// <summary>
