@@ -128,9 +128,8 @@ namespace Solvalia.Valheim
         /// </summary>
         private static Sprite LoadBuildIcon()
         {
-            Stream stream = typeof(CyronorPrefab).Assembly.GetManifestResourceStream(BuildIconResource)
+            using Stream source = typeof(CyronorPrefab).Assembly.GetManifestResourceStream(BuildIconResource)
                 ?? throw new FileNotFoundException($"Embedded Cyronor build icon is missing: {BuildIconResource}");
-            using Stream source = stream;
             using var rawIcon = new MemoryStream();
             source.CopyTo(rawIcon);
 
@@ -181,14 +180,14 @@ namespace Solvalia.Valheim
 
             // The first trigger's box collider becomes the opening volume; the
             // vanilla triggers themselves are removed.
-            foreach (TeleportWorldTrigger tw in prefab.GetComponentsInChildren<TeleportWorldTrigger>(true))
+            foreach (TeleportWorldTrigger trigger in prefab.GetComponentsInChildren<TeleportWorldTrigger>(true))
             {
-                BoxCollider? volume = tw.GetComponent<BoxCollider>();
+                BoxCollider? volume = trigger.GetComponent<BoxCollider>();
                 if (controller.m_openingVolume == null && volume != null)
                 {
                     controller.m_openingVolume = volume;
                 }
-                UnityEngine.Object.DestroyImmediate(tw);
+                UnityEngine.Object.DestroyImmediate(trigger);
             }
             // Without a trigger, fall back to the first trigger box collider.
             if (controller.m_openingVolume == null)
