@@ -162,7 +162,7 @@ namespace Solvalia.Valheim
 
             if (!enabled || !near || WorldGenerator.instance == null)
             {
-                bool hadChanged = _stain != null;
+                bool hadStain = _stain != null;
                 _target = 0f;
                 if (!near && _stain != null)
                 {
@@ -172,7 +172,7 @@ namespace Solvalia.Valheim
                 }
 
                 Apply(default, default, 0f);
-                if (hadChanged)
+                if (hadStain)
                 {
                     _key = "?";
                 }
@@ -342,8 +342,8 @@ namespace Solvalia.Valheim
             {
                 // The ice is lit by the light at the portal, floored so it
                 // never goes fully dark.
-                ValheimRemoteEnvironment.GetLighting(transform.position, out _, out Color direct, out Color ambient);
-                Color radiant = direct + ambient * IceWadeDepth;
+                ValheimRemoteEnvironment.GetLighting(transform.position, out _, out Color ambient, out Color sun);
+                Color radiant = ambient + sun * 0.6f;
                 _iceLight = Mathf.Clamp(Mathf.Max(radiant.r, Mathf.Max(radiant.g, radiant.b)), 0.22f, 1f);
                 IgnoreShips();
             }
@@ -384,7 +384,7 @@ namespace Solvalia.Valheim
                     0.86f * _iceLight,
                     0.93f * _iceLight,
                     1f * _iceLight,
-                    IceSolidStrength * Mathf.SmoothStep(0f, 1f, (_stain.Strength - 0.3f) / 0.7f)));
+                    0.85f * Mathf.SmoothStep(0f, 1f, (_stain.Strength - 0.3f) / 0.7f)));
             }
 
             if (_stain.Strength <= 0f && _target <= 0f)
@@ -491,7 +491,6 @@ namespace Solvalia.Valheim
 
             const int rings = 20;
             const int segments = 56;
-            const float wadeDepth = IceWadeDepth;
 
             var vertices = new List<Vector3>();
             var colours = new List<Color>();
@@ -517,13 +516,13 @@ namespace Solvalia.Valheim
                     bool over = Heightmap.GetHeight(vertex, out float floor) && floor < _waterLevel - 0.02f;
 
                     // Faded towards the rim.
-                    float grow = 1 - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(wadeDepth, 1f, t));
+                    float grow = 1 - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 1f, t));
 
                     // Broken up by noise, and whiter over shallow water.
-                    float floor01 = 0.75f + 0.25f * Mathf.PerlinNoise(vertex.x * 0.7f, vertex.z * 0.7f);
+                    float whiteness = 0.75f + 0.25f * Mathf.PerlinNoise(vertex.x * 0.7f, vertex.z * 0.7f);
                     float deep = over ? 1f - Mathf.Clamp01((_waterLevel - floor) / 1.5f) : 0f;
-                    floor01 = Mathf.Lerp(floor01, 1f, deep * wadeDepth);
-                    colours.Add(new Color(floor01, floor01, 1f, over ? grow * (0.7f + 0.3f * deep) : 0f));
+                    whiteness = Mathf.Lerp(whiteness, 1f, deep * 0.6f);
+                    colours.Add(new Color(whiteness, whiteness, 1f, over ? grow * (0.7f + 0.3f * deep) : 0f));
 
                     vertices.Add(vertex - center);
                 }
