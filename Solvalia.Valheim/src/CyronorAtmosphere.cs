@@ -434,8 +434,8 @@ internal sealed class CyronorAtmosphere : MonoBehaviour
     {
         if (_tinted.Count == 0)
             return;
-        ValheimRemoteEnvironment.GetLighting(transform.position, out _, out Color here, out Color hereAmbient);
-        Color herePale = here + hereAmbient * 0.6f;
+        ValheimRemoteEnvironment.GetLighting(transform.position, out _, out Color hereAmbient, out Color hereSun);
+        Color herePale = hereAmbient + hereSun * 0.6f;
         float level = Mathf.Clamp(Mathf.Max(herePale.r, Mathf.Max(herePale.g, herePale.b)), 0.22f, 1f);
         ValheimRemoteEnvironment.GetLighting(exit, out Color remote, out _, out _);
         remote = new Color(Mathf.Clamp01(remote.r * 1.1f), Mathf.Clamp01(remote.g * 1.1f),
