@@ -81,7 +81,7 @@ namespace Solvalia.Valheim
         {
             OdinPortalVisual visual = _portal?.m_odinVisual;
             Vector3 exit;
-            bool ice = Destination(out exit);
+            bool linked = Destination(out exit);
             Camera camera = Utils.GetMainCamera();
             bool near = camera != null
                 && (Near(camera.transform.position, transform.position) || Near(camera.transform.position, exit));
@@ -89,7 +89,7 @@ namespace Solvalia.Valheim
             bool appeared = near && !_wasNear;
             _wasNear = near;
 
-            bool frozen = near && ice && visual != null && _portal != null
+            bool frozen = near && linked && visual != null && _portal != null
                 && CyronorClimateSpread.Spreads(_portal.Zdo)
                 && CyronorClimate.Freezes(exit, transform.position);
             _target = frozen ? 1f : 0f;
@@ -110,9 +110,9 @@ namespace Solvalia.Valheim
             {
                 _target = 0f;
             }
-            Color top, fill, rim;
-            ValheimRemoteEnvironment.GetLighting(transform.position, out top, out fill, out rim);
-            Color light = fill + rim * 0.6f;
+            Color fog, ambient, sun;
+            ValheimRemoteEnvironment.GetLighting(transform.position, out fog, out ambient, out sun);
+            Color light = ambient + sun * 0.6f;
             float wanted = Mathf.Clamp(Mathf.Max(light.r, Mathf.Max(light.g, light.b)), 0.22f, 1f);
             if (Mathf.Abs(wanted - _light) > RebuildStep)
             {
@@ -147,8 +147,7 @@ namespace Solvalia.Valheim
             {
                 return;
             }
-            float top = Mathf.SmoothStep(0f, 1f, _strength);
-            CyronorFx.Tint(_material, new Color(_light, _light, _light, top));
+            CyronorFx.Tint(_material, new Color(_light, _light, _light, Mathf.SmoothStep(0f, 1f, _strength)));
             UpdateIcicles(Mathf.SmoothStep(0f, 1f, (_strength - 0.3f) / 0.7f));
         }
 
@@ -334,7 +333,7 @@ namespace Solvalia.Valheim
                 float sideways = (i % 2 == 0 ? -1f : 1f) * 0.07f + ((float)random.NextDouble() - 0.5f) * 0.05f;
                 Vector3 root = hinge + new Vector3(
                     Mathf.Cos(radians) * halfWidth * 0.985f,
-                    Mathf.Sin(radians) * halfHeight * 0.985f + RebuildStep,
+                    Mathf.Sin(radians) * halfHeight * 0.985f + 0.02f,
                     sideways);
                 float length = Mathf.Lerp(0.05f, 0.2f, up * up * (0.45f + 0.55f * (float)random.NextDouble()));
                 float radius = Mathf.Lerp(0.011f, 0.024f, (float)random.NextDouble()) * (0.7f + 0.3f * up);
