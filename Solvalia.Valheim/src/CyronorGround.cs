@@ -207,8 +207,7 @@ namespace Solvalia.Valheim
                 patch.Base = Colors.ToArray();
             }
 
-            bool touched = Touches(heightmap);
-            if (!touched)
+            if (!Touches(heightmap))
             {
                 if (patch == null)
                 {
@@ -260,15 +259,15 @@ namespace Solvalia.Valheim
             }
 
             Color[] image = source.GetPixels();
-            var initial = (Color32[])patch.Base.Clone();
+            var stained = (Color32[])patch.Base.Clone();
 
             Vertices.Clear();
             mesh.GetVertices(Vertices);
             Transform transform = heightmap.transform;
-            for (var i = 0; i < initial.Length && i < Vertices.Count; i++)
+            for (var i = 0; i < stained.Length && i < Vertices.Count; i++)
             {
                 Vector3 world = transform.TransformPoint(Vertices[i]);
-                Color32 colour = initial[i];
+                Color32 colour = stained[i];
                 foreach (Stain stain in Stains)
                 {
                     if (stain.Kind != Kind.Bleed)
@@ -286,7 +285,7 @@ namespace Solvalia.Valheim
                     colour = Color32.Lerp(colour, stain.Target, weight * (1f - lava));
                 }
 
-                initial[i] = colour;
+                stained[i] = colour;
             }
 
             int n = source.width;
@@ -332,8 +331,8 @@ namespace Solvalia.Valheim
                 }
             }
 
-            mesh.SetColors(initial);
-            patch.Written = initial;
+            mesh.SetColors(stained);
+            patch.Written = stained;
             patch.Overlay.SetPixels(image);
             patch.Overlay.Apply(true);
             material.SetTexture(ClearedMaskTex, patch.Overlay);
