@@ -103,17 +103,17 @@ internal sealed class SolvaliaSoundscape : MonoBehaviour
         _loopTarget = clip != null ? far.m_ambientVol : 0f;
 
         var audio = AudioMan.instance;
-        var window = Mathf.Lerp(far.m_windMin, far.m_windMax, 0.5f);
-        var excess = window - EnvMan.instance.GetWindIntensity();
+        var farWind = Mathf.Lerp(far.m_windMin, far.m_windMax, 0.5f);
+        var excess = farWind - EnvMan.instance.GetWindIntensity();
 
         _windClip = audio != null ? audio.m_windAudio : null;
         _windTarget = _windClip != null && excess > WindExcess
-            ? Mathf.Lerp(audio.m_windMinVol, audio.m_windMaxVol, Mathf.Pow(window, audio.m_windIntensityPower))
+            ? Mathf.Lerp(audio.m_windMinVol, audio.m_windMaxVol, Mathf.Pow(farWind, audio.m_windIntensityPower))
                 * WindShare * Mathf.Clamp01(0.35f + (excess - WindExcess) / 0.3f)
             : 0f;
         if (_wind != null && audio != null)
         {
-            _wind.pitch = Mathf.Lerp(audio.m_windMinPitch, audio.m_windMaxPitch, window);
+            _wind.pitch = Mathf.Lerp(audio.m_windMinPitch, audio.m_windMaxPitch, farWind);
         }
 
         // A new storm restarts the strike timer.
@@ -225,12 +225,12 @@ internal sealed class SolvaliaSoundscape : MonoBehaviour
         var now = Time.time;
         if (_storm != null && _strikeAt > 0f && now >= _strikeAt)
         {
-            var ear = Unity::UnityEngine.Random.value;
+            var distance = Unity::UnityEngine.Random.value;
             _flashStart = now;
-            _flashPeak = FlashIntensity * Mathf.Lerp(1f, 0.35f, ear) * Unity::UnityEngine.Random.Range(0.8f, 1f);
+            _flashPeak = FlashIntensity * Mathf.Lerp(1f, 0.35f, distance) * Unity::UnityEngine.Random.Range(0.8f, 1f);
             // Farther strikes are dimmer, later and quieter.
-            _thunderAt = now + Mathf.Lerp(_storm.DelayMin, _storm.DelayMax, ear);
-            _thunderVolume = Unity::UnityEngine.Random.Range(_storm.VolumeMin, _storm.VolumeMax) * Mathf.Lerp(1f, 0.5f, ear);
+            _thunderAt = now + Mathf.Lerp(_storm.DelayMin, _storm.DelayMax, distance);
+            _thunderVolume = Unity::UnityEngine.Random.Range(_storm.VolumeMin, _storm.VolumeMax) * Mathf.Lerp(1f, 0.5f, distance);
             _thunderClip = _storm.Clips.Count > 0 ? _storm.Clips[Unity::UnityEngine.Random.Range(0, _storm.Clips.Count)] : null;
             _strikeAt = _thunderAt + Unity::UnityEngine.Random.Range(_storm.StrikeMin, _storm.StrikeMax);
         }
