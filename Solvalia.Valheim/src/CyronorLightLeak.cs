@@ -136,7 +136,7 @@ internal sealed class CyronorLightLeak : MonoBehaviour
 
         // The brighter this space is against the exit, the less spills.
         var lift = (lit - Luma(perimeter)) / Mathf.Max(lit, 0.05f);
-        var weight = Mathf.Clamp01(0.35f + 0.65f * lift);
+        var weight = Mathf.Clamp01(SameLightShare + 0.65f * lift);
 
         // The strength follows the exit's brightness under that weight; a mouth that renders no view spills only a share of it, and the
         // sum is capped.
