@@ -87,7 +87,7 @@ internal static class ValheimRemoteEnvironment
         var evening = EveningWeight;
 
         float fraction;
-        if (SmoothDayField?.GetValue(manager) is float persistent) fraction = persistent;
+        if (SmoothDayField?.GetValue(manager) is float smoothDay) fraction = smoothDay;
         else fraction = 0.5f;
         light.transform.rotation = Quaternion.Euler(-90.0f + env.m_sunAngle, 0.0f, 0.0f) *
                                    Quaternion.Euler(0.0f, -90.0f, 0.0f) *
