@@ -33,12 +33,12 @@ namespace Solvalia.Valheim
         internal static void KeepAfterRayTracingCopy(Camera camera, CameraEvent stage, CommandBuffer own)
         {
             CommandBuffer[] buffers = camera.GetCommandBuffers(stage);
-            int own_index = Array.IndexOf(buffers, own);
-            if (own_index < 0)
+            int ownIndex = Array.IndexOf(buffers, own);
+            if (ownIndex < 0)
             {
                 return;
             }
-            for (int i = own_index + 1; i < buffers.Length; i++)
+            for (int i = ownIndex + 1; i < buffers.Length; i++)
             {
                 if (buffers[i].name != RayTracingCopyBuffer)
                 {
