@@ -494,9 +494,9 @@ public sealed class CyronorView : MonoBehaviour
             return false;
         }
 
-        PortalTransform destinationToSource = source.GetTransformToPair();
-        Quaternion rotation = ValheimPortalMath.ToUnity(destinationToSource.Rotation);
-        Vector3 position = ValheimPortalMath.TransformPoint(destinationToSource, observer.transform.position);
+        PortalTransform sourceToDestination = source.GetTransformToPair();
+        Quaternion rotation = ValheimPortalMath.ToUnity(sourceToDestination.Rotation);
+        Vector3 position = ValheimPortalMath.TransformPoint(sourceToDestination, observer.transform.position);
         Quaternion cameraRotation = rotation * observer.transform.rotation;
         Matrix4x4 cropped = Crop(fullProjection, center, halfTexture);
 
@@ -597,8 +597,8 @@ public sealed class CyronorView : MonoBehaviour
         Matrix4x4 textureProjection = TextureViewProjection;
         for (int index = 0; index < _surfaceVertices.Length; index++)
         {
-            Vector3 source2 = localToWorld.MultiplyPoint3x4(_surfaceVertices[index]);
-            Vector3 remote = ValheimPortalMath.TransformPoint(sourceToDestination, source2);
+            Vector3 world = localToWorld.MultiplyPoint3x4(_surfaceVertices[index]);
+            Vector3 remote = ValheimPortalMath.TransformPoint(sourceToDestination, world);
             Vector4 clip = textureProjection * new Vector4(remote.x, remote.y, remote.z, 1f);
             float w = Mathf.Max(0.00001f, clip.w);
             _surfaceUv[index] = new Vector2(clip.x / w * 0.5f + 0.5f, clip.y / w * 0.5f + 0.5f);
