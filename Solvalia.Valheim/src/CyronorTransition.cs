@@ -230,7 +230,7 @@ namespace Solvalia.Valheim
 
                 if (_sceneWarpPending)
                 {
-                    float amplitude = targetRefraction * .035f * Mathf.Clamp(PortalManagerConfig.RefractionStrength.Value, 0f, 3f);
+                    float amplitude = targetRefraction * RefractionAmplitude * Mathf.Clamp(PortalManagerConfig.RefractionStrength.Value, 0f, 3f);
                     float stretchAmount = targetStretch * Mathf.Clamp(PortalManagerConfig.DepthStretchStrength.Value, 0f, .15f);
                     UpdateGrid(camera.aspect, amplitude, stretchAmount, elapsed);
 
@@ -261,7 +261,7 @@ namespace Solvalia.Valheim
 
                 if (warping && EnsureCopy(composite))
                 {
-                    float amplitude = targetRefraction * .035f * Mathf.Clamp(PortalManagerConfig.RefractionStrength.Value, 0f, 3f);
+                    float amplitude = targetRefraction * RefractionAmplitude * Mathf.Clamp(PortalManagerConfig.RefractionStrength.Value, 0f, 3f);
                     float stretchAmount = targetStretch * Mathf.Clamp(PortalManagerConfig.DepthStretchStrength.Value, 0f, .15f);
                     UpdateGrid(composite.aspect, amplitude, stretchAmount, elapsed);
                     Record(composite);
@@ -894,7 +894,7 @@ namespace Solvalia.Valheim
             _warpMaterial = CyronorRenderManager.CreateStencilMaterial(
                 _shader, "CyronorTransitionWarp",
                 CompareFunction.Always, 0, StencilOp.Keep,
-                colorMask: Rows, zTest: CompareFunction.Always);
+                colorMask: 15, zTest: CompareFunction.Always);
             _alphaMaterial = CyronorRenderManager.CreateStencilMaterial(
                 _shader, "CyronorTransitionAlpha",
                 CompareFunction.Always, 0, StencilOp.Keep,
@@ -903,7 +903,7 @@ namespace Solvalia.Valheim
             _unflipMaterial = CyronorRenderManager.CreateStencilMaterial(
                 _shader, "CyronorTransitionUnflip",
                 CompareFunction.Always, 0, StencilOp.Keep,
-                colorMask: Rows, zTest: CompareFunction.Always);
+                colorMask: 15, zTest: CompareFunction.Always);
 
             if (_buffer == null)
             {
