@@ -364,7 +364,7 @@ public sealed class CyronorView : MonoBehaviour
         }
         for (int index = 0; index < radii.Length; index++)
         {
-            if (Mathf.Abs(radii[index] + RenderMargin - _radii[index]) > ClipPlaneOffset)
+            if (Mathf.Abs(radii[index] + RenderMargin - _radii[index]) > 0.005f)
             {
                 return false;
             }
@@ -481,7 +481,7 @@ public sealed class CyronorView : MonoBehaviour
         var size = new Vector2(
             (Metrics.RectMax.x - Metrics.RectMin.x) * 0.5f * observer.pixelWidth,
             (Metrics.RectMax.y - Metrics.RectMin.y) * 0.5f * observer.pixelHeight);
-        float scale = Mathf.Max(MinObliqueDistance, Schedule.ResolutionScale);
+        float scale = Mathf.Max(0.05f, Schedule.ResolutionScale);
         scale = Mathf.Min(scale, 4096f / Mathf.Max(1f, size.x),
             4096f / Mathf.Max(1f, size.y));
         int width = PortalViewScheduler.QuantizeTextureSize(size.x * scale, 32, 32, 4096);
