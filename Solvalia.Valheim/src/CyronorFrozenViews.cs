@@ -173,10 +173,10 @@ namespace Solvalia.Valheim
             Quaternion look = Quaternion.LookRotation(gaze * side, rotation * Vector3.up);
             // The camera stands 2.5 m back from the glass, on the side it
             // looks out of.
-            Vector3 eye = point - gaze * (side * 2.5f);
+            Vector3 eye = point - gaze * (side * SolvaliaSnapshot.EyeBack);
 
-            const int width = 640;
-            const int height = 480;
+            const int width = SolvaliaSnapshot.Width;
+            const int height = SolvaliaSnapshot.Height;
             RenderTexture target = RenderTexture.GetTemporary(new RenderTextureDescriptor(width, height, RenderTextureFormat.ARGBHalf, 24)
             {
                 useMipMap = false,
@@ -201,7 +201,7 @@ namespace Solvalia.Valheim
                 camera.ResetWorldToCameraMatrix();
                 camera.ResetCullingMatrix();
                 camera.ResetProjectionMatrix();
-                camera.fieldOfView = 100f;
+                camera.fieldOfView = SolvaliaSnapshot.FieldOfView;
                 camera.aspect = (float)width / height;
                 // Cull with this camera's own projection.
                 camera.cullingMatrix = camera.projectionMatrix * camera.worldToCameraMatrix;
@@ -213,7 +213,7 @@ namespace Solvalia.Valheim
                 CameraClearFlags viewClearFlags = observer.clearFlags;
                 if (viewClearFlags == CameraClearFlags.Skybox || viewClearFlags == CameraClearFlags.SolidColor)
                 {
-                    camera.clearFlags = renderer.RenderSky(target, look, 100f, (float)width / height) ? CameraClearFlags.Skybox : CameraClearFlags.Depth;
+                    camera.clearFlags = renderer.RenderSky(target, look, SolvaliaSnapshot.FieldOfView, (float)width / height) ? CameraClearFlags.Skybox : CameraClearFlags.Depth;
                 }
 
                 renderer.RenderIsolated(camera);
@@ -273,17 +273,17 @@ namespace Solvalia.Valheim
                 // is resolved to 8-bit colour first, through a gamma table.
                 if (_readback == null)
                 {
-                    _readback = new Texture2D(640, 480, TextureFormat.RGBAHalf, false, true)
+                    _readback = new Texture2D(SolvaliaSnapshot.Width, SolvaliaSnapshot.Height, TextureFormat.RGBAHalf, false, true)
                     {
                         hideFlags = HideFlags.HideAndDontSave
                     };
                 }
                 RenderTexture.active = target;
-                _readback.ReadPixels(new Rect(0, 0, 640, 480), 0, 0, false);
+                _readback.ReadPixels(new Rect(0, 0, SolvaliaSnapshot.Width, SolvaliaSnapshot.Height), 0, 0, false);
                 Color[] values = _readback.GetPixels();
                 byte[] lut = GammaLut();
                 byte[] rgba = new byte[values.Length * 4];
-                float steps = (lut.Length - 1) / 3f;
+                float steps = (lut.Length - 1) / SolvaliaSnapshot.HdrScale;
                 for (int i = 0; i < values.Length; i++)
                 {
                     Color c = values[i];
@@ -312,12 +312,12 @@ namespace Solvalia.Valheim
             if (_gammaLut != null) return _gammaLut;
             // A linear project renders linear values, which are gamma-encoded
             // for the 8-bit picture.
-            bool gammaCamera = QualitySettings.activeColorSpace == ColorSpace.Linear;
+            bool linearColorSpace = QualitySettings.activeColorSpace == ColorSpace.Linear;
             _gammaLut = new byte[4096];
             for (int i = 0; i < _gammaLut.Length; i++)
             {
                 float value = (float)i / (_gammaLut.Length - 1);
-                _gammaLut[i] = (byte)Mathf.RoundToInt(Mathf.Clamp01(gammaCamera ? Mathf.LinearToGammaSpace(value) : value) * 255f);
+                _gammaLut[i] = (byte)Mathf.RoundToInt(Mathf.Clamp01(linearColorSpace ? Mathf.LinearToGammaSpace(value) : value) * 255f);
             }
             return _gammaLut;
         }
@@ -328,7 +328,7 @@ namespace Solvalia.Valheim
 
         private float[] MeasureDepths(string gateId, Vector3 eye, Quaternion look, Vector3 center)
         {
-            float[] depths = new float[48 * 36];
+            float[] depths = new float[SolvaliaSnapshot.GridWidth * SolvaliaSnapshot.GridHeight];
 
             int mask = LayerMask.GetMask(DepthLayerNames);
             RaycastHit[] buffer = new RaycastHit[8];
@@ -340,15 +340,15 @@ namespace Solvalia.Valheim
             // Falls back to a metre below the gate when its floor is unknown.
             float floorY = _manager != null && _manager.TryGetFloor(gateId, out Vector3 basis) ? basis.y : center.y - 1f;
             float waterY = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : float.NegativeInfinity;
-            for (int j = 0; j < 36; j++)
+            for (int j = 0; j < SolvaliaSnapshot.GridHeight; j++)
             {
-                for (int i = 0; i < 48; i++)
+                for (int i = 0; i < SolvaliaSnapshot.GridWidth; i++)
                 {
                     Vector3 rayLocal = SolvaliaSnapshot.LocalRay(i / 47f, j / 35f);
                     Vector3 ray = look * rayLocal;
                     // Each ray starts where it leaves the projector's sphere,
                     // 2.5 m out from the camera.
-                    float crossing = 2.5f / rayLocal.z;
+                    float crossing = SolvaliaSnapshot.EyeBack / rayLocal.z;
                     Vector3 origin = eye + ray * crossing;
                     float depth = float.PositiveInfinity;
                     // A ray that starts under the ground skips the physics sweep.
@@ -373,7 +373,7 @@ namespace Solvalia.Valheim
                         if (eye.y > waterY) depth = Mathf.Min(depth, (waterY - eye.y) / ray.y);
                     }
                     if (float.IsPositiveInfinity(depth) || float.IsNaN(depth)) depth = SkyDepth;
-                    depths[j * 48 + i] = Mathf.Clamp(depth, crossing + 0.05f, SkyDepth);
+                    depths[j * SolvaliaSnapshot.GridWidth + i] = Mathf.Clamp(depth, crossing + 0.05f, SkyDepth);
                 }
             }
             return depths;
@@ -394,7 +394,7 @@ namespace Solvalia.Valheim
 
         private static Texture2D NewTexture()
         {
-            Texture2D texture = new Texture2D(640, 480, TextureFormat.RGBA32, mipChain: true, linear: false)
+            Texture2D texture = new Texture2D(SolvaliaSnapshot.Width, SolvaliaSnapshot.Height, TextureFormat.RGBA32, mipChain: true, linear: false)
             {
                 name = "CyronorFrozenView",
                 filterMode = FilterMode.Trilinear,
@@ -447,7 +447,7 @@ namespace Solvalia.Valheim
             {
                 try
                 {
-                    byte[] png = UnityEngine.ImageConversion.EncodeArrayToPNG(pixels, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB, 640, 480);
+                    byte[] png = UnityEngine.ImageConversion.EncodeArrayToPNG(pixels, UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB, SolvaliaSnapshot.Width, SolvaliaSnapshot.Height);
                     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                     // Written in full before it becomes the file, so a close
                     // mid-save cannot leave a half-written window that the
@@ -457,13 +457,13 @@ namespace Solvalia.Valheim
                     {
                         writer.Write(FileMagic);
                         writer.Write(FileVersion);
-                        writer.Write(640);
-                        writer.Write(480);
-                        writer.Write(48);
-                        writer.Write(36);
-                        writer.Write(2.5f);
-                        writer.Write(100f);
-                        writer.Write(3f);
+                        writer.Write(SolvaliaSnapshot.Width);
+                        writer.Write(SolvaliaSnapshot.Height);
+                        writer.Write(SolvaliaSnapshot.GridWidth);
+                        writer.Write(SolvaliaSnapshot.GridHeight);
+                        writer.Write(SolvaliaSnapshot.EyeBack);
+                        writer.Write(SolvaliaSnapshot.FieldOfView);
+                        writer.Write(SolvaliaSnapshot.HdrScale);
                         writer.Write(light);
                         foreach (float depth in depths)
                             writer.Write(depth);
@@ -529,18 +529,18 @@ namespace Solvalia.Valheim
             {
                 if (reader.ReadInt32() != FileMagic
                     || reader.ReadInt32() != FileVersion
-                    || reader.ReadInt32() != 640
-                    || reader.ReadInt32() != 480
-                    || reader.ReadInt32() != 48
-                    || reader.ReadInt32() != 36
-                    || !Mathf.Approximately(reader.ReadSingle(), 2.5f)
-                    || !Mathf.Approximately(reader.ReadSingle(), 100f)
-                    || !Mathf.Approximately(reader.ReadSingle(), 3f))
+                    || reader.ReadInt32() != SolvaliaSnapshot.Width
+                    || reader.ReadInt32() != SolvaliaSnapshot.Height
+                    || reader.ReadInt32() != SolvaliaSnapshot.GridWidth
+                    || reader.ReadInt32() != SolvaliaSnapshot.GridHeight
+                    || !Mathf.Approximately(reader.ReadSingle(), SolvaliaSnapshot.EyeBack)
+                    || !Mathf.Approximately(reader.ReadSingle(), SolvaliaSnapshot.FieldOfView)
+                    || !Mathf.Approximately(reader.ReadSingle(), SolvaliaSnapshot.HdrScale))
                 {
                     return null;
                 }
                 float light = reader.ReadSingle();
-                float[] depths = new float[48 * 36];
+                float[] depths = new float[SolvaliaSnapshot.GridWidth * SolvaliaSnapshot.GridHeight];
                 for (int i = 0; i < depths.Length; i++) depths[i] = reader.ReadSingle();
                 byte[] png = reader.ReadBytes(reader.ReadInt32());
                 Texture2D texture = NewTexture();
@@ -602,9 +602,7 @@ namespace Solvalia.Valheim
             // Painter's order: farthest first.
             _composites.Sort((left, right) =>
             {
-                Vector3 rightOffset = right.view.transform.position - viewer;
-                float rightDistance = rightOffset.sqrMagnitude;
-                return rightDistance.CompareTo((left.view.transform.position - viewer).sqrMagnitude);
+                return (right.view.transform.position - viewer).sqrMagnitude.CompareTo((left.view.transform.position - viewer).sqrMagnitude);
             });
         }
 
@@ -618,7 +616,7 @@ namespace Solvalia.Valheim
 
             Matrix4x4 viewMatrix = camera.worldToCameraMatrix;
             Matrix4x4 projection = camera.projectionMatrix;
-            float exposure = PortalManagerConfig.CompositeExposure.Value * 3f;
+            float exposure = PortalManagerConfig.CompositeExposure.Value * SolvaliaSnapshot.HdrScale;
             bool depth = PortalManagerConfig.WritePortalDepth.Value && _depthMaterial != null;
             // A full-screen pass resets the stencil before the windows are
             // masked.
