@@ -384,7 +384,7 @@ namespace Solvalia.Valheim
                     0.86f * _iceLight,
                     0.93f * _iceLight,
                     1f * _iceLight,
-                    0.85f * Mathf.SmoothStep(0f, 1f, (_stain.Strength - 0.3f) / 0.7f)));
+                    IceSolidStrength * Mathf.SmoothStep(0f, 1f, (_stain.Strength - 0.3f) / 0.7f)));
             }
 
             if (_stain.Strength <= 0f && _target <= 0f)
