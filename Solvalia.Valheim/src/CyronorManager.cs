@@ -1642,10 +1642,10 @@ namespace Solvalia.Valheim
             {
                 if (cached.Shape?.Measured != true)
                 {
-                    var core = new PortalAperture(measured.Radii);
+                    var aperture = new PortalAperture(measured.Radii);
                     _logger?.LogInfo(string.Format(
                         "Cyronor {0} opening measured from its frame ({1}): {2:0.00} x {3:0.00} m (frame {4:0.00} x {5:0.00} m).",
-                        id, measured.Source, core.Width, core.Height, measured.FrameSize.x, measured.FrameSize.y));
+                        id, measured.Source, aperture.Width, aperture.Height, measured.FrameSize.x, measured.FrameSize.y));
                 }
             }
             return measured;
@@ -1741,8 +1741,8 @@ namespace Solvalia.Valheim
                 return;
             }
 
-            Core.TryGet(guard.PortalId, out Solvalia.Core.Portal yielded);
-            guard.Refresh(yielded, ValheimPortalMath.ToCore(point), ReentryClearance);
+            Core.TryGet(guard.PortalId, out Solvalia.Core.Portal guardedPortal);
+            guard.Refresh(guardedPortal, ValheimPortalMath.ToCore(point), ReentryClearance);
         }
 
         private void DiscoverTravellers()
@@ -2493,7 +2493,7 @@ namespace Solvalia.Valheim
             UpdateDestinationReadiness(now);
             for (int candidate = 0; candidate < _candidates.Count; candidate++)
             {
-                Solvalia.Core.Portal destination = _candidates[candidate].Item2.Pair;
+                Solvalia.Core.Portal destination = _candidates[candidate].Source.Pair;
                 ZoneCoordinate destinationCenter = ZoneCoordinate.FromWorld(destination.Pose.Position, _interest.ZoneSize);
                 if (!IsZoneLoaded(new Vector2s(destinationCenter.X, destinationCenter.Y)))
                 {
@@ -2503,7 +2503,7 @@ namespace Solvalia.Valheim
                 _remoteObjectCenters.Add(ValheimPortalMath.ToUnity(destination.Pose.Position));
                 // The nearest gate and gates within object scan distance search the zones around
                 // their exit; farther gates only their exit zone.
-                int searchRadius = candidate == 0 || _candidates[candidate].Item3 <= ObjectScanDistance
+                int searchRadius = candidate == 0 || _candidates[candidate].Distance <= ObjectScanDistance
                     ? MaxRemoteObjectZoneRadius
                     : 0;
                 for (int x = destinationCenter.X - searchRadius; x <= destinationCenter.X + searchRadius; x++)
@@ -2761,9 +2761,9 @@ namespace Solvalia.Valheim
             float now = Time.unscaledTime;
             foreach (KeyValuePair<string, (float Forced, float LastCheck)> entry in _forcedExits)
             {
-                if (_corePortals.TryGetValue(entry.Key, out Solvalia.Core.Portal satisfied) && IsDestinationReady(satisfied) ||
+                if (_corePortals.TryGetValue(entry.Key, out Solvalia.Core.Portal portal) && IsDestinationReady(portal) ||
                     now - entry.Value.LastCheck >= ForcedLoadSeconds ||
-                    satisfied == null || !satisfied.IsTraversable)
+                    portal == null || !portal.IsTraversable)
                 {
                     _expiredForced.Add(entry.Key);
                 }
