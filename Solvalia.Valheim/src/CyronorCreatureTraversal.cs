@@ -167,12 +167,12 @@ namespace Solvalia.Valheim
             if (SpawnPointRef != null)
             {
                 SpawnPointRef(ai) = ValheimPortalMath.TransformPoint(transform, SpawnPointRef(ai));
-                ZDO ownership = traveller.NetworkView != null &&
+                ZDO zdo = traveller.NetworkView != null &&
                                 traveller.NetworkView.IsValid()
                     ? traveller.NetworkView.GetZDO()
                     : null;
-                if (ownership != null)
-                    ownership.Set(ZDOVars.s_spawnPoint, SpawnPointRef(ai));
+                if (zdo != null)
+                    zdo.Set(ZDOVars.s_spawnPoint, SpawnPointRef(ai));
             }
             if (RandomMoveTargetRef != null)
                 RandomMoveTargetRef(ai) = ValheimPortalMath.TransformPoint(
