@@ -57,13 +57,11 @@ namespace Solvalia.Valheim
                 _cloudOpacity = _clouds != null && _clouds.HasProperty(OpacityId);
                 for (int i = 0; i < ColorCount; i++)
                 {
-                    Color color = ReadColor(i);
-                    _colorSource[i] = _colorTarget[i] = _colorWritten[i] = color;
+                    _colorSource[i] = _colorTarget[i] = _colorWritten[i] = ReadColor(i);
                 }
                 for (int i = 0; i < FloatCount; i++)
                 {
-                    float value = ReadFloat(i);
-                    _floatSource[i] = _floatTarget[i] = _floatWritten[i] = value;
+                    _floatSource[i] = _floatTarget[i] = _floatWritten[i] = ReadFloat(i);
                 }
             }
             _start = now;
