@@ -294,7 +294,7 @@ namespace Solvalia.Valheim
             _interest = new PortalInterestManager(
                 _configuration.MaxRemoteZonesPerPlayer,
                 _configuration.RemoteUnloadGraceSeconds,
-                ObjectScanDistance);
+                ZoneSystem.c_ZoneSize);
             _pairing = new CyronorPairing(logger);
             _pokeLocalZoneMethod = typeof(ZoneSystem).GetMethod("PokeLocalZone", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             _isZoneLoadedMethod = typeof(ZoneSystem).GetMethod(
@@ -2899,7 +2899,7 @@ namespace Solvalia.Valheim
             Solvalia.Core.Portal destination = source.Pair;
             if (!AreDestinationZonesLoaded(destination))
             {
-                ZoneCoordinate center = ZoneCoordinate.FromWorld(destination.Pose.Position, _interest?.ZoneSize ?? ObjectScanDistance);
+                ZoneCoordinate center = ZoneCoordinate.FromWorld(destination.Pose.Position, _interest?.ZoneSize ?? ZoneSystem.c_ZoneSize);
                 int radius = _configuration.RenderZoneRadius;
                 int loaded = 0;
                 for (int x = center.X - radius; x <= center.X + radius; x++)
