@@ -709,7 +709,7 @@ namespace Solvalia.Valheim
                 Vector3 centre = ValheimPortalMath.TransformPoint(transform, GetTravellerCenter(player));
                 position += ValheimPortalMath.ToUnity(PortalTraversal.ExitCorrection(
                     source.Pair, ValheimPortalMath.ToCore(centre), exitSide, 1f));
-                absolute = position + Vector3.up * ReadySeconds;
+                absolute = position + Vector3.up * 0.25f;
                 absoluteRotation = ValheimPortalMath.YawOnly(turn * player.transform.rotation);
             }
 
