@@ -140,11 +140,11 @@ namespace Solvalia.Valheim
                 if (linked == ZDOID.None) continue;
                 if (zdo.GetInt("SeamlessPortal_Feeds", 0) != 1) continue;
                 int count = _entrances.TryGetValue(linked, out int n) ? n : 0;
-                if (count >= 5)
+                if (count >= CyronorLink.MaxEntrances)
                 {
                     Unlink(zdo, false);
                     _logger?.LogInfo($"Cyronor {zdo.m_uid}: dropped as an extra entrance into {linked}, " +
-                        $"which already has {5}.");
+                        $"which already has {CyronorLink.MaxEntrances}.");
                     continue;
                 }
                 _entrances[linked] = count + 1;

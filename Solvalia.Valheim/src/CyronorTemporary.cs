@@ -522,7 +522,7 @@ namespace Solvalia.Valheim
 
                 case CyronorTempPrevious.Feeder:
                     ZDO feeder = FindGate(targetPos, gate, zdoMan);
-                    if (feeder != null && CyronorRelink.Entrances(feeder.m_uid, gate.m_uid) < 5)
+                    if (feeder != null && CyronorRelink.Entrances(feeder.m_uid, gate.m_uid) < CyronorLink.MaxEntrances)
                     {
                         CyronorPairing.Bind(gate, feeder.m_uid, true);
                         restored = true;
