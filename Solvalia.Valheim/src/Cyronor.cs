@@ -155,9 +155,9 @@ namespace Solvalia.Valheim
             if (Time.time >= m_nextVisualUpdate)
             {
                 m_nextVisualUpdate = Time.time + 0.5f;
-                CyronorManager manager0 = SolvaliaPlugin.Manager;
-                bool linked = manager0 != null && manager0.IsLinked(Id);
-                if (linked && manager0.TryGetLinkedPair(Id, out _, out Portal far))
+                CyronorManager manager = SolvaliaPlugin.Manager;
+                bool linked = manager != null && manager.IsLinked(Id);
+                if (linked && manager.TryGetLinkedPair(Id, out _, out Portal far))
                 {
                     CyronorHugin.CheckDanger(transform, far.Pose.Position.ToUnity());
                 }
@@ -199,9 +199,9 @@ namespace Solvalia.Valheim
             string linkLine;
             if (partner != null)
             {
-                string pname = CyronorLink.GetName(partner);
+                string partnerName = CyronorLink.GetName(partner);
                 linkLine = CyronorLocalization.Format("$cyronor_hover_linked_to",
-                               pname.Length > 0 ? pname : CyronorLocalization.L("$cyronor_ui_no_tag"))
+                               partnerName.Length > 0 ? partnerName : CyronorLocalization.L("$cyronor_ui_no_tag"))
                            + "  [" + link + "]";
             }
             else
