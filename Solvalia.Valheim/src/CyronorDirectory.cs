@@ -337,11 +337,11 @@ namespace Solvalia.Valheim
                     ? "$cyronor_hint_vanilla_taken" : "$cyronor_hint_vanilla_linking");
             }
 
-            string base_ = CyronorLocalization.Format(
+            string hint = CyronorLocalization.Format(
                 paired > 0 ? "$cyronor_hint_paired_waiting" : "$cyronor_hint_waiting", mine);
             return nearTag != null
-                ? base_ + CyronorLocalization.Format("$cyronor_hint_case", nearTag)
-                : base_;
+                ? hint + CyronorLocalization.Format("$cyronor_hint_case", nearTag)
+                : hint;
         }
 
         private string KindName(int prefab)
