@@ -249,11 +249,11 @@ namespace Solvalia.Valheim
                 {
                     if (Time.unscaledTime - candidate.Value < VanillaSettleSeconds) continue;
                     if (candidate.Value >= bestSince && best != null) continue;
-                    ZDO value = zdoMan.GetZDO(candidate.Key);
-                    if (value == null || CyronorLink.Connection(value) != ZDOID.None
-                        || !string.Equals(CyronorLink.GetVanillaTag(value), wanted, StringComparison.Ordinal))
+                    ZDO portal = zdoMan.GetZDO(candidate.Key);
+                    if (portal == null || CyronorLink.Connection(portal) != ZDOID.None
+                        || !string.Equals(CyronorLink.GetVanillaTag(portal), wanted, StringComparison.Ordinal))
                         continue;
-                    best = value;
+                    best = portal;
                     bestSince = candidate.Value;
                 }
 

@@ -432,20 +432,20 @@ namespace Solvalia.Valheim
         {
             bool wasBound = CyronorLink.IsBound(gate);
             ZDOID currentUid = CyronorLink.Get(gate);
-            ZDO now = currentUid != ZDOID.None ? zdoMan.GetZDO(currentUid) : null;
+            ZDO current = currentUid != ZDOID.None ? zdoMan.GetZDO(currentUid) : null;
 
             // A gate that feeds another goes back to feeding it.
-            if (now != null && gate.GetInt("SeamlessPortal_Feeds", 0) == 1 && CyronorLink.IsFeeder(gate, now))
-                return new Previous(CyronorTempPrevious.Feeder, now, wasBound);
+            if (current != null && gate.GetInt("SeamlessPortal_Feeds", 0) == 1 && CyronorLink.IsFeeder(gate, current))
+                return new Previous(CyronorTempPrevious.Feeder, current, wasBound);
 
-            if (now != null)
+            if (current != null)
             {
                 // A gate counts when it links back, or is reserved for this one.
-                if (CyronorLink.IsGate(now) &&
-                    (CyronorLink.LinksBack(now, gate.m_uid) || IsReservedFor(now, gate)))
-                    return new Previous(CyronorTempPrevious.Gate, now, wasBound);
-                if (CyronorLink.IsVanilla(now) && CyronorLink.LinksBack(now, gate.m_uid))
-                    return new Previous(CyronorTempPrevious.Vanilla, now, wasBound);
+                if (CyronorLink.IsGate(current) &&
+                    (CyronorLink.LinksBack(current, gate.m_uid) || IsReservedFor(current, gate)))
+                    return new Previous(CyronorTempPrevious.Gate, current, wasBound);
+                if (CyronorLink.IsVanilla(current) && CyronorLink.LinksBack(current, gate.m_uid))
+                    return new Previous(CyronorTempPrevious.Vanilla, current, wasBound);
             }
 
             return new Previous(CyronorLink.IsHeld(gate) ? CyronorTempPrevious.Held : CyronorTempPrevious.None,
