@@ -175,8 +175,8 @@ namespace Solvalia.Valheim
             PrivateArea area = null;
             if (ZNetScene.instance != null)
             {
-                GameObject warded = ZNetScene.instance.GetPrefab(prefab);
-                area = warded != null ? warded.GetComponent<PrivateArea>() : null;
+                GameObject wardObject = ZNetScene.instance.GetPrefab(prefab);
+                area = wardObject != null ? wardObject.GetComponent<PrivateArea>() : null;
             }
 
             // Cached only once the scene stands.

@@ -185,17 +185,17 @@ namespace Solvalia.Valheim
                     continue;
                 }
 
-                var link = gate.GetString("SeamlessPortal_LockedTag", string.Empty);
+                var lockedTag = gate.GetString("SeamlessPortal_LockedTag", string.Empty);
                 var now = CyronorLink.GetTag(gate);
-                if (now == link)
+                if (now == lockedTag)
                 {
                     continue;
                 }
 
                 CyronorPairing.WriteAsServer(gate,
-                    value => value.Set("SeamlessPortal_Tag", link));
+                    value => value.Set("SeamlessPortal_Tag", lockedTag));
                 SolvaliaPlugin.LogWarning(
-                    $"Cyronor {gate.m_uid}: locked, but its tag changed to \"{now}\"; restored \"{link}\".");
+                    $"Cyronor {gate.m_uid}: locked, but its tag changed to \"{now}\"; restored \"{lockedTag}\".");
             }
         }
     }
