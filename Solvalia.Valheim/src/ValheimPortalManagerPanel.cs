@@ -1311,13 +1311,13 @@ namespace Solvalia.Valheim
             PortalFaces partnerWalls = partner != null && CyronorLink.IsGate(partner)
                 ? CyronorWallCheck.Get(partner) : PortalFaces.None;
             PortalFaces shut = walls | partnerWalls;
-            bool past = side != PortalSealedSide.SealFront && partnerSide != PortalSealedSide.SealFront
+            bool frontOpen = side != PortalSealedSide.SealFront && partnerSide != PortalSealedSide.SealFront
                 && (shut & PortalFaces.FrontOnly) == 0;
-            bool behind = side != PortalSealedSide.SealBack && partnerSide != PortalSealedSide.SealBack
+            bool backOpen = side != PortalSealedSide.SealBack && partnerSide != PortalSealedSide.SealBack
                 && (shut & PortalFaces.BackOnly) == 0;
-            string line = CyronorLocalization.L(past && behind ? "$cyronor_ui_seal_now_open"
-                : past ? "$cyronor_ui_seal_now_front"
-                : behind ? "$cyronor_ui_seal_now_back" : "$cyronor_ui_seal_now_none");
+            string line = CyronorLocalization.L(frontOpen && backOpen ? "$cyronor_ui_seal_now_open"
+                : frontOpen ? "$cyronor_ui_seal_now_front"
+                : backOpen ? "$cyronor_ui_seal_now_back" : "$cyronor_ui_seal_now_none");
             if (partnerSide != PortalSealedSide.None)
             {
                 line += " " + CyronorLocalization.Format(partnerSide == PortalSealedSide.SealFront
@@ -1335,9 +1335,9 @@ namespace Solvalia.Valheim
             Player player = Player.m_localPlayer;
             if (player != null && Vector3.Distance(player.transform.position, gate.GetPosition()) < 30f)
             {
-                bool infront = Vector3.Dot(player.transform.position - gate.GetPosition(),
+                bool inFront = Vector3.Dot(player.transform.position - gate.GetPosition(),
                     gate.GetRotation() * Vector3.forward) >= 0f;
-                line += " " + CyronorLocalization.L(infront ? "$cyronor_ui_seal_you_front" : "$cyronor_ui_seal_you_back");
+                line += " " + CyronorLocalization.L(inFront ? "$cyronor_ui_seal_you_front" : "$cyronor_ui_seal_you_back");
             }
             return line;
         }
@@ -1438,8 +1438,8 @@ namespace Solvalia.Valheim
                 string link = partner != null
                     ? CyronorLocalization.Format("$cyronor_hover_linked_to", partnerName)
                     : CyronorLocalization.L("$cyronor_hover_no_destination");
-                string away = CyronorTemporary.Describe(gate);
-                _detailLink.text = away != null ? link + "  ·  " + away : link;
+                string temporary = CyronorTemporary.Describe(gate);
+                _detailLink.text = temporary != null ? link + "  ·  " + temporary : link;
             }
 
             bool locked = CyronorLock.IsLocked(gate);
@@ -1494,19 +1494,19 @@ namespace Solvalia.Valheim
             {
                 return CyronorLocalization.L("$cyronor_ui_direction_unlinked");
             }
-            PortalTraversalDirection out_ = CyronorDirection.Get(gate);
-            PortalTraversalDirection in_ = CyronorLink.IsGate(partner) ? CyronorDirection.Get(partner) : PortalTraversalDirection.Both;
-            bool thisOut = out_ != PortalTraversalDirection.InOnly && in_ != PortalTraversalDirection.OutOnly;
-            bool thisIn = in_ != PortalTraversalDirection.InOnly && out_ != PortalTraversalDirection.OutOnly
+            PortalTraversalDirection ownDirection = CyronorDirection.Get(gate);
+            PortalTraversalDirection partnerDirection = CyronorLink.IsGate(partner) ? CyronorDirection.Get(partner) : PortalTraversalDirection.Both;
+            bool thisOut = ownDirection != PortalTraversalDirection.InOnly && partnerDirection != PortalTraversalDirection.OutOnly;
+            bool thisIn = partnerDirection != PortalTraversalDirection.InOnly && ownDirection != PortalTraversalDirection.OutOnly
                 && CyronorLink.LinksBack(partner, gate.m_uid);
             string line = thisOut && thisIn ? CyronorLocalization.Format("$cyronor_ui_direction_now_both", name, partnerName)
                 : thisOut ? CyronorLocalization.Format("$cyronor_ui_direction_now_out", name, partnerName)
                 : thisIn ? CyronorLocalization.Format("$cyronor_ui_direction_now_in", name, partnerName)
                 : CyronorLocalization.Format("$cyronor_ui_direction_now_none", name, partnerName);
             // The partner's own setting, when it is not both ways.
-            if (in_ != PortalTraversalDirection.Both)
+            if (partnerDirection != PortalTraversalDirection.Both)
             {
-                line += " " + CyronorLocalization.Format(in_ == PortalTraversalDirection.OutOnly
+                line += " " + CyronorLocalization.Format(partnerDirection == PortalTraversalDirection.OutOnly
                     ? "$cyronor_ui_direction_partner_out" : "$cyronor_ui_direction_partner_in", partnerName);
             }
 
@@ -1552,10 +1552,10 @@ namespace Solvalia.Valheim
                 parts.Add(CyronorLocalization.L(entry.Direction == PortalTraversalDirection.OutOnly
                     ? "$cyronor_ui_row_one_way_out" : "$cyronor_ui_row_one_way_in"));
             }
-            string sealed_ = SolvaliaSeal.RowToken(entry.SealedSide);
-            if (sealed_ != null)
+            string sealToken = SolvaliaSeal.RowToken(entry.SealedSide);
+            if (sealToken != null)
             {
-                parts.Add(CyronorLocalization.L(sealed_));
+                parts.Add(CyronorLocalization.L(sealToken));
             }
             parts.Add(CyronorLocalization.Format("$cyronor_ui_at", Coordinates(entry.Position)));
             string exit = !entry.PairIsOtherKind ? "$cyronor_ui_exit"
@@ -2039,7 +2039,7 @@ namespace Solvalia.Valheim
             string activePreset = _presets.Count > 0 ? PortalManagerConfig.ActivePreset() : null;
             for (int i = 0; i < _presets.Count; i++)
             {
-                _presets[i].Item1.Text.color = _presets[i].Item2 == activePreset
+                _presets[i].Button.Text.color = _presets[i].Preset == activePreset
                     ? GUIManager.Instance.ValheimOrange : ValheimPortalUiKit.Off;
             }
             if (_presetStatus != null)
