@@ -1034,7 +1034,7 @@ namespace Solvalia.Valheim
             Vector3 here = localPlayer != null ? localPlayer.transform.position : Vector3.zero;
 
             IReadOnlyList<CyronorEntry> source = directory == null
-                ? null : vanilla ? directory.VanillaEntries : (IReadOnlyList<CyronorEntry>)directory.Entries;
+                ? null : vanilla ? directory.VanillaEntries : directory.Entries;
             _filtered.Clear();
             if (source != null)
             {
