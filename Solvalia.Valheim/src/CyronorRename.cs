@@ -43,9 +43,9 @@ namespace Solvalia.Valheim
             }
 
             tag = (tag ?? string.Empty).Trim();
-            if (tag.Length > 20)
+            if (tag.Length > Cyronor.MaxTagLength)
             {
-                tag = tag.Substring(0, 20);
+                tag = tag.Substring(0, Cyronor.MaxTagLength);
             }
 
             ZDO gate = ZDOMan.instance.GetZDO(portal);

@@ -1641,7 +1641,7 @@ namespace Solvalia.Valheim
 
             _reopenAfterRename = true;
             Hide("renaming a gate");
-            TextInput.instance.RequestText(new RenameReceiver(entry.Id, entry.Tag), "$piece_portal_tag", 20);
+            TextInput.instance.RequestText(new RenameReceiver(entry.Id, entry.Tag), "$piece_portal_tag", Cyronor.MaxTagLength);
         }
 
         // A cheap local check before sending a request the lock would refuse.
