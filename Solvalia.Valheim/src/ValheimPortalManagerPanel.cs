@@ -172,7 +172,7 @@ namespace Solvalia.Valheim
         {
             if (CyronorRelinkPanel.Instance != null && CyronorRelinkPanel.Instance.IsVisible)
             {
-                return "CyronorRelink";
+                return CyronorRelinkPanel.ModalName;
             }
             if (Menu.IsVisible())
             {
