@@ -395,16 +395,16 @@ namespace Solvalia.Valheim
             else CyronorRelink.Request(_gateId, target.Entry.Id, _choice == CyronorLinkChoice.Multi);
             if (wasLinked) CyronorHugin.OnRenamed();
 
-            string newName = NameOf(CyronorLink.GetTag(gate));
+            string gateName = NameOf(CyronorLink.GetTag(gate));
             player.Message(MessageHud.MessageType.Center, temporary switch
             {
-                CyronorTempMode.Crossing => CyronorLocalization.Format("$cyronor_msg_temp_linking_crossing", newName, target.Name),
-                CyronorTempMode.Timed => CyronorLocalization.Format("$cyronor_msg_temp_linking", newName, target.Name, CyronorTemporary.Duration(PortalManagerConfig.TemporaryLinkSeconds.Value)),
+                CyronorTempMode.Crossing => CyronorLocalization.Format("$cyronor_msg_temp_linking_crossing", gateName, target.Name),
+                CyronorTempMode.Timed => CyronorLocalization.Format("$cyronor_msg_temp_linking", gateName, target.Name, CyronorTemporary.Duration(PortalManagerConfig.TemporaryLinkSeconds.Value)),
                 _ => CyronorLocalization.Format(_choice == CyronorLinkChoice.Multi
                     ? "$cyronor_msg_relinking_multi"
                     : target.Entry.Vanilla
                         ? "$cyronor_msg_relinking_vanilla"
-                        : "$cyronor_msg_relinking", newName, target.Name)
+                        : "$cyronor_msg_relinking", gateName, target.Name)
             });
 
             CyronorDirectory.Instance?.RefreshSoon();
