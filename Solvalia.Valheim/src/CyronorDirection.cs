@@ -30,10 +30,10 @@ namespace Solvalia.Valheim
                 : (int)Core.PortalTraversalDirection.Both;
             switch (value)
             {
-                case (int)Core.PortalTraversalDirection.TowardPartner:
-                    return Core.PortalTraversalDirection.TowardPartner;
-                case (int)Core.PortalTraversalDirection.TowardSource:
-                    return Core.PortalTraversalDirection.TowardSource;
+                case (int)Core.PortalTraversalDirection.OutboundOnly:
+                    return Core.PortalTraversalDirection.OutboundOnly;
+                case (int)Core.PortalTraversalDirection.InboundOnly:
+                    return Core.PortalTraversalDirection.InboundOnly;
                 default:
                     return Core.PortalTraversalDirection.Both;
             }
@@ -67,9 +67,9 @@ namespace Solvalia.Valheim
         {
             switch (direction)
             {
-                case Core.PortalTraversalDirection.TowardPartner:
+                case Core.PortalTraversalDirection.OutboundOnly:
                     return "$cyronor_direction_hover_in";
-                case Core.PortalTraversalDirection.TowardSource:
+                case Core.PortalTraversalDirection.InboundOnly:
                     return "$cyronor_direction_hover_out";
                 default:
                     return null;

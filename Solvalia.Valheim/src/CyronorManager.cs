@@ -1412,7 +1412,7 @@ namespace Solvalia.Valheim
                         portal.SetPose(pose);
                     }
 
-                    if (portal.Aperture.Shape != PortalApertureShape.EllipticCylinder ||
+                    if (portal.Aperture.Shape != PortalApertureShape.RadialProfile ||
                         Math.Abs(portal.Aperture.Width - aperture.Width) > 0.01f ||
                         Math.Abs(portal.Aperture.Height - aperture.Height) > 0.01f)
                     {

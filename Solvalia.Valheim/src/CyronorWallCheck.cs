@@ -110,10 +110,10 @@ namespace Solvalia.Valheim
             PortalFaces blocked = PortalFaces.None;
 
             if (IsBlocked(gate, localCenter, halfWidth, up, down, 1))
-                blocked |= PortalFaces.Positive;
+                blocked |= PortalFaces.Front;
 
             if (IsBlocked(gate, localCenter, halfWidth, up, down, -1))
-                blocked |= PortalFaces.Negative;
+                blocked |= PortalFaces.Back;
 
             return blocked;
         }

@@ -1218,8 +1218,8 @@ namespace Solvalia.Valheim
             var directions = new[]
             {
                 ("$cyronor_direction_both", PortalTraversalDirection.Both),
-                ("$cyronor_direction_out", PortalTraversalDirection.OutOnly),
-                ("$cyronor_direction_in", PortalTraversalDirection.InOnly)
+                ("$cyronor_direction_out", PortalTraversalDirection.OutboundOnly),
+                ("$cyronor_direction_in", PortalTraversalDirection.InboundOnly)
             };
             foreach (var pair in directions)
             {
@@ -1241,8 +1241,8 @@ namespace Solvalia.Valheim
             var seals = new[]
             {
                 ("$cyronor_seal_none", PortalSealedSide.None),
-                ("$cyronor_seal_front", PortalSealedSide.SealFront),
-                ("$cyronor_seal_back", PortalSealedSide.SealBack)
+                ("$cyronor_seal_front", PortalSealedSide.Front),
+                ("$cyronor_seal_back", PortalSealedSide.Back)
             };
             foreach (var pair in seals)
             {
@@ -1297,7 +1297,7 @@ namespace Solvalia.Valheim
         private static string WallToken(PortalFaces faces, string prefix)
         {
             return prefix + (faces == PortalFaces.Both ? "_both"
-                : faces == PortalFaces.FrontOnly ? "_front" : "_back");
+                : faces == PortalFaces.Front ? "_front" : "_back");
         }
 
         // Which sides of the pair are open right now, from both gates' seals
@@ -1311,16 +1311,16 @@ namespace Solvalia.Valheim
             PortalFaces partnerWalls = partner != null && CyronorLink.IsGate(partner)
                 ? CyronorWallCheck.Get(partner) : PortalFaces.None;
             PortalFaces shut = walls | partnerWalls;
-            bool frontOpen = side != PortalSealedSide.SealFront && partnerSide != PortalSealedSide.SealFront
-                && (shut & PortalFaces.FrontOnly) == 0;
-            bool backOpen = side != PortalSealedSide.SealBack && partnerSide != PortalSealedSide.SealBack
-                && (shut & PortalFaces.BackOnly) == 0;
+            bool frontOpen = side != PortalSealedSide.Front && partnerSide != PortalSealedSide.Front
+                && (shut & PortalFaces.Front) == 0;
+            bool backOpen = side != PortalSealedSide.Back && partnerSide != PortalSealedSide.Back
+                && (shut & PortalFaces.Back) == 0;
             string line = CyronorLocalization.L(frontOpen && backOpen ? "$cyronor_ui_seal_now_open"
                 : frontOpen ? "$cyronor_ui_seal_now_front"
                 : backOpen ? "$cyronor_ui_seal_now_back" : "$cyronor_ui_seal_now_none");
             if (partnerSide != PortalSealedSide.None)
             {
-                line += " " + CyronorLocalization.Format(partnerSide == PortalSealedSide.SealFront
+                line += " " + CyronorLocalization.Format(partnerSide == PortalSealedSide.Front
                     ? "$cyronor_ui_seal_partner_front" : "$cyronor_ui_seal_partner_back", partnerName);
             }
             if (walls != PortalFaces.None)
@@ -1496,8 +1496,8 @@ namespace Solvalia.Valheim
             }
             PortalTraversalDirection ownDirection = CyronorDirection.Get(gate);
             PortalTraversalDirection partnerDirection = CyronorLink.IsGate(partner) ? CyronorDirection.Get(partner) : PortalTraversalDirection.Both;
-            bool thisOut = ownDirection != PortalTraversalDirection.InOnly && partnerDirection != PortalTraversalDirection.OutOnly;
-            bool thisIn = partnerDirection != PortalTraversalDirection.InOnly && ownDirection != PortalTraversalDirection.OutOnly
+            bool thisOut = ownDirection != PortalTraversalDirection.InboundOnly && partnerDirection != PortalTraversalDirection.OutboundOnly;
+            bool thisIn = partnerDirection != PortalTraversalDirection.InboundOnly && ownDirection != PortalTraversalDirection.OutboundOnly
                 && CyronorLink.LinksBack(partner, gate.m_uid);
             string line = thisOut && thisIn ? CyronorLocalization.Format("$cyronor_ui_direction_now_both", name, partnerName)
                 : thisOut ? CyronorLocalization.Format("$cyronor_ui_direction_now_out", name, partnerName)
@@ -1506,7 +1506,7 @@ namespace Solvalia.Valheim
             // The partner's own setting, when it is not both ways.
             if (partnerDirection != PortalTraversalDirection.Both)
             {
-                line += " " + CyronorLocalization.Format(partnerDirection == PortalTraversalDirection.OutOnly
+                line += " " + CyronorLocalization.Format(partnerDirection == PortalTraversalDirection.OutboundOnly
                     ? "$cyronor_ui_direction_partner_out" : "$cyronor_ui_direction_partner_in", partnerName);
             }
 
@@ -1549,7 +1549,7 @@ namespace Solvalia.Valheim
             }
             if (entry.Direction != PortalTraversalDirection.Both)
             {
-                parts.Add(CyronorLocalization.L(entry.Direction == PortalTraversalDirection.OutOnly
+                parts.Add(CyronorLocalization.L(entry.Direction == PortalTraversalDirection.OutboundOnly
                     ? "$cyronor_ui_row_one_way_out" : "$cyronor_ui_row_one_way_in"));
             }
             string sealToken = SolvaliaSeal.RowToken(entry.SealedSide);

@@ -286,7 +286,7 @@ namespace Solvalia.Tests
             SolvaliaSeal.Request(a.Zdo.m_uid, PortalSealedSide.Back);
             Refused("This side is sealed");
             SolvaliaSeal.Request(a.Zdo.m_uid, PortalSealedSide.None);
-            CyronorDirection.Request(a.Zdo.m_uid, PortalTraversalDirection.TowardSource);
+            CyronorDirection.Request(a.Zdo.m_uid, PortalTraversalDirection.InboundOnly);
             Refused("This gate is one-way: you cannot cross from here");
             CyronorDirection.Request(a.Zdo.m_uid, PortalTraversalDirection.Both);
             ZoneSystem.instance.SetGlobalKey(GlobalKeys.NoPortals);

@@ -63,25 +63,25 @@ namespace Solvalia.Core
         public Vector3 AngularVelocity { get; set; }
     }
 
-    public enum PortalApertureShape { Ellipse, RoundedRectangle, RadialProfile, EllipticCylinder = RadialProfile }
+    public enum PortalApertureShape { Ellipse, RoundedRectangle, RadialProfile }
 
     /// <summary>Stored as an int in the gate's ZDO: 0 Both, 1 out toward the pair only, 2 in from the pair only.</summary>
     public enum PortalTraversalDirection
     {
         Both = 0,
-        OutboundOnly = 1, OutOnly = OutboundOnly, TowardPartner = OutboundOnly,
-        InboundOnly = 2, InOnly = InboundOnly, TowardSource = InboundOnly,
+        OutboundOnly = 1,
+        InboundOnly = 2,
     }
 
     /// <summary>Stored as an int in the gate's ZDO. Front is the local +Z side (logical side +1).</summary>
-    public enum PortalSealedSide { None = 0, Front = 1, SealFront = Front, Back = 2, SealBack = Back }
+    public enum PortalSealedSide { None = 0, Front = 1, Back = 2 }
 
     [System.Flags]
     public enum PortalFaces
     {
         None = 0,
-        Front = 1, Positive = Front, FrontOnly = Front,
-        Back = 2, Negative = Back, BackOnly = Back,
+        Front = 1,
+        Back = 2,
         Both = Front | Back,
     }
 }
