@@ -390,16 +390,16 @@ namespace Solvalia.Valheim
             // Captured before anything is asked.
             bool wasLinked = CyronorLink.GetPartner(gate) != null;
 
-            CyronorTempMode temporary = CyronorTemporary.ModeFor(_choice);
-            if (temporary != CyronorTempMode.None) CyronorTemporary.Request(_gateId, target.Entry.Id, temporary);
+            CyronorTemporaryMode temporary = CyronorTemporary.ModeFor(_choice);
+            if (temporary != CyronorTemporaryMode.None) CyronorTemporary.Request(_gateId, target.Entry.Id, temporary);
             else CyronorRelink.Request(_gateId, target.Entry.Id, _choice == CyronorLinkChoice.Multi);
             if (wasLinked) CyronorHugin.OnRenamed();
 
             string gateName = NameOf(CyronorLink.GetTag(gate));
             player.Message(MessageHud.MessageType.Center, temporary switch
             {
-                CyronorTempMode.Crossing => CyronorLocalization.Format("$cyronor_msg_temp_linking_crossing", gateName, target.Name),
-                CyronorTempMode.Timed => CyronorLocalization.Format("$cyronor_msg_temp_linking", gateName, target.Name, CyronorTemporary.Duration(PortalManagerConfig.TemporaryLinkSeconds.Value)),
+                CyronorTemporaryMode.Crossing => CyronorLocalization.Format("$cyronor_msg_temp_linking_crossing", gateName, target.Name),
+                CyronorTemporaryMode.Timed => CyronorLocalization.Format("$cyronor_msg_temp_linking", gateName, target.Name, CyronorTemporary.Duration(PortalManagerConfig.TemporaryLinkSeconds.Value)),
                 _ => CyronorLocalization.Format(_choice == CyronorLinkChoice.Multi
                     ? "$cyronor_msg_relinking_multi"
                     : target.Entry.Vanilla

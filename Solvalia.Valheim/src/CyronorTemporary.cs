@@ -22,14 +22,14 @@ namespace Solvalia.Valheim
         /// <summary>What a gate was linked to before its temporary link.</summary>
         private readonly struct Previous
         {
-            public Previous(CyronorTempPrevious kind, ZDO target, bool bound)
+            public Previous(CyronorTemporaryPrevious kind, ZDO target, bool bound)
             {
                 Kind = kind;
                 Target = target;
                 Bound = bound;
             }
 
-            public CyronorTempPrevious Kind { get; }
+            public CyronorTemporaryPrevious Kind { get; }
             public ZDO Target { get; }       // the gate, feeder or vanilla portal it was linked to
             public bool Bound { get; }
         }
@@ -54,22 +54,22 @@ namespace Solvalia.Valheim
 
         // --- Reading the state ---------------------------------------------------------
 
-        internal static CyronorTempMode GetMode(ZDO zdo)
+        internal static CyronorTemporaryMode GetMode(ZDO zdo)
         {
-            switch (zdo?.GetInt("SeamlessPortal_TempMode", (int)CyronorTempMode.None) ?? 0)
+            switch (zdo?.GetInt("SeamlessPortal_TempMode", (int)CyronorTemporaryMode.None) ?? 0)
             {
-                case (int)CyronorTempMode.Timed:    return CyronorTempMode.Timed;
-                case (int)CyronorTempMode.Crossing: return CyronorTempMode.Crossing;
-                default:                              return CyronorTempMode.None;
+                case (int)CyronorTemporaryMode.Timed:    return CyronorTemporaryMode.Timed;
+                case (int)CyronorTemporaryMode.Crossing: return CyronorTemporaryMode.Crossing;
+                default:                              return CyronorTemporaryMode.None;
             }
         }
 
-        internal static bool IsTemporary(ZDO zdo) => GetMode(zdo) != CyronorTempMode.None;
+        internal static bool IsTemporary(ZDO zdo) => GetMode(zdo) != CyronorTemporaryMode.None;
 
         /// <summary>Seconds left on a timed link; -1 when there is nothing timed to count.</summary>
         internal static float RemainingSeconds(ZDO zdo)
         {
-            if (GetMode(zdo) != CyronorTempMode.Timed || ZNet.instance == null)
+            if (GetMode(zdo) != CyronorTemporaryMode.Timed || ZNet.instance == null)
                 return -1f;
             long until = zdo.GetLong("SeamlessPortal_TempUntil", 0L);
             long left = until - ZNet.instance.GetTime().Ticks;
@@ -81,8 +81,8 @@ namespace Solvalia.Valheim
         {
             if (zdo == null)
                 return null;
-            var kind = (CyronorTempPrevious)zdo.GetInt("SeamlessPortal_TempPrevKind", 0);
-            if (kind == CyronorTempPrevious.None || kind == CyronorTempPrevious.Held)
+            var kind = (CyronorTemporaryPrevious)zdo.GetInt("SeamlessPortal_TempPrevKind", 0);
+            if (kind == CyronorTemporaryPrevious.None || kind == CyronorTemporaryPrevious.Held)
                 return null;
 
             string name = zdo.GetString("SeamlessPortal_TempPrevName", string.Empty);
@@ -92,12 +92,12 @@ namespace Solvalia.Valheim
         /// <summary>One line about a temporary link, or null when the gate is permanent.</summary>
         internal static string Describe(ZDO zdo)
         {
-            CyronorTempMode mode = GetMode(zdo);
-            if (mode == CyronorTempMode.None)
+            CyronorTemporaryMode mode = GetMode(zdo);
+            if (mode == CyronorTemporaryMode.None)
                 return null;
 
             string back = PreviousName(zdo);
-            if (mode == CyronorTempMode.Timed)
+            if (mode == CyronorTemporaryMode.Timed)
             {
                 string left = Duration(RemainingSeconds(zdo));
                 return back != null
@@ -129,8 +129,8 @@ namespace Solvalia.Valheim
                 return false;
             if (!IsTemporary(target))
                 return false;
-            if ((CyronorTempPrevious)target.GetInt("SeamlessPortal_TempPrevKind", 0) !=
-                CyronorTempPrevious.Gate)
+            if ((CyronorTemporaryPrevious)target.GetInt("SeamlessPortal_TempPrevKind", 0) !=
+                CyronorTemporaryPrevious.Gate)
                 return false;
             return Near(target.GetVec3("SeamlessPortal_TempPrevPos", Vector3.zero),
                 source.GetPosition());
@@ -151,14 +151,14 @@ namespace Solvalia.Valheim
         }
 
         /// <summary>A client asks for a temporary link instead of a permanent one.</summary>
-        internal static void Request(ZDOID gate, ZDOID destination, CyronorTempMode mode)
+        internal static void Request(ZDOID gate, ZDOID destination, CyronorTemporaryMode mode)
         {
             EnsureRegistered();
             if (ZRoutedRpc.instance == null)
                 return;
             if (gate == ZDOID.None || destination == ZDOID.None)
                 return;
-            if (mode == CyronorTempMode.None)
+            if (mode == CyronorTemporaryMode.None)
                 return;
             ZRoutedRpc.instance.InvokeRoutedRPC(RpcRequest, gate, destination, (int)mode);
         }
@@ -173,7 +173,7 @@ namespace Solvalia.Valheim
                 return;
 
             ZDO zdo = ZDOMan.instance.GetZDO(sourceUid);
-            if (GetMode(zdo) != CyronorTempMode.Crossing)
+            if (GetMode(zdo) != CyronorTemporaryMode.Crossing)
                 return;
 
             // One crossing can be reported several times in quick succession.
@@ -195,8 +195,8 @@ namespace Solvalia.Valheim
             if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null)
                 return;
 
-            var mode = (CyronorTempMode)value;
-            if (mode != CyronorTempMode.Timed && mode != CyronorTempMode.Crossing)
+            var mode = (CyronorTemporaryMode)value;
+            if (mode != CyronorTemporaryMode.Timed && mode != CyronorTemporaryMode.Crossing)
                 return;
 
             ZDO gate = ZDOMan.instance.GetZDO(gateId);
@@ -223,7 +223,7 @@ namespace Solvalia.Valheim
 
             ZDO gate = ZDOMan.instance.GetZDO(sourceId);
             ZDO destination = ZDOMan.instance.GetZDO(destinationId);
-            if (GetMode(gate) != CyronorTempMode.Crossing)
+            if (GetMode(gate) != CyronorTemporaryMode.Crossing)
                 return;
             // A client can only report a crossing of a link that really exists.
             if (destination == null || Partner(gate) != destination)
@@ -275,7 +275,7 @@ namespace Solvalia.Valheim
         // --- Doing it ---------------------------------------------------------------------
 
         /// <summary>Server: link two gates for a while, remembering what was there before.</summary>
-        internal static void Begin(ZDO gate, ZDO destination, CyronorTempMode mode, ZDOMan zdoMan)
+        internal static void Begin(ZDO gate, ZDO destination, CyronorTemporaryMode mode, ZDOMan zdoMan)
         {
             // Whatever was temporary before is finished first. Otherwise asking for a new
             // temporary link over an unclosed one would capture the half-done link as the
@@ -299,7 +299,7 @@ namespace Solvalia.Valheim
             LetGoVanilla(destinationPrevious, destination, zdoMan);
 
             float duration = Mathf.Max(1f, PortalManagerConfig.TemporaryLinkSeconds.Value);
-            long until = mode == CyronorTempMode.Timed
+            long until = mode == CyronorTemporaryMode.Timed
                 ? ZNet.instance.GetTime().Ticks + (long)(duration * TimeSpan.TicksPerSecond)
                 : 0L;
 
@@ -310,7 +310,7 @@ namespace Solvalia.Valheim
             CyronorPairing.Mirror(destination, zdoMan);
 
             SolvaliaPlugin.LogInfo($"Cyronor {gate.m_uid}: temporarily linked to {destination.m_uid} " +
-                (mode == CyronorTempMode.Timed ? $"for {duration:0} s" : "until the first crossing") +
+                (mode == CyronorTemporaryMode.Timed ? $"for {duration:0} s" : "until the first crossing") +
                 $"; returns to {previous.Kind}, the far end to {destinationPrevious.Kind}.");
         }
 
@@ -372,7 +372,7 @@ namespace Solvalia.Valheim
                 }
                 Handled.Add(destination);
 
-                if (GetMode(gate) == CyronorTempMode.Timed &&
+                if (GetMode(gate) == CyronorTemporaryMode.Timed &&
                     now >= gate.GetLong("SeamlessPortal_TempUntil", 0L))
                 {
                     End(gate, zdoMan, "time up");
@@ -407,24 +407,24 @@ namespace Solvalia.Valheim
         // --- State capture ----------------------------------------------------------
 
         /// <summary>The link choice that asks for this mode.</summary>
-        internal static CyronorLinkChoice ChoiceFor(CyronorTempMode mode)
+        internal static CyronorLinkChoice ChoiceFor(CyronorTemporaryMode mode)
         {
             switch (mode)
             {
-                case CyronorTempMode.Crossing:    return CyronorLinkChoice.Crossing;
-                case CyronorTempMode.Timed:       return CyronorLinkChoice.Timed;
+                case CyronorTemporaryMode.Crossing:    return CyronorLinkChoice.Crossing;
+                case CyronorTemporaryMode.Timed:       return CyronorLinkChoice.Timed;
                 default:                            return CyronorLinkChoice.Permanent;
             }
         }
 
         /// <summary>The temporary mode a link choice asks for; None for a permanent link.</summary>
-        internal static CyronorTempMode ModeFor(CyronorLinkChoice choice)
+        internal static CyronorTemporaryMode ModeFor(CyronorLinkChoice choice)
         {
             switch (choice)
             {
-                case CyronorLinkChoice.Crossing: return CyronorTempMode.Crossing;
-                case CyronorLinkChoice.Timed:    return CyronorTempMode.Timed;
-                default:                           return CyronorTempMode.None;
+                case CyronorLinkChoice.Crossing: return CyronorTemporaryMode.Crossing;
+                case CyronorLinkChoice.Timed:    return CyronorTemporaryMode.Timed;
+                default:                           return CyronorTemporaryMode.None;
             }
         }
 
@@ -436,19 +436,19 @@ namespace Solvalia.Valheim
 
             // A gate that feeds another goes back to feeding it.
             if (current != null && gate.GetInt("SeamlessPortal_Feeds", 0) == 1 && CyronorLink.IsFeeder(gate, current))
-                return new Previous(CyronorTempPrevious.Feeder, current, wasBound);
+                return new Previous(CyronorTemporaryPrevious.Feeder, current, wasBound);
 
             if (current != null)
             {
                 // A gate counts when it links back, or is reserved for this one.
                 if (CyronorLink.IsGate(current) &&
                     (CyronorLink.LinksBack(current, gate.m_uid) || IsReservedFor(current, gate)))
-                    return new Previous(CyronorTempPrevious.Gate, current, wasBound);
+                    return new Previous(CyronorTemporaryPrevious.Gate, current, wasBound);
                 if (CyronorLink.IsVanilla(current) && CyronorLink.LinksBack(current, gate.m_uid))
-                    return new Previous(CyronorTempPrevious.Vanilla, current, wasBound);
+                    return new Previous(CyronorTemporaryPrevious.Vanilla, current, wasBound);
             }
 
-            return new Previous(CyronorLink.IsHeld(gate) ? CyronorTempPrevious.Held : CyronorTempPrevious.None,
+            return new Previous(CyronorLink.IsHeld(gate) ? CyronorTemporaryPrevious.Held : CyronorTemporaryPrevious.None,
                 null, false);
         }
 
@@ -459,7 +459,7 @@ namespace Solvalia.Valheim
         /// </summary>
         private static void LetGoVanilla(Previous previous, ZDO gate, ZDOMan zdoMan)
         {
-            if (previous.Kind != CyronorTempPrevious.Vanilla)
+            if (previous.Kind != CyronorTemporaryPrevious.Vanilla)
                 return;
             ZDO vanilla = previous.Target;
             if (CyronorLink.Connection(vanilla) != gate.m_uid)
@@ -467,7 +467,7 @@ namespace Solvalia.Valheim
             CyronorPairing.WriteVanillaConnection(vanilla, ZDOID.None);
         }
 
-        private static void Mark(ZDO gate, ZDO with, Previous previous, CyronorTempMode mode,
+        private static void Mark(ZDO gate, ZDO with, Previous previous, CyronorTemporaryMode mode,
             long until, bool origin)
         {
             CyronorPairing.Bind(gate, with.m_uid);
@@ -489,11 +489,11 @@ namespace Solvalia.Valheim
 
         private static void Clear(ZDO zdo)
         {
-            zdo.Set("SeamlessPortal_TempMode", (int)CyronorTempMode.None);
+            zdo.Set("SeamlessPortal_TempMode", (int)CyronorTemporaryMode.None);
             zdo.Set("SeamlessPortal_TempUntil", 0L);
             zdo.Set("SeamlessPortal_TempWith", Vector3.zero);
             zdo.Set("SeamlessPortal_TempOrigin", 0);
-            zdo.Set("SeamlessPortal_TempPrevKind", (int)CyronorTempPrevious.None);
+            zdo.Set("SeamlessPortal_TempPrevKind", (int)CyronorTemporaryPrevious.None);
             zdo.Set("SeamlessPortal_TempPrevPos", Vector3.zero);
             zdo.Set("SeamlessPortal_TempPrevBound", 0);
             zdo.Set("SeamlessPortal_TempPrevName", string.Empty);
@@ -502,25 +502,25 @@ namespace Solvalia.Valheim
         /// <summary>Put a gate back to whatever it was linked to before the temporary link.</summary>
         private static void Restore(ZDO gate, ZDOMan zdoMan)
         {
-            var previous = (CyronorTempPrevious)gate.GetInt("SeamlessPortal_TempPrevKind", 0);
+            var previous = (CyronorTemporaryPrevious)gate.GetInt("SeamlessPortal_TempPrevKind", 0);
             Vector3 targetPos = gate.GetVec3("SeamlessPortal_TempPrevPos", Vector3.zero);
             bool wasBound = gate.GetInt("SeamlessPortal_TempPrevBound", 0) == 1;
 
             // Clear the record first, so restoring the other end sees this one as no
             // longer temporary.
             CyronorPairing.WriteAsServer(gate, Clear);
-            CyronorPairing.Unlink(gate, previous == CyronorTempPrevious.Held);
+            CyronorPairing.Unlink(gate, previous == CyronorTemporaryPrevious.Held);
 
-            bool restored = previous == CyronorTempPrevious.None ||
-                            previous == CyronorTempPrevious.Held;
+            bool restored = previous == CyronorTemporaryPrevious.None ||
+                            previous == CyronorTemporaryPrevious.Held;
 
             switch (previous)
             {
-                case CyronorTempPrevious.Gate:
+                case CyronorTemporaryPrevious.Gate:
                     restored = RestoreGate(gate, FindGate(targetPos, gate, zdoMan), wasBound);
                     break;
 
-                case CyronorTempPrevious.Feeder:
+                case CyronorTemporaryPrevious.Feeder:
                     ZDO feeder = FindGate(targetPos, gate, zdoMan);
                     if (feeder != null && CyronorRelink.Entrances(feeder.m_uid, gate.m_uid) < CyronorLink.MaxEntrances)
                     {
@@ -529,7 +529,7 @@ namespace Solvalia.Valheim
                     }
                     break;
 
-                case CyronorTempPrevious.Vanilla:
+                case CyronorTemporaryPrevious.Vanilla:
                     ZDO vanilla = FindVanilla(targetPos, zdoMan);
                     ZDOID taken = CyronorLink.Connection(vanilla);
                     if (vanilla != null && PortalManagerConfig.AllowVanillaLinks.Value &&
@@ -632,8 +632,8 @@ namespace Solvalia.Valheim
     }
 
     /// <summary>The kind of temporary link on a gate, stored on its zdo.</summary>
-    internal enum CyronorTempMode { None = 0, Timed = 1, Crossing = 2 }
+    internal enum CyronorTemporaryMode { None = 0, Timed = 1, Crossing = 2 }
 
     /// <summary>What a temporarily linked gate goes back to, stored on its zdo.</summary>
-    internal enum CyronorTempPrevious { None = 0, Held = 1, Gate = 2, Feeder = 3, Vanilla = 4 }
+    internal enum CyronorTemporaryPrevious { None = 0, Held = 1, Gate = 2, Feeder = 3, Vanilla = 4 }
 }

@@ -223,7 +223,7 @@ namespace Solvalia.Tests
             Host.Run(3f);
             PortalManagerConfig.TemporaryLinkSeconds.Value = 10f;
 
-            CyronorTemporary.Request(Id(a), Id(c), CyronorTempMode.Timed);
+            CyronorTemporary.Request(Id(a), Id(c), CyronorTemporaryMode.Timed);
             Host.Run(3f);
             Assert.Contains($"Cyronor {Id(a)}: temporarily linked to {Id(c)} for 10 s; returns to Gate, the far end to None.", Text);
             Assert.Equal(Id(c), Link(a));
@@ -238,7 +238,7 @@ namespace Solvalia.Tests
             Assert.Equal(ZDOID.None, Link(c));
             Assert.Null(CyronorTemporary.Describe(a.Zdo));
 
-            CyronorTemporary.Request(Id(b), Id(c), CyronorTempMode.Crossing);
+            CyronorTemporary.Request(Id(b), Id(c), CyronorTemporaryMode.Crossing);
             Host.Run(3f);
             Assert.Equal(Id(c), Link(b));
             Assert.Contains("back to home after the next crossing", b.GetHoverText());
@@ -479,10 +479,10 @@ namespace Solvalia.Tests
             CyronorRelink.Request(Id(a), portal.m_uid, false);
             CyronorRelink.Request(Id(a), portal.m_uid, true);
             CyronorRelink.Request(Id(a), Id(a), false);
-            CyronorTemporary.Request(Id(a), Id(b), CyronorTempMode.Timed);
-            CyronorTemporary.Request(Id(a), portal.m_uid, CyronorTempMode.Crossing);
+            CyronorTemporary.Request(Id(a), Id(b), CyronorTemporaryMode.Timed);
+            CyronorTemporary.Request(Id(a), portal.m_uid, CyronorTemporaryMode.Crossing);
             PortalManagerConfig.EnableTemporaryLinks.Value = false;
-            CyronorTemporary.Request(Id(a), Id(c), CyronorTempMode.Timed);
+            CyronorTemporary.Request(Id(a), Id(c), CyronorTemporaryMode.Timed);
             CyronorRelink.RequestReset(Id(b)); // paired by tag: nothing to reset
             Host.Run(3f);
             string[] said = Text.Split('\n').Where(line => line.StartsWith("[Message]")).Select(line => line.Substring(10)).ToArray();
@@ -507,7 +507,7 @@ namespace Solvalia.Tests
             Cyronor c = Gate(30f, 0f, "far");
             Host.Run(3f);
 
-            CyronorTemporary.Request(Id(a), Id(c), CyronorTempMode.Timed);
+            CyronorTemporary.Request(Id(a), Id(c), CyronorTemporaryMode.Timed);
             Host.Name(c, "near");
             Assert.Contains($"Cyronor {Id(c)}: temporary link ended by a change to the gate.", Text);
             Assert.Equal(Id(b), Link(a));
@@ -516,7 +516,7 @@ namespace Solvalia.Tests
             Assert.Equal(Id(a), Link(b));
             Assert.Equal(ZDOID.None, Link(c));
 
-            CyronorTemporary.Request(Id(b), Id(c), CyronorTempMode.Crossing);
+            CyronorTemporary.Request(Id(b), Id(c), CyronorTemporaryMode.Crossing);
             CyronorRelink.RequestReset(Id(b));
             Assert.Contains($"Cyronor {Id(b)}: temporary link to {Id(c)} ended (reset at the gate).", Text);
             Host.Run(3f);
