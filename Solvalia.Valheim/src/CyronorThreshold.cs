@@ -154,9 +154,9 @@ namespace Solvalia.Valheim
             _camera = camera;
             _start = Time.time;
             // Tints follow the local light at the destination.
-            ValheimRemoteEnvironment.GetLighting(position, out _, out Color directional,
-                out Color ambient);
-            Color lit = directional + ambient * 0.6f;
+            ValheimRemoteEnvironment.GetLighting(position, out _, out Color ambient,
+                out Color sun);
+            Color lit = ambient + sun * 0.6f;
             _light = Mathf.Clamp(Mathf.Max(lit.r, Mathf.Max(lit.g, lit.b)), 0.3f, 1f);
 
             _overlay = new GameObject("CyronorThresholdOverlay").transform;
