@@ -268,7 +268,7 @@ namespace Solvalia.Valheim
                 622f, Pad, 150f, 24f, 12, ValheimPortalUiKit.Dim, TextAlignmentOptions.Right);
 
             // The close X in the title band.
-            ValheimPortalUiKit.Button(panel, "X", 774f, RailGap, FooterHeight, 26f,
+            ValheimPortalUiKit.Button(panel, "X", 774f, RailGap, 30f, 26f,
                 () => Hide("close button"));
             _reset = ValheimPortalUiKit.Button(panel, CyronorLocalization.L("$cyronor_ui_reset_page"),
                 490f, RailGap, 124f, 26f, ResetPage, 13);
@@ -527,7 +527,7 @@ namespace Solvalia.Valheim
         {
             Transform parent = _pageRoot.transform;
             ValheimPortalUiKit.Label(parent, CyronorLocalization.L("$cyronor_ui_streaming_intro"),
-                8f, 6f, ContentWidth - 36f, RailStep, 13, ValheimPortalUiKit.Dim, autoHeight: true);
+                8f, 6f, ContentWidth - 36f, 38f, 13, ValheimPortalUiKit.Dim, autoHeight: true);
 
             AddSlider(parent, 66f, "$cyronor_ui_zone_radius", "$cyronor_ui_zone_radius_desc",
                 0f, 3f, 1f, true, () => PortalManagerConfig.RemoteZoneRadius.Value,
@@ -753,7 +753,7 @@ namespace Solvalia.Valheim
             {
                 var captured = kinds[i];
                 UiButton button = ValheimPortalUiKit.Button(parent, string.Empty, 28f + i * (buttonWidth + 6f), y,
-                    buttonWidth, FooterHeight,
+                    buttonWidth, 30f,
                     () =>
                     {
                         SetServerSetting(() => PortalManagerConfig.OneWayAppliesTo.Value ^= captured.Item1);
@@ -969,8 +969,8 @@ namespace Solvalia.Valheim
             GameObject search = GUIManager.Instance.CreateInputField(parent, new Vector2(0f, 1f),
                 new Vector2(0f, 1f), Vector2.zero, InputField.ContentType.Standard,
                 CyronorLocalization.L(vanilla ? "$cyronor_ui_search_portals" : "$cyronor_ui_search_gates"),
-                14, 200f, FooterHeight);
-            ValheimPortalUiKit.Place(search, 8f, 4f, 200f, FooterHeight, parent);
+                14, 200f, 30f);
+            ValheimPortalUiKit.Place(search, 8f, 4f, 200f, 30f, parent);
             _portalSearch = search.GetComponent<InputField>();
             if (_portalSearch != null)
             {
@@ -983,12 +983,12 @@ namespace Solvalia.Valheim
                 });
             }
 
-            UiButton sortButton = ValheimPortalUiKit.Button(parent, string.Empty, 216f, 4f, 170f, FooterHeight,
+            UiButton sortButton = ValheimPortalUiKit.Button(parent, string.Empty, 216f, 4f, 170f, 30f,
                 () => { _portalSort = _portalSort == PortalSort.Name ? PortalSort.Distance : PortalSort.Name; _portalPage = 0; DrawPage(); });
             sortButton.Text.text = CyronorLocalization.L(_portalSort == PortalSort.Name ? "$cyronor_ui_sort_name" : "$cyronor_ui_sort_distance");
 
             PortalFilter[] filters = vanilla ? VanillaFilters : CyronorFilters;
-            ValheimPortalUiKit.Button(parent, string.Empty, 394f, 4f, 190f, FooterHeight, () =>
+            ValheimPortalUiKit.Button(parent, string.Empty, 394f, 4f, 190f, 30f, () =>
             {
                 ShowFilter = filters[(Array.IndexOf(filters, ShowFilter) + 1) % filters.Length];
                 _portalPage = 0;
@@ -1229,7 +1229,7 @@ namespace Solvalia.Valheim
                 _directionButtons.Add((button, chosen));
                 x += 188f;
             }
-            _directionSummary = ValheimPortalUiKit.Label(parent, string.Empty, 8f, RailWidth,
+            _directionSummary = ValheimPortalUiKit.Label(parent, string.Empty, 8f, 168f,
                 width - 16f, 44f, 12, ValheimPortalUiKit.Dim, TextAlignmentOptions.Left, autoHeight: true);
 
             ValheimPortalUiKit.Divider(parent, 8f, 214f, width - 16f, 1f);
@@ -1738,7 +1738,7 @@ namespace Solvalia.Valheim
         private void AddRowToggle(Transform parent, float x, float y, float width, Func<bool> read, Action<bool> write,
             Func<bool> isDefault = null)
         {
-            UiButton button = ValheimPortalUiKit.Button(parent, string.Empty, x, y, width, FooterHeight,
+            UiButton button = ValheimPortalUiKit.Button(parent, string.Empty, x, y, width, 30f,
                 () => write(!read()));
             _toggles.Add(new ToggleBinding { Button = button, Read = read, IsDefault = isDefault });
         }
@@ -1777,7 +1777,7 @@ namespace Solvalia.Valheim
         {
             ValheimPortalUiKit.Label(parent, CyronorLocalization.L(name),
                 8f, y + 4f, 388f, 24f, 15, ValheimPortalUiKit.Off);
-            UiButton button = ValheimPortalUiKit.Button(parent, string.Empty, 454f, y, 112f, FooterHeight, () => write(!read()), 14);
+            UiButton button = ValheimPortalUiKit.Button(parent, string.Empty, 454f, y, 112f, 30f, () => write(!read()), 14);
             _toggles.Add(new ToggleBinding { Button = button, Read = read, Name = name });
         }
 
@@ -1812,7 +1812,7 @@ namespace Solvalia.Valheim
         {
             ValheimPortalUiKit.Label(parent, CyronorLocalization.L(name),
                 8f, y + 4f, 300f, 24f, 15, ValheimPortalUiKit.Off);
-            UiButton button = ValheimPortalUiKit.Button(parent, string.Empty, 354f, y, 212f, FooterHeight, () =>
+            UiButton button = ValheimPortalUiKit.Button(parent, string.Empty, 354f, y, 212f, 30f, () =>
             {
                 next();
                 Refresh();
@@ -1844,7 +1844,7 @@ namespace Solvalia.Valheim
         private void AddPreset(Transform parent, string preset, float x)
         {
             UiButton button = ValheimPortalUiKit.Button(parent, CyronorLocalization.L(PresetToken(preset)), x, 28f,
-                160f, FooterHeight, () => PortalManagerConfig.ApplyPreset(preset));
+                160f, 30f, () => PortalManagerConfig.ApplyPreset(preset));
             _presets.Add((button, preset));
         }
 
