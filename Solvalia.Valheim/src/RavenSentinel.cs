@@ -430,7 +430,7 @@ internal sealed class RavenSentinel
             {
                 // A long jump of the watching raven covers most of the gap at once and corrects
                 // the rest shortly after; anything else lands on the target and dwells there.
-                bool strong = reach > MuninWatchRange && _role == RavenRole.WatchesTraveller;
+                bool strong = reach > 14f && _role == RavenRole.WatchesTraveller;
                 _fix += offset * (strong ? Random.Range(0.84f, 0.94f) : 1f);
                 if (strong)
                 {
