@@ -1249,7 +1249,7 @@ namespace Solvalia.Valheim
             }
 
             Vector3 direction = boom / length;
-            float radius = Mathf.Clamp(gameCamera.m_raycastWidth, OpeningRimMargin, 0.15f);
+            float radius = Mathf.Clamp(gameCamera.m_raycastWidth, 0.05f, 0.15f);
             if (UnityEngine.Physics.SphereCast(start, radius, direction, out RaycastHit hit, length, gameCamera.m_blockCameraMask, QueryTriggerInteraction.Ignore))
             {
                 return start + direction * Mathf.Max(0f, hit.distance - gameCamera.m_nearClipPlaneMin);
